@@ -1,0 +1,5 @@
+namespace SonsVR;
+
+internal static partial class TestHarness
+{
+}
