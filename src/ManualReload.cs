@@ -597,6 +597,17 @@ internal static partial class ManualReload
     private static readonly Dictionary<string, Transform> _parts = new Dictionary<string, Transform>();
     private static nint _partsOwner;              // instance address of the gun the cache belongs to
 
+    // The gun's child transform with that name, or null; cached per gun.
+    private static Transform FindPart(Transform gun, string name)
+    {
+        if (_partsOwner != gun.Pointer) { _parts.Clear(); _partsOwner = gun.Pointer; }
+        if (_parts.TryGetValue(name, out var part) && part != null) return part;
+        foreach (var t in gun.GetComponentsInChildren<Transform>(true))
+            if (t.name == name) { part = t; break; }
+        _parts[name] = part;
+        return part;
+    }
+
     private static bool FirePrefix(RangedWeaponController __instance)
     {
         // Only the held gun is gated; any other controller fires as the game decides.

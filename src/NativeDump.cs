@@ -41,6 +41,21 @@ internal static class NativeDump
         return sb.Length > 0 ? "dumped" + sb : "no such method";
     }
 
+    /// Where a method's info lives and the code address it holds, for each method of the type whose
+    /// name starts with the given text.
+    public static string Slot(string typeName, string methodSubstring)
+    {
+        var sb = new StringBuilder();
+        foreach (var t in AllTypes().Where(t => t.Name == typeName))
+            foreach (var f in t.GetFields(Static).Where(f => f.Name.StartsWith("NativeMethodInfoPtr_" + methodSubstring)))
+            {
+                var info = (IntPtr)f.GetValue(null);
+                if (info == IntPtr.Zero) continue;
+                sb.Append($"\n   {f.Name.Substring("NativeMethodInfoPtr_".Length)} info=0x{info.ToInt64():X} code=0x{Marshal.ReadIntPtr(info).ToInt64():X}");
+            }
+        return sb.Length > 0 ? "slot" + sb : "no such method";
+    }
+
     /// Writes a symbol index for the whole game (methods + fields) so RVAs can be mapped to names.
     public static string DumpSymbols(string dir)
     {

@@ -135,9 +135,9 @@ namespace SonsVR
                     GameObject go = GameObject.Find(args[1]);
                     Sons.Gameplay.PickUp p = go != null ? go.GetComponent<Sons.Gameplay.PickUp>() : null;
                     if (p == null) return "no pickup " + args[1];
-                    string before = PickUpState(go);
+                    var scope = new ObjectScope { go = go }; string before = BodyInfo(ref scope);
                     bool fake = p.DoFakeDrop();
-                    return $"DoFakeDrop={fake} before: {before} | after: {PickUpState(go)}";
+                    return $"DoFakeDrop={fake} before: {before} | after: {BodyInfo(ref scope)}";
                 }
 
                 case "objinfo":
@@ -1193,7 +1193,7 @@ namespace SonsVR
                         .FirstOrDefault(t => t.name == args[1]);
                     if (found == null) return "no " + args[1];
                     var sb = new System.Text.StringBuilder();
-                    DumpTree(found, 0, (int)NumArg(2, 5f), sb);
+                    var st = new DumpState { max = (int)NumArg(2, 5f), sb = sb }; DumpTree(found, 0, ref st);
                     return sb.ToString();
                 }
 
@@ -1231,7 +1231,7 @@ namespace SonsVR
                     Transform dispT = all.FirstOrDefault(t => t.name == "DisplayConsole");
                     UnityEngine.Camera main = UnityEngine.Camera.main;
                     int eyeMask = _rig.EyeCullingMask;
-                    return $"canvas layer={L(canvasT)} display layer={L(dispT)} " +
+                    return $"canvas layer={LayerOf(canvasT)} display layer={LayerOf(dispT)} " +
                         $"mainCamMask={main?.cullingMask:X8} eyeMask={eyeMask:X8} " +
                         $"canvasInMain={(canvasT != null && main != null && (main.cullingMask & (1 << canvasT.gameObject.layer)) != 0)} " +
                         $"canvasInEye={(canvasT != null && (eyeMask & (1 << canvasT.gameObject.layer)) != 0)} " +
@@ -1417,7 +1417,7 @@ namespace SonsVR
                     string cols = string.Join(",", w.WeaponColliders.ToArray()
                         .Where(c => c != null)
                         .Select(c => c.name + (c.enabled ? "" : "(off)")));
-                    return $"swingType={Safe(() => w.SwingType)} impactType={Safe(() => w.ImpactType)} active={Safe(() => w.IsActive)} "
+                    return $"swingType={Safe(() => w._swingType)} impactType={Safe(() => w.ImpactType)} active={Safe(() => w.IsActive)} "
                         + $"firstHit={Safe(() => w.FirstHit)} vel={Safe(() => w.Velocity)} noTreeCut={Safe(() => w.NoTreeCut)} "
                         + $"lastImpact={Safe(() => w.LastImpact)} cols=[{cols}] t={UnityEngine.Time.time:0.00}";
                 }
@@ -1443,7 +1443,7 @@ namespace SonsVR
                     else root = GameObject.Find(args[1]);
                     if (root == null) return "not found";
                     var sb = new System.Text.StringBuilder();
-                    DumpComponents(root.transform, 0, (int)NumArg(2, 1f), sb);
+                    var st = new DumpState { sb = sb }; DumpComponents(root.transform, 0, (int)NumArg(2, 1f), ref st);
                     return "chain: " + args[1] + sb;
                 }
 

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -356,7 +358,7 @@ internal static partial class TestHarness
             T("constraintObj", cons.transform);
             T("constraintTarget", cons._target);
         }
-        var rx = new Regex(a_gunRx, RegexOptions.IgnoreCase);
+        var rx = new Regex(_gunRx, RegexOptions.IgnoreCase);
         foreach (var t in gun.transform.GetComponentsInChildren<Transform>(true))
             if (rx.IsMatch(t.name)) T("child", t);
         // Children under the gun were already listed, so only the controller's other matches are

@@ -94,7 +94,7 @@ internal static partial class TestHarness
         catch (System.Exception e) { return "?" + e.GetType().Name; }
     }
 
-    private static void DumpComponents(Transform t, int d, int max, ref ay a)
+    private static void DumpComponents(Transform t, int d, int max, ref DumpState a)
     {
         var comps = t.GetComponents<UnityEngine.Component>().Where(c => c != null).Select(c => c.GetIl2CppType().Name).Where(n => n != "Transform");
         a.sb.Append($"\n{new string(' ', d * 2)}{t.name}{(t.gameObject.activeSelf ? "" : " [inactive]")}  {{{string.Join(" ", comps)}}}");
@@ -105,6 +105,14 @@ internal static partial class TestHarness
     private struct ObjectScope { public GameObject go; }
     private struct PlayerFrame { public Vector3 origin, right, fwd; }
     private struct DumpState { public int max; public System.Text.StringBuilder sb; }
+
+    // The basis `craftinfo` measures against: origin, forward and right on the inventory plane.
+    private static (Vector3 origin, Vector3 fwd, Vector3 right) UiBasis;
+    private static string _U(Vector3 p)
+    {
+        var f = new PlayerFrame { origin = UiBasis.origin, right = UiBasis.right, fwd = UiBasis.fwd };
+        return Relative(p, ref f);
+    }
 
     private static string Near(float radius)
     {
@@ -250,9 +258,9 @@ internal static partial class TestHarness
     // PC scancodes, for keyboard-driving the native input path.
     private static ushort Key(string s) => s.ToLowerInvariant() switch
     {
-        "i" => SonsVR.Input.InputBridge.DIK_I,
-        "e" => SonsVR.Input.InputBridge.DIK_E,
-        "esc" => SonsVR.Input.InputBridge.DIK_ESCAPE,
+        "i" => 0x17,
+        "e" => 0x12,
+        "esc" => 0x01,
         "space" => 0x39,
         "c" => 0x2E,
         "r" => 0x13,
