@@ -7,7 +7,6 @@ using Sons.Inventory;
 using Sons.Items.Core;
 using Sons.StatSystem;
 using TheForest.Items.Special;
-using TheForest.Utils;
 using UnityEngine;
 
 namespace Sons.StatSystem

@@ -1,5 +1,4 @@
 // Stand-in for the game's scenes (Sons of the Forest): the title scene and the game scene, built from code.
-using System;
 using System.Collections.Generic;
 using Construction;
 using RootMotion.FinalIK;
@@ -71,7 +70,10 @@ namespace Sons.StandIn
             var inv = player.AddComponent<PlayerInventory>();
             player.AddComponent<Vitals>();
             player.AddComponent<HeldOnlyItemController>();
-            player.AddComponent<CharacterController>();
+            var cc = player.AddComponent<CharacterController>();
+            cc.center = new Vector3(0f, 0.9f, 0f);
+            cc.height = 1.8f;
+            cc.radius = 0.3f;
             player.AddComponent<Rigidbody>().isKinematic = true;
             foreach (var t in new[] { typeof(PlayerConsumeItemAction), typeof(PlayerDrinkPondAction), typeof(PlayerClimbRopeAction),
                 typeof(PlayerClimbWallAction), typeof(PlayerClimbCliffAction), typeof(ClimbLadderAction),
@@ -137,7 +139,7 @@ namespace Sons.StandIn
             var wi = axe.AddComponent<weaponInfo>();
             foreach (var n in new[] { "WeaponCollider", "TreeCut" })
             {
-                var c = Box(n, axe.transform, new Vector3(0f, 0.05f, 0.5f), new Vector3(0.03f, 0.16f, 0.2f), true, true).GetComponent<Collider>();
+                var c = Box(n, axe.transform, new Vector3(0f, 0.05f, 0.25f), new Vector3(0.03f, 0.16f, 0.2f), true, true).GetComponent<Collider>();
                 c.enabled = false;
                 wi.WeaponColliders.Add(c);
             }

@@ -97,7 +97,6 @@ namespace Sons.Weapon
         internal int _hitMask = ~0;
         // What the last pellet hit (stand-in only, for tests).
         public Collider LastHit { get; private set; }
-        public int Pellets { get; private set; }
 
         public Ammo GetAmmo() => _ammo;
         public LayerMask GetHitMask() => _hitMask;
@@ -119,7 +118,6 @@ namespace Sons.Weapon
         public void Shoot(Vector3 direction, float speed, int index)
         {
             var from = _projectileTransform != null ? _projectileTransform : transform;
-            Pellets++;
             LastHit = Physics.Raycast(from.position, direction, out RaycastHit hit, 150f, _hitMask, QueryTriggerInteraction.Ignore) ? hit.collider : null;
         }
 
@@ -225,11 +223,10 @@ public class weaponInfo : MonoBehaviour
     public Vector3 Velocity => _velocity;
     public bool NoTreeCut { get; set; }
     public float LastImpact => _lastImpactTime;
-    public int Attacks { get; private set; }
     Vector3 _lastPos;
     bool _hasLast;
 
-    public void OnNewMeleeAttack() { Attacks++; FirstHit = false; }
+    public void OnNewMeleeAttack() => FirstHit = false;
     public void SetMeleeSwingType(SwingType type) => _swingType = type;
 
     void LateUpdate()

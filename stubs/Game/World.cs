@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Sons.Crafting.Structures;
 using Sons.Inventory;
 using Sons.Items.Core;
 using Sons.StatSystem;
@@ -122,7 +121,6 @@ namespace Sons.Gameplay.GPS
         public List<float> _mapZoomLevels { get; } = new() { 1f, 2f, 4f, 8f };
         public BoxCollider _screenBoxCollider { get; set; }
         public int _currentZoomLevel { get; set; }
-        public bool ScreenOn { get; private set; }
 
         void Awake()
         {
@@ -132,7 +130,6 @@ namespace Sons.Gameplay.GPS
 
         public void ShowScreen(bool show)
         {
-            ScreenOn = show;
             if (_rootCanvas != null) _rootCanvas.enabled = show;
         }
 
@@ -369,7 +366,7 @@ namespace Sons.Ai.Vail
 
 namespace Sons.Save
 {
-    public enum SaveGameType { SinglePlayer, Multiplayer, MultiplayerClient }
+    public enum SaveGameType { SinglePlayer, Multiplayer }
 
     public class GameStateData : Il2CppSystem.Object
     {

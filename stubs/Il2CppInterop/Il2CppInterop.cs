@@ -31,11 +31,6 @@ namespace Il2CppInterop.Runtime
         // Offset of a native field; the stand-in has no native layout, so every field sits at 0.
         public static uint il2cpp_field_get_offset(IntPtr field) => 0u;
     }
-
-    public static class Il2CppType
-    {
-        public static Il2CppSystem.Type Of<T>() => Il2CppSystem.Type.From(typeof(T));
-    }
 }
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
@@ -83,7 +78,6 @@ namespace Il2CppSystem
         public static Type From(System.Type t) => t == null ? null : new Type(t);
         public string Name => type.Name;
         public string FullName => type.FullName;
-        public string Namespace => type.Namespace;
         public override string ToString() => type.FullName;
         public override bool Equals(object o) => o is Type t && t.type == type;
         public override int GetHashCode() => type.GetHashCode();

@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         static bool focused = true;
         public static bool isFocused => focused;
-        public static bool isPlaying => true;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         // Stand-in only: the player window gains or loses focus.
@@ -20,8 +19,7 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
-        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; fullScreen = fullscreen; }
+        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; }
     }
 
     public enum AvatarIKGoal { LeftFoot = 0, RightFoot = 1, LeftHand = 2, RightHand = 3 }
@@ -36,13 +34,11 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
-        static int level = 3;
-        public static int vSyncCount { get; set; } = 1;
+                public static int vSyncCount { get; set; } = 1;
         public static float lodBias { get; set; } = 1f;
         public static int maximumLODLevel { get; set; }
         public static float shadowDistance { get; set; } = 150f;
-        public static int GetQualityLevel() => level;
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) => level = index;
+        public static int GetQualityLevel() => 3;  // the project's default level
     }
 
     public static class AudioListener
@@ -141,7 +137,6 @@ namespace UnityEngine.Animations
 
         public int AddSource(ConstraintSource source) { sources.Add(source); posOffsets.Add(Vector3.zero); rotOffsets.Add(Vector3.zero); return sources.Count - 1; }
         public ConstraintSource GetSource(int index) => sources[index];
-        public void SetSource(int index, ConstraintSource source) => sources[index] = source;
         public Vector3 GetTranslationOffset(int index) => posOffsets[index];
         public void SetTranslationOffset(int index, Vector3 value) => posOffsets[index] = value;
         public Vector3 GetRotationOffset(int index) => rotOffsets[index];
@@ -179,17 +174,14 @@ namespace UnityEngine.SceneManagement
     {
         internal Scene(string name) { this.name = name; }
         public string name { get; }
-        public bool isLoaded => name != null;
         public bool IsValid() => name != null;
-        public int rootCount => Roots().Count;
         public Il2CppReferenceArray<GameObject> GetRootGameObjects() => Roots().ToArray();
-        List<GameObject> Roots() => Object.Live<GameObject>().Where(g => g.transform.parentT is null && !g.kept).ToList();
+        List<GameObject> Roots() => Object.Live<GameObject>().Where(g => g.transform.parentT is null && !g.keptOnLoad).ToList();
     }
 
     public static class SceneManager
     {
         static string active = "";
-        public static int sceneCount => 1;
         public static Scene GetActiveScene() => new(active);
 
         // Stand-in only: a single-mode scene load. Root objects not kept (DontDestroyOnLoad or
@@ -197,10 +189,9 @@ namespace UnityEngine.SceneManagement
         public static void StandInLoad(string sceneName)
         {
             foreach (GameObject g in Object.Live<GameObject>())
-                if (!g.destroyed && g.transform.parentT is null && !g.kept && (g.hideFlags & HideFlags.DontSave) != HideFlags.DontSave)
+                if (!g.isDestroyed && g.transform.parentT is null && !g.keptOnLoad && (g.hideFlags & HideFlags.DontSave) != HideFlags.DontSave)
                     Object.DestroyNow(g);
             active = sceneName ?? "";
-            EngineLoop.levelLoadTime = Time.t;
         }
     }
 }

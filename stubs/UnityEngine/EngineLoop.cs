@@ -15,17 +15,14 @@ namespace UnityEngine
 
         public static int frameCount => frames;
         public static float time => (float)t;
-        public static double timeAsDouble => t;
         public static float deltaTime => dt;
         public static float unscaledTime => (float)ut;
         public static float unscaledDeltaTime => udt;
         // Simulated: the frame loop's clock, not the wall clock.
         public static float realtimeSinceStartup => (float)ut;
-        public static double realtimeSinceStartupAsDouble => ut;
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime => fixedDeltaTime > 0f ? (float)(Math.Floor(t / fixedDeltaTime) * fixedDeltaTime) : (float)t;
-        public static float timeSinceLevelLoad => (float)(t - EngineLoop.levelLoadTime);
 
         internal static void Advance()
         {
@@ -81,7 +78,6 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> methods = new();
         internal static bool InFrame;
         static bool pastLateUpdate;
-        internal static double levelLoadTime;
 
         // One frame: input, time, Start/Update, coroutines, LateUpdate, end-of-frame coroutines, destroys.
         public static void Frame()
@@ -93,11 +89,11 @@ namespace UnityEngine
             {
                 MonoBehaviour[] list = Behaviours.ToArray();
                 foreach (MonoBehaviour mb in list)
-                    if (!mb.started && Runs(mb)) { mb.started = true; Send(mb, "Start"); }
-                foreach (MonoBehaviour mb in list) if (mb.started && Runs(mb)) Send(mb, "Update");
+                    if (!mb.startSent && Runs(mb)) { mb.startSent = true; Send(mb, "Start"); }
+                foreach (MonoBehaviour mb in list) if (mb.startSent && Runs(mb)) Send(mb, "Update");
                 StepRoutines(false);
                 Animations.ParentConstraint.EvaluateAll();
-                foreach (MonoBehaviour mb in Behaviours.ToArray()) if (mb.started && Runs(mb)) Send(mb, "LateUpdate");
+                foreach (MonoBehaviour mb in Behaviours.ToArray()) if (mb.startSent && Runs(mb)) Send(mb, "LateUpdate");
                 pastLateUpdate = true;
                 StepRoutines(true);
             }
@@ -112,10 +108,10 @@ namespace UnityEngine
         public static void Quit()
         {
             foreach (MonoBehaviour mb in Behaviours.ToArray())
-                if (!mb.destroyed && mb.gameObject is not null) Send(mb, "OnApplicationQuit");
+                if (!mb.isDestroyed && mb.gameObject is not null) Send(mb, "OnApplicationQuit");
         }
 
-        static bool Runs(MonoBehaviour mb) => !mb.destroyed && mb.isActiveAndEnabled;
+        static bool Runs(MonoBehaviour mb) => !mb.isDestroyed && mb.isActiveAndEnabled;
 
         // Calls a message method (private or public, declared on the type or a base) if there is one;
         // exceptions are printed like the engine's console and do not stop the loop.
@@ -145,7 +141,7 @@ namespace UnityEngine
         static void FlushDestroys()
         {
             foreach (var p in pendingDestroy.ToArray())
-                if (p.at <= Time.t || p.obj.destroyed) { pendingDestroy.Remove(p); Object.DestroyNow(p.obj); }
+                if (p.at <= Time.t || p.obj.isDestroyed) { pendingDestroy.Remove(p); Object.DestroyNow(p.obj); }
         }
 
         // ---- coroutines ----
@@ -169,7 +165,7 @@ namespace UnityEngine
             foreach (Coroutine c in routines.ToArray())
             {
                 if (c.done) continue;
-                if (c.owner.destroyed) { Finish(c); continue; }
+                if (c.owner.isDestroyed) { Finish(c); continue; }
                 if ((c.wait == Wait.EndOfFrame) != endOfFrame || Time.frames < c.minFrame) continue;
                 bool ready = c.wait switch
                 {

@@ -82,8 +82,6 @@ namespace UnityEngine
         public static Vector3 right => new(1f, 0f, 0f);
         public static Vector3 forward => new(0f, 0f, 1f);
         public static Vector3 back => new(0f, 0f, -1f);
-        public static Vector3 positiveInfinity => new(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-        public static Vector3 negativeInfinity => new(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
 
         public float this[int i]
         {
@@ -121,8 +119,6 @@ namespace UnityEngine
             if (den < 1e-15f) return 0f;
             return MathF.Acos(Mathf.Clamp(Dot(from, to) / den, -1f, 1f)) * Mathf.Rad2Deg;
         }
-        public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
-            => Angle(from, to) * (Dot(axis, Cross(from, to)) < 0f ? -1f : 1f);
 
         // Interpolates the direction by angle and the length linearly, as Unity does.
         public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
@@ -204,15 +200,16 @@ namespace UnityEngine
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Min(params float[] v) { float m = v.Length > 0 ? v[0] : 0f; foreach (float f in v) if (f < m) m = f; return m; }
+        public static int Min(params int[] v) { int m = v.Length > 0 ? v[0] : 0; foreach (int i in v) if (i < m) m = i; return m; }
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Max(params float[] v) { float m = v.Length > 0 ? v[0] : 0f; foreach (float f in v) if (f > m) m = f; return m; }
+        public static int Max(params int[] v) { int m = v.Length > 0 ? v[0] : 0; foreach (int i in v) if (i > m) m = i; return m; }
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Sqrt(float f) => MathF.Sqrt(f);
-        public static float Pow(float f, float p) => MathF.Pow(f, p);
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
         public static float Tan(float f) => MathF.Tan(f);
@@ -220,22 +217,16 @@ namespace UnityEngine
         public static float Acos(float f) => MathF.Acos(f);
         public static float Atan(float f) => MathF.Atan(f);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-        public static float Floor(float f) => MathF.Floor(f);
         public static float Ceil(float f) => MathF.Ceiling(f);
         public static float Round(float f) => MathF.Round(f);
-        public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
-        public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-        public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - MathF.Abs(t - length); }
         public static float MoveTowards(float cur, float target, float maxDelta) => MathF.Abs(target - cur) <= maxDelta ? target : cur + Sign(target - cur) * maxDelta;
         public static float DeltaAngle(float cur, float target) { float d = Repeat(target - cur, 360f); return d > 180f ? d - 360f : d; }
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
-        public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), Epsilon * 8f);
 
         // Classic gradient (Perlin) noise in 2D, mapped to about 0..1.
         static readonly int[] perm = MakePerm();
@@ -266,7 +257,6 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { m_x = x; m_y = y; m_w = width; m_h = height; }
         public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
         public static Rect zero => new(0f, 0f, 0f, 0f);
-        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
 
         public float x { get => m_x; set => m_x = value; }
         public float y { get => m_y; set => m_y = value; }
@@ -301,12 +291,6 @@ namespace UnityEngine
         public static Color white => new(1f, 1f, 1f, 1f);
         public static Color black => new(0f, 0f, 0f, 1f);
         public static Color clear => new(0f, 0f, 0f, 0f);
-        public static Color red => new(1f, 0f, 0f, 1f);
-        public static Color green => new(0f, 1f, 0f, 1f);
-        public static Color blue => new(0f, 0f, 1f, 1f);
-        public static Color yellow => new(1f, 0.92156863f, 0.015686275f, 1f);
-        public static Color gray => new(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => gray;
         public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t); }
         public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
         public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
@@ -338,6 +322,5 @@ namespace UnityEngine
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * (float)rng.NextDouble();
         public static int Range(int min, int max) => max > min ? rng.Next(min, max) : min;
-        public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
     }
 }

@@ -24,7 +24,7 @@ namespace UnityEngine
 
         readonly int instanceId;
         string objName = "";
-        internal bool destroyed;
+        internal bool isDestroyed;
 
         public Object() { instanceId = ++nextId; All.Add(this); }
         public Object(IntPtr ptr) : base(ptr) { instanceId = ++nextId; All.Add(this); }
@@ -42,53 +42,53 @@ namespace UnityEngine
         static bool Same(Object a, Object b)
         {
             if (a is null && b is null) return true;
-            if (b is null) return a.destroyed;
-            if (a is null) return b.destroyed;
+            if (b is null) return a.isDestroyed;
+            if (a is null) return b.isDestroyed;
             return ReferenceEquals(a, b);
         }
         public static bool operator ==(Object a, Object b) => Same(a, b);
         public static bool operator !=(Object a, Object b) => !Same(a, b);
-        public static implicit operator bool(Object o) => o is not null && !o.destroyed;
-        public override bool Equals(object o) => o is null ? destroyed : o is Object ob && Same(this, ob);
+        public static implicit operator bool(Object o) => o is not null && !o.isDestroyed;
+        public override bool Equals(object o) => o is null ? isDestroyed : o is Object ob && Same(this, ob);
         public override int GetHashCode() => instanceId;
 
         // ---- Destroy ----
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t)
         {
-            if (obj is null || obj.destroyed) return;
+            if (obj is null || obj.isDestroyed) return;
             if (t > 0f || EngineLoop.InFrame) EngineLoop.DestroyLater(obj, t);  // takes effect at the end of the frame
             else DestroyNow(obj);
         }
         public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) { if (obj is not null && !obj.destroyed) DestroyNow(obj); }
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) { if (obj is not null && !obj.isDestroyed) DestroyNow(obj); }
 
         internal static void DestroyNow(Object obj)
         {
-            if (obj.destroyed) return;
+            if (obj.isDestroyed) return;
             switch (obj)
             {
                 case GameObject go: go.DestroyTree(); return;
-                case Transform t when t.gameObject is not null && !t.gameObject.destroyed:
+                case Transform t when t.gameObject is not null && !t.gameObject.isDestroyed:
                     Debug.LogError("Can't destroy Transform component of '" + t.name + "'. If you want to destroy the game object, please call 'Destroy' on the game object instead.");
                     return;
                 case Component c:
-                    c.gameObject?.comps.Remove(c);
-                    c.Teardown();
+                    c.gameObject?.componentList.Remove(c);
+                    c.EngineTeardown();
                     return;
                 default: obj.MarkDestroyed(); return;
             }
         }
-        internal void MarkDestroyed() { destroyed = true; All.Remove(this); }
+        internal void MarkDestroyed() { isDestroyed = true; All.Remove(this); }
 
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go is not null) go.transform.root.gameObject.kept = true;
+            if (go is not null) go.transform.root.gameObject.keptOnLoad = true;
         }
 
         // ---- Find ----
-        internal static IEnumerable<T> Live<T>() => All.Where(o => !o.destroyed).OfType<T>().ToList();
+        internal static IEnumerable<T> Live<T>() => All.Where(o => !o.isDestroyed).OfType<T>().ToList();
         internal static bool InScene(Object o, bool includeInactive) => o switch
         {
             GameObject g => includeInactive || g.activeInHierarchy,
@@ -114,7 +114,7 @@ namespace UnityEngine
 
         static Object Clone(Object original, Transform parent, bool worldStays, bool placed, Vector3 pos, Quaternion rot)
         {
-            if (original is null || original.destroyed) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (original is null || original.isDestroyed) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             if (srcGo is null)
@@ -135,7 +135,7 @@ namespace UnityEngine
             rt.SetParentCore(parent);
             if (placed) rt.SetPositionAndRotation(pos, rot);
             else if (worldStays) rt.SetPositionAndRotation(wp, wr);
-            root.RefreshTree();
+            root.SyncTree();
             return map[original];
         }
 
@@ -148,16 +148,16 @@ namespace UnityEngine
             map[s] = d;
             if (s is RectTransform sr && d is RectTransform dr) dr.CopyRect(sr); else d.lpos = s.lpos;
             d.lrot = s.lrot; d.lscale = s.lscale;
-            foreach (Component c in src.comps.ToArray())
+            foreach (Component c in src.componentList.ToArray())
             {
-                if (c is Transform || c.destroyed) continue;
+                if (c is Transform || c.isDestroyed) continue;
                 Component n = GameObject.CreateComponent(c.GetType());
                 go.Attach(n);
                 map[c] = n;
                 pairs.Add((c, n));
                 if (c is Behaviour sb) ((Behaviour)n).enabledFlag = sb.enabledFlag;
             }
-            foreach (Transform child in s.children.ToArray())
+            foreach (Transform child in s.childList.ToArray())
             {
                 GameObject cc = CloneTree(child.gameObject, map, pairs);
                 cc.transform.SetParentCore(d);
@@ -198,8 +198,8 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
-        internal readonly List<Component> comps = new();
-        internal bool activeFlag = true, kept;
+        internal readonly List<Component> componentList = new();
+        internal bool activeFlag = true, keptOnLoad;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(IntPtr ptr) : base(ptr) { Init("New Game Object", false); }
@@ -216,9 +216,9 @@ namespace UnityEngine
             name = n;
             Attach(rect ? new RectTransform() : new Transform());
         }
-        internal void Attach(Component c) { c.gameObject = this; comps.Add(c); }
+        internal void Attach(Component c) { c.gameObject = this; componentList.Add(c); }
 
-        public Transform transform => comps.Count > 0 ? comps[0] as Transform : null;
+        public Transform transform => componentList.Count > 0 ? componentList[0] as Transform : null;
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -230,31 +230,31 @@ namespace UnityEngine
             {
                 for (Transform t = transform; t is not null; t = t.parentT)
                     if (!t.gameObject.activeFlag) return false;
-                return !destroyed;
+                return !isDestroyed;
             }
         }
         public void SetActive(bool value)
         {
             if (activeFlag == value) return;
             activeFlag = value;
-            RefreshTree();
+            SyncTree();
         }
 
         // Sends Awake/OnEnable/OnDisable to behaviours whose active state changed, children included.
-        internal void RefreshTree()
+        internal void SyncTree()
         {
-            foreach (Component c in comps.ToArray()) if (c is MonoBehaviour mb) mb.Refresh();
+            foreach (Component c in componentList.ToArray()) if (c is MonoBehaviour mb) mb.SyncMessages();
             Transform t = transform;
-            if (t is not null) foreach (Transform ch in t.children.ToArray()) ch.gameObject.RefreshTree();
+            if (t is not null) foreach (Transform ch in t.childList.ToArray()) ch.gameObject.SyncTree();
         }
 
         internal void DestroyTree()
         {
             Transform t = transform;
             t.SetParentCore(null, false);
-            foreach (Transform ch in t.children.ToArray()) ch.gameObject.DestroyTree();
-            foreach (Component c in comps.ToArray()) c.Teardown();
-            comps.Clear();
+            foreach (Transform ch in t.childList.ToArray()) ch.gameObject.DestroyTree();
+            foreach (Component c in componentList.ToArray()) c.EngineTeardown();
+            componentList.Clear();
             MarkDestroyed();
         }
 
@@ -282,7 +282,7 @@ namespace UnityEngine
             }
             Component c = CreateComponent(componentType);
             Attach(c);
-            if (c is MonoBehaviour mb) mb.Refresh();
+            if (c is MonoBehaviour mb) mb.SyncMessages();
             return c;
         }
 
@@ -290,18 +290,18 @@ namespace UnityEngine
         {
             Transform old = transform;
             rt.gameObject = this;
-            comps[0] = rt;
+            componentList[0] = rt;
             Transform p = old.parentT;
-            if (p is not null) { p.children[p.children.IndexOf(old)] = rt; rt.parentT = p; }
-            foreach (Transform ch in old.children) { ch.parentT = rt; rt.children.Add(ch); }
+            if (p is not null) { p.childList[p.childList.IndexOf(old)] = rt; rt.parentT = p; }
+            foreach (Transform ch in old.childList) { ch.parentT = rt; rt.childList.Add(ch); }
             rt.lrot = old.lrot; rt.lscale = old.lscale; rt.LocalPos = old.lpos;
             old.gameObject = null;
             old.MarkDestroyed();
         }
 
-        public T GetComponent<T>() { foreach (Component c in comps) if (c is T t && !c.destroyed) return t; return default; }
-        public Component GetComponent(Type type) => comps.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
-        public Il2CppArrayBase<T> GetComponents<T>() => new(comps.Where(c => !c.destroyed).OfType<T>().ToArray());
+        public T GetComponent<T>() { foreach (Component c in componentList) if (c is T t && !c.isDestroyed) return t; return default; }
+        public Component GetComponent(Type type) => componentList.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.isDestroyed);
+        public Il2CppArrayBase<T> GetComponents<T>() => new(componentList.Where(c => !c.isDestroyed).OfType<T>().ToArray());
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => InChildren<T>(includeInactive).FirstOrDefault();
@@ -319,8 +319,8 @@ namespace UnityEngine
         internal IEnumerable<T> InChildren<T>(bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) yield break;
-            foreach (Component c in comps.ToArray()) if (c is T t && !c.destroyed) yield return t;
-            foreach (Transform ch in transform.children.ToArray())
+            foreach (Component c in componentList.ToArray()) if (c is T t && !c.isDestroyed) yield return t;
+            foreach (Transform ch in transform.childList.ToArray())
                 foreach (T t in ch.gameObject.InChildren<T>(includeInactive)) yield return t;
         }
         internal IEnumerable<T> InParents<T>(bool includeInactive)
@@ -329,7 +329,7 @@ namespace UnityEngine
             {
                 GameObject g = t.gameObject;
                 if (!includeInactive && !g.activeInHierarchy) continue;
-                foreach (Component c in g.comps.ToArray()) if (c is T r && !c.destroyed) yield return r;
+                foreach (Component c in g.componentList.ToArray()) if (c is T r && !c.isDestroyed) yield return r;
             }
         }
 
@@ -374,7 +374,7 @@ namespace UnityEngine
         public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) => go?.GetComponentsInParent<T>(includeInactive);
 
         // Called when the component (or its object) is destroyed.
-        internal virtual void Teardown() { MarkDestroyed(); }
+        internal virtual void EngineTeardown() { MarkDestroyed(); }
     }
 
     public class Behaviour : Component
@@ -386,7 +386,7 @@ namespace UnityEngine
         public bool enabled
         {
             get => enabledFlag;
-            set { if (enabledFlag == value) return; enabledFlag = value; (this as MonoBehaviour)?.Refresh(); }
+            set { if (enabledFlag == value) return; enabledFlag = value; (this as MonoBehaviour)?.SyncMessages(); }
         }
         public bool isActiveAndEnabled => enabledFlag && gameObject is not null && gameObject.activeInHierarchy;
     }
@@ -396,27 +396,27 @@ namespace UnityEngine
         public MonoBehaviour() { EngineLoop.Behaviours.Add(this); }
         public MonoBehaviour(IntPtr ptr) : base(ptr) { EngineLoop.Behaviours.Add(this); }
 
-        internal bool awoken, started, enableSent;
+        internal bool awakeSent, startSent, enableSent;
 
         // Brings the messages up to date with the object's state: Awake once the object is active,
         // OnEnable/OnDisable when active-and-enabled changes; an inactive object's coroutines stop.
-        internal void Refresh()
+        internal void SyncMessages()
         {
-            if (destroyed || gameObject is null) return;
+            if (isDestroyed || gameObject is null) return;
             bool active = gameObject.activeInHierarchy;
-            if (active && !awoken) { awoken = true; EngineLoop.Send(this, "Awake"); if (destroyed) return; }
+            if (active && !awakeSent) { awakeSent = true; EngineLoop.Send(this, "Awake"); if (isDestroyed) return; }
             bool want = active && enabledFlag;
             if (want != enableSent) { enableSent = want; EngineLoop.Send(this, want ? "OnEnable" : "OnDisable"); }
             if (!active) StopAllCoroutines();
         }
 
-        internal override void Teardown()
+        internal override void EngineTeardown()
         {
             if (enableSent) { enableSent = false; EngineLoop.Send(this, "OnDisable"); }
             StopAllCoroutines();
-            if (awoken) EngineLoop.Send(this, "OnDestroy");
+            if (awakeSent) EngineLoop.Send(this, "OnDestroy");
             EngineLoop.Behaviours.Remove(this);
-            base.Teardown();
+            base.EngineTeardown();
         }
 
         public Coroutine StartCoroutine(IEnumerator routine)
@@ -424,7 +424,7 @@ namespace UnityEngine
             if (routine == null) throw new NullReferenceException("routine is null");
             if (gameObject is null || !gameObject.activeInHierarchy)
             {
-                Debug.LogError($"Coroutine couldn't be started because the the game object '{name}' is inactive!");
+                Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
                 return null;
             }
             return EngineLoop.StartRoutine(this, routine);

@@ -17,7 +17,7 @@ namespace UnityEngine
         internal Quaternion lrot = Quaternion.identity;
         internal Vector3 lscale = Vector3.one;
         internal Transform parentT;
-        internal readonly List<Transform> children = new();
+        internal readonly List<Transform> childList = new();
 
         // RectTransform derives its local position from its anchors.
         internal virtual Vector3 LocalPos { get => lpos; set => lpos = value; }
@@ -82,13 +82,13 @@ namespace UnityEngine
         // ---- hierarchy ----
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.parentT is not null) t = t.parentT; return t; } }
-        public int childCount => children.Count;
+        public int childCount => childList.Count;
         public Transform GetChild(int index)
         {
-            if (index < 0 || index >= children.Count) throw new IndexOutOfRangeException("Transform child out of bounds");
-            return children[index];
+            if (index < 0 || index >= childList.Count) throw new IndexOutOfRangeException("Transform child out of bounds");
+            return childList[index];
         }
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
+        public IEnumerator GetEnumerator() => childList.ToArray().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -98,16 +98,16 @@ namespace UnityEngine
                 if (t == this) { Debug.LogError("Can't make a Transform a child of itself or of its own children."); return; }
             bool wasActive = gameObject is not null && gameObject.activeInHierarchy;
             SetParentCore(p, worldPositionStays);
-            if (gameObject is not null && gameObject.activeInHierarchy != wasActive) gameObject.RefreshTree();
+            if (gameObject is not null && gameObject.activeInHierarchy != wasActive) gameObject.SyncTree();
         }
 
         // Re-links without sending messages.
         internal void SetParentCore(Transform p, bool worldPositionStays = false)
         {
             Vector3 wp = position, ls = lossyScale; Quaternion wr = rotation;
-            parentT?.children.Remove(this);
-            parentT = p is null || p.destroyed ? null : p;
-            parentT?.children.Add(this);
+            parentT?.childList.Remove(this);
+            parentT = p is null || p.isDestroyed ? null : p;
+            parentT?.childList.Add(this);
             if (!worldPositionStays) return;
             rotation = wr;
             lscale = parentT is null ? ls : Div(ls, parentT.lossyScale);
@@ -128,25 +128,24 @@ namespace UnityEngine
             {
                 if (part.Length == 0) continue;
                 Transform next = null;
-                foreach (Transform c in cur.children) if (c.name == part) { next = c; break; }
+                foreach (Transform c in cur.childList) if (c.name == part) { next = c; break; }
                 if (next is null) return null;
                 cur = next;
             }
             return cur;
         }
 
-        public int GetSiblingIndex() => parentT is null ? 0 : parentT.children.IndexOf(this);
+        public int GetSiblingIndex() => parentT is null ? 0 : parentT.childList.IndexOf(this);
         public void SetSiblingIndex(int i)
         {
             if (parentT is null) return;
-            parentT.children.Remove(this);
-            parentT.children.Insert(Math.Clamp(i, 0, parentT.children.Count), this);
+            parentT.childList.Remove(this);
+            parentT.childList.Insert(Math.Clamp(i, 0, parentT.childList.Count), this);
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public void SetPositionAndRotation(Vector3 pos, Quaternion rot) { rotation = rot; position = pos; }
-        public void SetLocalPositionAndRotation(Vector3 pos, Quaternion rot) { lrot = rot.normalized; LocalPos = pos; }
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
@@ -168,7 +167,6 @@ namespace UnityEngine
             if (relativeTo == Space.Self) lrot = (lrot * Quaternion.AngleAxis(angle, axis)).normalized;
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
-        public void Translate(Vector3 t, Space relativeTo = Space.Self) => position += relativeTo == Space.Self ? TransformDirection(t) : t;
     }
 
     public class RectTransform : Transform
@@ -184,7 +182,6 @@ namespace UnityEngine
         public Vector2 pivot { get => piv; set => piv = value; }
         public Vector2 sizeDelta { get => size; set => size = value; }
         public Vector2 anchoredPosition { get => anchored; set => anchored = value; }
-        public Vector3 anchoredPosition3D { get => new(anchored.x, anchored.y, posZ); set { anchored = value; posZ = value.z; } }
 
         public Vector2 offsetMin
         {
