@@ -696,10 +696,10 @@ public class VRInput
 
         int sendX = 0;
         // Only 60% of the estimate is sent each frame, so a wrong gain undershoots instead of
-        // overshooting. 30° left at 0.1°/px sends 180 px, capped at 400.
+        // overshooting. 30° left at 0.1°/px sends 180 px, capped at 400. Under 1° is kept, so a
+        // slow smooth turn (under 1° a frame) adds up instead of being dropped.
         if (Mathf.Abs(_turnRemaining) > 1f)
             sendX = (int)Mathf.Clamp(_turnRemaining / _yawGain * 0.6f, -400f, 400f);
-        else _turnRemaining = 0f;
 
         // Pitch follows the headset, clamped short of straight up and down.
         int sendY = 0;

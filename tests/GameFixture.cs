@@ -58,12 +58,16 @@ namespace SonsVR.Tests
             for (int i = 0; i < 2000; i++)
             {
                 EngineLoop.Frame();
-                var lines = File.Exists(results) ? File.ReadAllLines(results) : new string[0];
-                if (lines.Length < _results) _results = 0;
-                if (lines.Length - _results >= commands.Count(c => !c.TrimStart().StartsWith("#") && c.Trim() != ""))
+                // One entry per "[HH:mm:ss.fff] cmd -> result" line; a result's further lines belong to it.
+                var lines = new List<string>();
+                foreach (string l in File.Exists(results) ? File.ReadAllLines(results) : new string[0])
+                    if (l.Length > 14 && l[0] == '[' && l[13] == ']' && l.Contains(" -> ")) lines.Add(l.Substring(l.IndexOf(" -> ") + 4));
+                    else if (lines.Count > 0) lines[lines.Count - 1] += "\n" + l;
+                if (lines.Count < _results) _results = 0;
+                if (lines.Count - _results >= commands.Count(c => !c.TrimStart().StartsWith("#") && c.Trim() != ""))
                 {
-                    var got = lines.Skip(_results).Select(l => l.Substring(l.IndexOf(" -> ") + 4)).ToArray();
-                    _results = lines.Length;
+                    var got = lines.Skip(_results).ToArray();
+                    _results = lines.Count;
                     return got;
                 }
             }

@@ -200,7 +200,8 @@ public class InteractableWaterNode : MonoBehaviour
     public InteractableWaterNode(IntPtr ptr) : base(ptr) { }
 }
 
-// The body animator: poses the arm bones every LateUpdate (here: back to the rest pose).
+// The body animator: its animation poses the arm bones after Update, before any LateUpdate (the rest
+// pose, with a held two-handed gun's Foregrip in the left hand); its LateUpdate poses them again (rest).
 public class PlayerAnimatorControl : MonoBehaviour
 {
     public PlayerAnimatorControl() { }
@@ -208,8 +209,19 @@ public class PlayerAnimatorControl : MonoBehaviour
     static readonly string[] Bones = { "LeftArm", "LeftForeArm", "LeftHand", "RightArm", "RightForeArm", "RightHand" };
     readonly List<(Transform t, Vector3 p, Quaternion r)> _rest = new();
 
+    void Update()
+    {
+        Rest();
+        foreach (var g in GetComponentsInChildren<RangedWeaponController>(false))
+            if (g._requiresTwoHandsToFire)
+                foreach (var t in g.GetComponentsInChildren<Transform>(false))
+                    if (t.name == "Foregrip") { _rest.Find(b => b.t != null && b.t.name == "LeftHand").t.position = t.position; return; }
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void LateUpdate()
+    void LateUpdate() => Rest();
+
+    void Rest()
     {
         if (_rest.Count == 0)
             foreach (var t in GetComponentsInChildren<Transform>(true))

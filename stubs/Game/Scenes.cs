@@ -201,6 +201,7 @@ namespace Sons.StandIn
             var w = model.AddComponent<RangedWeapon>();
             for (int i = 0; i < parts.Length; i++)
                 Box(parts[i], model.transform, new Vector3(0f, parts[i] == "Clip" ? -0.06f : 0.04f, -length * 0.25f + 0.1f * i), new Vector3(0.03f, 0.04f, 0.06f), false);
+            if (twoHands) Node("Foregrip", model.transform, new Vector3(0f, -0.02f, 0.3f - length * 0.5f));   // 0.3 m ahead of the grip
             var muzzle = Node("ProjectileTransform", model.transform, new Vector3(0f, 0.03f, length * 0.5f)).transform;
             var pc = muzzle.gameObject.AddComponent<ProjectileTransformConstraint>();
             pc._target = aim;

@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
+using Il2CppInterop.Runtime.Attributes;
 
 namespace Il2CppInterop.Runtime.InteropTypes
 {
@@ -17,10 +18,27 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
         // Stable unique handle of this object (the native object's address in the real runtime).
         public IntPtr Pointer => pointer;
-        public T TryCast<T>() where T : Il2CppObjectBase => this as T;
+        public T TryCast<T>() where T : Il2CppObjectBase
+        {
+            if (this is T same) return same;
+            // An IL2CPP interface is a class here: a wrapper made from this object's Pointer when its class implements it.
+            var impl = (Il2CppImplementsAttribute)Attribute.GetCustomAttribute(GetType(), typeof(Il2CppImplementsAttribute), true);
+            return impl != null && Array.Exists(impl.Interfaces, i => typeof(T).IsAssignableFrom(i)) ? (T)Activator.CreateInstance(typeof(T), Pointer) : null;
+        }
         public T Cast<T>() where T : Il2CppObjectBase
-            => this as T ?? throw new InvalidCastException($"Can't cast object of type {GetType().FullName} to type {typeof(T).FullName}");
+            => TryCast<T>() ?? throw new InvalidCastException($"Can't cast object of type {GetType().FullName} to type {typeof(T).FullName}");
         public Il2CppSystem.Type GetIl2CppType() => Il2CppSystem.Type.From(GetType());
+    }
+}
+
+namespace Il2CppInterop.Runtime.Attributes
+{
+    // The IL2CPP interfaces a class implements (interfaces are wrapper classes under Il2CppInterop).
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct)]
+    public class Il2CppImplementsAttribute : Attribute
+    {
+        public Il2CppImplementsAttribute(params System.Type[] interfaces) { Interfaces = interfaces; }
+        public System.Type[] Interfaces { get; }
     }
 }
 

@@ -151,6 +151,7 @@ namespace UnityEngine.UI
     }
 
     // Implements the IL2CPP interface IPointerClickHandler (see EventSystems.cs).
+    [Il2CppInterop.Runtime.Attributes.Il2CppImplements(typeof(IPointerClickHandler))]
     public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEvent
