@@ -55,18 +55,21 @@ namespace SonsVR.Tests
         {
             File.WriteAllLines(Path.Combine(TestDir, "commands.txt"), commands);
             string results = Path.Combine(TestDir, "results.txt");
+            var wanted = commands.Select(c => c.Trim()).Where(c => c != "" && !c.StartsWith("#")).ToList();
             for (int i = 0; i < 2000; i++)
             {
                 EngineLoop.Frame();
                 // One entry per "[HH:mm:ss.fff] cmd -> result" line; a result's further lines belong to it.
-                var lines = new List<string>();
+                var lines = new List<(string cmd, string result)>();
                 foreach (string l in File.Exists(results) ? File.ReadAllLines(results) : new string[0])
-                    if (l.Length > 14 && l[0] == '[' && l[13] == ']' && l.Contains(" -> ")) lines.Add(l.Substring(l.IndexOf(" -> ") + 4));
-                    else if (lines.Count > 0) lines[lines.Count - 1] += "\n" + l;
+                    if (l.Length > 14 && l[0] == '[' && l[13] == ']' && l.Contains(" -> "))
+                        lines.Add((l.Substring(15, l.IndexOf(" -> ") - 15), l.Substring(l.IndexOf(" -> ") + 4)));
+                    else if (lines.Count > 0) lines[lines.Count - 1] = (lines[^1].cmd, lines[^1].result + "\n" + l);
                 if (lines.Count < _results) _results = 0;
-                if (lines.Count - _results >= commands.Count(c => !c.TrimStart().StartsWith("#") && c.Trim() != ""))
+                // Lines of other commands (a snapshot saved a frame later) are passed over.
+                var got = lines.Skip(_results).Where(e => wanted.Contains(e.cmd)).Select(e => e.result).ToArray();
+                if (got.Length >= wanted.Count)
                 {
-                    var got = lines.Skip(_results).ToArray();
                     _results = lines.Count;
                     return got;
                 }

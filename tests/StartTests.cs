@@ -24,6 +24,12 @@ namespace SonsVR.Tests
             var eye = Resources.FindObjectsOfTypeAll<Camera>().First(c => c.name == "SonsVR_Eye_Left");
             Assert.Equal(1613, eye.targetTexture.width);
             Assert.Equal(Camera.main.depth - 1, eye.depth);
+            // The harness's snapshot saves the left eye as a PNG, half size.
+            Assert.StartsWith("will save", _g.One("snapshot start"));
+            _g.Frames(3);
+            byte[] png = System.IO.File.ReadAllBytes(System.IO.Path.Combine(_g.TestDir, "start_eye.png"));
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4).ToArray());
+            Assert.Equal(806, (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19]);
         }
     }
 }
