@@ -85,7 +85,8 @@ namespace SonsVR.Tests
             var info = VRConfig.All.Last(i => i.Id == id);
             string old = Convert.ToString(info.Entry.GetType().GetProperty("Value").GetValue(info.Entry), System.Globalization.CultureInfo.InvariantCulture);
             VRConfig.SetFromText(id, value);
-            return new Undo(() => VRConfig.SetFromText(id, old.ToLowerInvariant() == "true" ? "true" : old.ToLowerInvariant() == "false" ? "false" : old));
+            // A switch reads back as "True"/"False"; SetFromText takes it in lower case.
+            return new Undo(() => VRConfig.SetFromText(id, old is "True" or "False" ? old.ToLowerInvariant() : old));
         }
 
         private sealed class Undo : IDisposable
