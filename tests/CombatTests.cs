@@ -390,11 +390,15 @@ namespace SonsVR.Tests
                 Assert.Equal(arrows - 1, Have(507));
                 _g.Run("hold r grip off");
                 var lmb = User32.Button(0);
+                var ammo = Part("CraftBowModel").GetComponent<RangedWeapon>().GetAmmo();
                 Assert.Equal("drawing", Archery("hold r grip on"));
                 Assert.True(User32.Button(0).down);
                 _g.Run("rpart rest -0.4");
+                _g.Frames(20);
+                Assert.Equal(1, ammo.GetRemainingAmmo());
                 Assert.StartsWith("shot after", Archery("hold r grip off"));
                 Assert.Equal((false, lmb.presses + 1, lmb.releases + 1), User32.Button(0));
+                Assert.Equal(0, ammo.GetRemainingAmmo());
             }
             finally { End(); }
         }

@@ -346,39 +346,35 @@ namespace SonsVR.Tests
             finally { _g.Run("hold l grip off", "hand l -0.2 -0.35 0.35", "fake off"); }
         }
 
-        // J15: while swimming, a hand stroked backwards at 1.5 m/s (along the body, here turned to +x)
-        // holds W and the game swims forward.
+        // J15: in the pond the game swims, and a hand stroked backwards at 1.5 m/s (along the body, here
+        // turned to -x) holds W and the player swims forward.
         [Fact]
         public void ArmStrokeSwimsForward()
         {
-            SceneAt(0f, 0f);
-            Player.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
-            FPC._isAnimControllerSwimming = true;
+            SceneAt(-1.5f, 2f);
+            Player.transform.rotation = Quaternion.Euler(0f, -90f, 0f);
             try
             {
-                _g.Frames(120);
                 int w = Presses(W);
                 _g.One("sweep r 0.2 -0.35 0.5 0.2 -0.35 -0.1 0.4");
                 _g.Frames(30);
                 Assert.True(User32.Key(W).down);
                 _g.Frames(60);
                 Assert.Equal((false, w + 1), (User32.Key(W).down, Presses(W)));
-                Assert.InRange(Player.transform.position.x, 1f, 3f);
+                Assert.InRange(Player.transform.position.x, -4.5f, -2.5f);
                 Assert.Matches("state='swimming'.*strokes=[1-9]", _g.One("climb"));
             }
             finally { _g.Run("hand r 0.2 -0.35 0.35", "fake off"); }
         }
 
         // J15: no W for a slow stroke (0.6 m/s), a stroke forwards, a stroke in "Stick only" mode, or
-        // a stroke on dry land.
+        // a stroke on dry land, where the game does not swim.
         [Fact]
         public void StrokesThatDoNotSwim()
         {
-            SceneAt(0f, 0f);
-            FPC._isAnimControllerSwimming = true;
+            SceneAt(-1.5f, 2f);
             try
             {
-                _g.Frames(120);
                 int w = Presses(W);
                 _g.One("sweep r 0.2 -0.35 0.5 0.2 -0.35 0.2 0.5");
                 _g.Frames(60);
@@ -389,10 +385,11 @@ namespace SonsVR.Tests
                     _g.One("sweep r 0.2 -0.35 0.5 0.2 -0.35 -0.1 0.4");
                     _g.Frames(60);
                 }
-                FPC._isAnimControllerSwimming = false;
+                _g.Run("teleport 0 0 0");
                 _g.One("sweep r 0.2 -0.35 0.5 0.2 -0.35 -0.1 0.4");
                 _g.Frames(60);
                 Assert.Equal(w, Presses(W));
+                Assert.Contains("state=''", _g.One("climb"));
             }
             finally { _g.Run("hand r 0.2 -0.35 0.35", "fake off"); }
         }

@@ -244,6 +244,10 @@ public class FirstPersonCharacter : MonoBehaviour
 
     void Update()
     {
+        // The player swims while he stands in the pond.
+        var at = transform.position;
+        var pond = Sons.StandIn.GameScenes.Pond;
+        _isAnimControllerSwimming = at.x > pond.min.x && at.x < pond.max.x && at.z > pond.min.z && at.z < pond.max.z && at.y < pond.max.y + 0.5f;
         var kb = Keyboard.current;
         var mouse = Mouse.current;
         if (kb == null || mouse == null || Cursor.lockState != CursorLockMode.Locked) return;
@@ -294,7 +298,9 @@ public class FirstPersonCharacter : MonoBehaviour
         if (gun != null)
         {
             gun.IsAiming = mouse.rightButton.isPressed;
-            if (mouse.leftButton.wasPressedThisFrame) gun.FireWeapon();
+            // Guns fire on the press; bows and the slingshot draw while it is held and shoot on its release.
+            bool bow = gun.GetRangedWeapon() != null && gun.GetRangedWeapon()._weaponItemId is 360 or 443 or 459;
+            if (bow ? mouse.leftButton.wasReleasedThisFrame : mouse.leftButton.wasPressedThisFrame) gun.FireWeapon();
             if (kb[Key.R].wasPressedThisFrame) gun.OnReloadAction();
         }
         else if (mouse.leftButton.wasPressedThisFrame)

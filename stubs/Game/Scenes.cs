@@ -31,6 +31,8 @@ namespace Sons.StandIn
     public static class GameScenes
     {
         public const float EyeHeight = 1.72f;
+        // The pond, where the player swims; its near shore is the drinking spot.
+        public static readonly Bounds Pond = new Bounds(new Vector3(-2.5f, 0.01f, 3f), new Vector3(3.5f, 0.01f, 3.5f));
 
         public static void BuildTitleScene()
         {
@@ -256,8 +258,8 @@ namespace Sons.StandIn
             MakePickup(78, null, new Vector3(0f, 0.15f, 1.8f));
             MakePickup(395, null, new Vector3(-0.9f, 0.18f, 1.6f));
 
-            var pond = Box("Pond", null, new Vector3(-1.5f, 0.01f, 2.0f), new Vector3(1.5f, 0.01f, 1.5f), false);
-            Node("WaterNode", pond.transform, new Vector3(0f, 0.04f, 0f)).AddComponent<InteractableWaterNode>();
+            var pond = Box("Pond", null, Pond.center, Pond.size, false);
+            Node("WaterNode", pond.transform, new Vector3(1f, 0.04f, -1f)).AddComponent<InteractableWaterNode>();
 
             MakeGhost("LogWallGhost", new List<int> { 78, 78, 392, 392 }, new Vector3(1.6f, 0f, 2.4f), true);
 
