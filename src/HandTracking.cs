@@ -185,11 +185,13 @@ namespace SonsVR
         }
 
         /// <summary>
-        /// Weight of the tracked pose on the right arm around an attack: fades out over 80ms
-        /// so the game's swing plays, stays off until 0.8s, then fades back in over 0.2s.
+        /// Weight of the tracked pose on the right arm around a melee attack: fades out over 80ms
+        /// so the game's swing plays, stays off until 0.8s, then fades back in over 0.2s. A gun or
+        /// bow stays in the tracked hand.
         /// </summary>
         private static float AttackBlend()
         {
+            if (!PhysicalMelee.HoldingMelee) return 1f;
             // A LastAttackTime in the future gives t < 0, which counts as no attack. Example: t =
             // 0.04 gives 0.5 and t = 0.9 gives 0.5.
             float t = Time.unscaledTime - VRInput.LastAttackTime;

@@ -116,7 +116,7 @@ namespace SonsVR {
                 _root = new GameObject("SonsVR_Setup");
                 UnityEngine.Object.DontDestroyOnLoad(_root);
                 var canvas = _root.AddComponent<Canvas>();
-                canvas.renderMode = RenderMode.WorldSpace;
+                canvas.renderMode = RenderMode.ScreenSpaceOverlay;
                 canvas.sortingOrder = 32000;
                 var scaler = _root.AddComponent<CanvasScaler>();
                 scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;

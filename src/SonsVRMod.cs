@@ -202,9 +202,9 @@ namespace SonsVR {
                 _session.WaitGetPoses();
                 _rig.UpdateRig();
                 _ui?.Update();
-                // The main camera renders when the desktop view is on, there is no panel, or the
-                // panel is visible.
-                _rig.SetMainCameraRendering(Settings.DesktopView || _ui == null || _ui.Visible);
+                // The main camera renders when VR is off, the desktop view is on, there is no panel,
+                // or the panel is visible.
+                _rig.SetMainCameraRendering(!_rig.Enabled || Settings.DesktopView || _ui == null || _ui.Visible);
                 DesktopMirror.Update(_rig, _rig.LeftEyeTexture);
                 Lap("poses+rig+ui");
             } catch (Exception e) {

@@ -21,6 +21,8 @@ public class VRInput
     private bool _sprintLatched, _snapReady = true;
     private float _bookTapUntil;
     private bool _xHeldLong;
+    // A right B held since the inventory or a menu: no inventory key until it is let go.
+    private bool _rBFromMenu;
     private float _nextScroll;
 
     // Learned degrees per mouse pixel, from what was sent versus how far the
@@ -510,6 +512,7 @@ public class VRInput
         SetMouse(Win32Input.Button.Left, ref _lmb, click);
         SetMouse(Win32Input.Button.Right, ref _rmb, false);
         if (Down(_r, _rPrev, EVRButtonId.k_EButton_ApplicationMenu)) ToggleInventory();
+        _rBFromMenu = _r.Pressed(EVRButtonId.k_EButton_ApplicationMenu);
         if (Down(_l, _lPrev, EVRButtonId.k_EButton_ApplicationMenu)) Tap(KeyEscape);
 
         float scroll = _r.Stick.y;
@@ -556,6 +559,7 @@ public class VRInput
         SetMouse(Win32Input.Button.Left, ref _lmb, click);
         SetMouse(Win32Input.Button.Right, ref _rmb, false);
         if (Down(_r, _rPrev, EVRButtonId.k_EButton_ApplicationMenu)) Tap(KeyEscape);
+        _rBFromMenu = _r.Pressed(EVRButtonId.k_EButton_ApplicationMenu);
 
         float scroll = _r.Stick.y;
         if (Mathf.Abs(scroll) > 0.5f && Time.unscaledTime >= _nextScroll)
@@ -614,7 +618,8 @@ public class VRInput
 
         // Right hand: jump, inventory, crouch
         Hold(KeySpace, _r.Pressed(EVRButtonId.k_EButton_A));
-        Hold(KeyI, _r.Pressed(EVRButtonId.k_EButton_ApplicationMenu) && !ManualReload.UsesRightB);
+        _rBFromMenu &= _r.Pressed(EVRButtonId.k_EButton_ApplicationMenu);
+        Hold(KeyI, _r.Pressed(EVRButtonId.k_EButton_ApplicationMenu) && !_rBFromMenu && !ManualReload.UsesRightB);
         Hold(KeyC, _r.Pressed(EVRButtonId.k_EButton_Axis0) || RealCrouch.PressCrouch);
 
         // Attack (dig/chop/fight).

@@ -81,11 +81,11 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J18: the right arm yields to the attack animation for 0.8 s; F5 stops the tracking.
+        // J18: the right arm yields to a melee attack's animation for 0.8 s; F5 stops the tracking.
         [Fact]
         public void ArmYieldsToAttacksAndF5TurnsTrackingOff()
         {
-            Fresh();
+            Fresh("equip 379");
             try
             {
                 using var on = _g.Setting("hand_tracking", "true");
@@ -179,7 +179,8 @@ namespace SonsVR.Tests
             finally { if (keep != null) File.WriteAllText(file, keep); else File.Delete(file); }
         }
 
-        // J20: the held gun is posed from the hand and the shot leaves along its barrel, not the camera.
+        // J20: the held gun is posed from the hand and the shot leaves along its barrel, not the camera; the
+        // gun stays in the hand after a trigger pull.
         [Fact]
         public void ShotsLeaveAlongTheHandAimedBarrel()
         {
@@ -188,6 +189,10 @@ namespace SonsVR.Tests
             {
                 var gun = Part("PistolModel").GetComponent<RangedWeapon>();
                 var dir = Used(_g.One("fire"));
+                Assert.True(Vector3.Angle(dir, Quaternion.Euler(0f, -30f, 0f) * Vector3.forward) < 2f, dir.ToString());
+                _g.Run("press r trigger 0.1");
+                _g.Frames(36);
+                dir = gun._projectileTransform.forward;
                 Assert.True(Vector3.Angle(dir, Quaternion.Euler(0f, -30f, 0f) * Vector3.forward) < 2f, dir.ToString());
                 Assert.Null(gun.LastHit);
                 _g.Run("fist r 0 0");
@@ -376,7 +381,8 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J24: an arrow from over the shoulder is nocked on the rest, drawn (LMB held) and loosed.
+        // J24: an arrow from over the shoulder is nocked on the rest, drawn (LMB held), the bow pointing from
+        // the drawing hand to the rest, and loosed at the release.
         [Fact]
         public void BowIsNockedDrawnAndLoosed()
         {
@@ -393,8 +399,10 @@ namespace SonsVR.Tests
                 var ammo = Part("CraftBowModel").GetComponent<RangedWeapon>().GetAmmo();
                 Assert.Equal("drawing", Archery("hold r grip on"));
                 Assert.True(User32.Button(0).down);
-                _g.Run("rpart rest -0.4");
-                _g.Frames(20);
+                _g.Run("hand r 0 -0.31 -0.05");      // 0.45 m behind the rest and 0.2 m right of it
+                _g.Frames(30);
+                var aim = Part("CraftBowModel").GetComponent<RangedWeapon>()._projectileTransform.forward;
+                Assert.InRange(Mathf.Atan2(aim.x, aim.z) * Mathf.Rad2Deg, -27f, -20f);
                 Assert.Equal(1, ammo.GetRemainingAmmo());
                 Assert.StartsWith("shot after", Archery("hold r grip off"));
                 Assert.Equal((false, lmb.presses + 1, lmb.releases + 1), User32.Button(0));

@@ -30,10 +30,12 @@ namespace SonsVR.Tests
         private static int Presses(int scan) => User32.Key(scan).presses;
 
         // J29: the left hand reached over the shoulder and gripped opens the backpack; again closes it.
+        // R B closes it too, and that press, still held, is no inventory key; nor is one that closed the
+        // pause menu. A fresh R B opens it.
         [Fact]
         public void BackpackOverTheShoulderOpensAndClosesTheInventory()
         {
-            int mark = _g.Mark, r = Presses(19);
+            int mark = _g.Mark, r = Presses(19), i = Presses(23);
             _g.Run("hand l -0.1 -0.1 -0.15", "press l grip 0.1");
             _g.Frames(20);
             Assert.True(LocalPlayer.IsInInventory);
@@ -42,6 +44,21 @@ namespace SonsVR.Tests
             _g.Run("press l grip 0.1");
             _g.Frames(20);
             Assert.False(LocalPlayer.IsInInventory);
+
+            _g.Run("hand l -0.2 -0.35 0.35", "openinv", "press r b 0.15");
+            _g.Frames(30);
+            Assert.False(LocalPlayer.IsInInventory);
+            _g.Run("press l b 0.1");
+            _g.Frames(20);
+            Assert.True(Sons.Gui.PauseMenu.IsActive);
+            _g.Run("press r b 0.15");
+            _g.Frames(30);
+            Assert.False(Sons.Gui.PauseMenu.IsActive);
+            Assert.False(LocalPlayer.IsInInventory);
+            Assert.Equal(i, Presses(23));
+            _g.Run("press r b 0.15");
+            _g.Frames(30);
+            Assert.True(LocalPlayer.IsInInventory);
         }
 
         // J30: the right hand gripped over the shoulder stows the held item, and a second grip draws it back.

@@ -310,8 +310,8 @@ namespace SonsVR.Tests
             }
         }
 
-        // J47: on the title screen, after 2 s, the setup shows; Start and Back walk its pages and
-        // Skip turns it off for good (saved).
+        // J47: on the title screen, after 2 s, the setup shows on a screen canvas; Start and Back walk
+        // its pages and Skip turns it off for good (saved).
         [Fact]
         public void SetupShowsOnTitleAndSkipSavesItOff()
         {
@@ -322,6 +322,7 @@ namespace SonsVR.Tests
                 _g.Frames(200);
                 Assert.Contains(_g.Log, l => l.Contains("First-time setup shown."));
                 Assert.StartsWith("setup: showing=True page=0", _g.One("setup"));
+                Assert.Equal(RenderMode.ScreenSpaceOverlay, GameObject.Find("SonsVR_Setup").GetComponent<Canvas>().renderMode);
                 Assert.Equal("pressed SVRS_start", _g.One("uiclickname SVRS_start"));
                 Assert.StartsWith("setup: showing=True page=1", _g.One("setup"));
                 _g.One("uiclickname SVRS_back");
@@ -415,9 +416,10 @@ namespace SonsVR.Tests
             Assert.Matches(@"\n\[\d\d:\d\d:\d\d\.\d{3}\] done second -> DONE second\n", File.ReadAllText(Path.Combine(_g.TestDir, "results.txt")));
         }
 
-        // Issue 7: the mended harness commands answer without an error.
+        // J49: the inspection commands (tree, components, fakedrop, gpslayers, slot, craftinfo) and key
+        // answer without an error.
         [Fact]
-        public void Issue7CommandsAnswer()
+        public void InspectionCommandsAnswer()
         {
             _g.Scene();
             var r = _g.Run("tree RightHand 1", "components LocalPlayer 1", "fakedrop StickPickup", "key i", "gpslayers", "slot ToolNative Fire");

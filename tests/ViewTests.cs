@@ -118,11 +118,14 @@ namespace SonsVR.Tests
             finally { Rest(); }
         }
 
-        // J4: F10 turns VR off (eyes off, nothing submitted, held input let go); the harness's `eyes on` turns it back on.
+        // J4: F10 turns VR off (eyes off, nothing submitted, held input let go, the paused desktop camera
+        // renders again); the harness's `eyes on` turns it back on and pauses the desktop camera.
         [Fact]
         public void F10TurnsVrOffAndOn()
         {
             _g.Scene();
+            var desktop = Camera.main.GetComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData>();
+            Assert.True(desktop.fullscreenPassthrough);
             try
             {
                 _g.Run("fake on", "stick l 0 1");
@@ -135,12 +138,15 @@ namespace SonsVR.Tests
                 Assert.False(Eye("Left").gameObject.activeSelf);
                 Assert.False(User32.Key(17).down);
                 Assert.InRange(SimulatedHeadset.FramesSubmitted[(int)EVREye.Eye_Left], sent, sent + 1);
+                Assert.True(_g.Logged(mark, "Desktop camera rendering."));
+                Assert.False(desktop.fullscreenPassthrough);
             }
             finally { _g.Run("stick l 0 0", "fake off"); }
             Assert.Equal("eyes on", _g.One("eyes on"));
             int on = SimulatedHeadset.FramesSubmitted[(int)EVREye.Eye_Left];
             _g.Frames(5);
             Assert.True(Eye("Left").gameObject.activeSelf);
+            Assert.True(desktop.fullscreenPassthrough);
             Assert.Equal(on + 5, SimulatedHeadset.FramesSubmitted[(int)EVREye.Eye_Left]);
         }
 
