@@ -132,6 +132,7 @@ public class VRInput
         // A visible or unlocked cursor is taken as a menu. The inventory check above takes
         // precedence.
         bool menuOpen = UnityEngine.Cursor.visible || UnityEngine.Cursor.lockState != UnityEngine.CursorLockMode.Locked;
+        _rBFromMenu = (inventory || menuOpen || _rBFromMenu) && _r.Pressed(EVRButtonId.k_EButton_ApplicationMenu);
 
         if (inventory) InventoryControls();
         else if (menuOpen) MenuControls();
@@ -512,7 +513,6 @@ public class VRInput
         SetMouse(Win32Input.Button.Left, ref _lmb, click);
         SetMouse(Win32Input.Button.Right, ref _rmb, false);
         if (Down(_r, _rPrev, EVRButtonId.k_EButton_ApplicationMenu)) ToggleInventory();
-        _rBFromMenu = _r.Pressed(EVRButtonId.k_EButton_ApplicationMenu);
         if (Down(_l, _lPrev, EVRButtonId.k_EButton_ApplicationMenu)) Tap(KeyEscape);
 
         float scroll = _r.Stick.y;
@@ -559,7 +559,6 @@ public class VRInput
         SetMouse(Win32Input.Button.Left, ref _lmb, click);
         SetMouse(Win32Input.Button.Right, ref _rmb, false);
         if (Down(_r, _rPrev, EVRButtonId.k_EButton_ApplicationMenu)) Tap(KeyEscape);
-        _rBFromMenu = _r.Pressed(EVRButtonId.k_EButton_ApplicationMenu);
 
         float scroll = _r.Stick.y;
         if (Mathf.Abs(scroll) > 0.5f && Time.unscaledTime >= _nextScroll)
@@ -618,7 +617,6 @@ public class VRInput
 
         // Right hand: jump, inventory, crouch
         Hold(KeySpace, _r.Pressed(EVRButtonId.k_EButton_A));
-        _rBFromMenu &= _r.Pressed(EVRButtonId.k_EButton_ApplicationMenu);
         Hold(KeyI, _r.Pressed(EVRButtonId.k_EButton_ApplicationMenu) && !_rBFromMenu && !ManualReload.UsesRightB);
         Hold(KeyC, _r.Pressed(EVRButtonId.k_EButton_Axis0) || RealCrouch.PressCrouch);
 
