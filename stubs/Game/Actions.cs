@@ -299,7 +299,7 @@ public class FirstPersonCharacter : MonoBehaviour
         {
             gun.IsAiming = mouse.rightButton.isPressed;
             // Guns fire on the press; bows and the slingshot draw while it is held and shoot on its release.
-            bool bow = gun.GetRangedWeapon() != null && gun.GetRangedWeapon()._weaponItemId is 360 or 443 or 459;
+            bool bow = gun.GetRangedWeapon()?._weaponItemId is 360 or 443 or 459;
             if (bow ? mouse.leftButton.wasReleasedThisFrame : mouse.leftButton.wasPressedThisFrame) gun.FireWeapon();
             if (kb[Key.R].wasPressedThisFrame) gun.OnReloadAction();
         }
