@@ -131,10 +131,10 @@ internal static class BuildBook
             var col = h.GetComponent<Collider>();
             if (col == null || !col.enabled) continue;
             float gap = Vector3.Distance(col.ClosestPoint(tip), tip);
-            // A Tab_ part replaces a closer non-tab part if it is no more than 3 mm further.
-            // bestGap then takes the tab's larger gap. For example, a page at 5 mm and a tab at 7
-            // mm gives the tab.
-            if (gap < bestGap
+            // A Tab_ part replaces a closer non-tab part if it is no more than 3 mm further, and a
+            // non-tab part replaces a tab only if it is more than 3 mm closer. bestGap then takes
+            // the winner's gap. For example, a page at 5 mm and a tab at 7 mm gives the tab.
+            if ((gap < bestGap && (best == null || h.name.StartsWith("Tab_") || !best.name.StartsWith("Tab_") || gap < bestGap - 0.003f))
                 || (gap <= bestGap + 0.003f && best != null
                     && h.name.StartsWith("Tab_") && !best.name.StartsWith("Tab_")))
             { best = h; bestGap = gap; }

@@ -159,8 +159,9 @@ namespace SonsVR
                     _action = Player.Root.GetComponentInChildren<PlayerStructureCraftingAction>(true);
                 if (_action == null) { LastEvent = "no crafting action"; return false; }
                 // The count is taken before adding, so the result can be judged by whether it
-                // grew.
+                // grew; the name too, as a completed ghost may be gone afterwards.
                 int count = n.CountAddedIngredients();
+                string name = n.gameObject.name;
                 n.GrabEnter();
                 n.StructureCraftingSystem.SetActiveStructureNode(n);
                 // A default CallbackContext stands in for the empty input context the
@@ -172,7 +173,7 @@ namespace SonsVR
                 if (ok)
                 {
                     Filled++;
-                    LastEvent = "put item " + itemId + " into " + n.gameObject.name;
+                    LastEvent = "put item " + itemId + " into " + name;
                     Buzz(role, 1500);
                 }
                 else

@@ -48,7 +48,7 @@ namespace SonsVR
         /// <summary>Capture the current hand orientations as "natural" = identity.</summary>
         public void Calibrate()
         {
-            // Calibration needs both controllers tracked, even though only the left pose is read.
+            // Calibration needs both controllers tracked; each hand is calibrated from its own pose.
             var l = _vr.GetController(ETrackedControllerRole.LeftHand);
             var r = _vr.GetController(ETrackedControllerRole.RightHand);
             if (!l.PoseValid || !r.PoseValid) { VRLog.Msg("Calibration needs both controllers tracked."); return; }
@@ -59,7 +59,7 @@ namespace SonsVR
             // Drive then turns the same hand pose into a wrist aimed along body-forward with
             // world-up roll.
             _calibL = Quaternion.Inverse(_rig.TrackingToWorld(l.Rotation)) * target;
-            _calibR = _calibL;
+            _calibR = Quaternion.Inverse(_rig.TrackingToWorld(r.Rotation)) * target;
             SaveCalibration();
             VRLog.Msg($"Hands calibrated. L={_calibL.eulerAngles} R={_calibR.eulerAngles}");
         }

@@ -268,8 +268,8 @@ internal static partial class ManualReload
             _workKind = k;
             _workMax = _workMin = _workStart = amount;
             _workPulled = false;
-            // An open bolt is already pulled back.
-            if (k == Kind.Bolt && s.Open) { _workPulled = true; _workMin -= .05f; }
+            // An open bolt is already pulled back: only the forward push from here is left.
+            if (k == Kind.Bolt && s.Open) _workPulled = true;
         }
         if (!_working) return;
         // On release a bolt still runs the checks below this frame; the other kinds stop at once.

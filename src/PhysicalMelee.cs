@@ -321,8 +321,8 @@ public class PhysicalMelee
             }
             if (_playerAnim != null)
             {
-                _playerAnim.speed = 1f;
-                _animRestoreAt = Time.unscaledTime + 0.8f;
+                _playerAnim.speed = Settings.AttackAnimSpeedup;
+                _animRestoreAt = Time.unscaledTime + Settings.AttackAnimSeconds;
             }
         }
         catch (System.Exception e)
@@ -418,6 +418,8 @@ public class PhysicalMelee
     {
         // A cached weapon is kept while its object stays active.
         if (_weapon != null && _weapon.gameObject != null && _weapon.gameObject.activeInHierarchy) return true;
+        // A swing in progress ends with the weapon it was made with.
+        EndSwing();
         _weapon = null;
 
         int itemId = 0;

@@ -31,10 +31,10 @@ namespace SonsVR
             // 1920x1080 canvas gets 288.
             int height = Mathf.Max(16, Mathf.RoundToInt(width * rh / rw));
             // The texture is replaced only when its size changes, and the old one is released
-            // first.
+            // and destroyed first.
             if (_rt == null || _rt.width != width || _rt.height != height)
             {
-                if (_rt != null) _rt.Release();
+                if (_rt != null) { _rt.Release(); Object.Destroy(_rt); }
                 _rt = new RenderTexture(width, height, 24, RenderTextureFormat.ARGB32);
                 _rt.name = "SonsVR_ScreenMirror";
                 _rt.Create();

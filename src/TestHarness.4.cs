@@ -299,8 +299,8 @@ internal static partial class TestHarness
             RenderTexture.active = prev;
             RenderTexture.ReleaseTemporary(rt);
             var png = ImageConversion.EncodeToPNG(tex);
-            File.WriteAllBytes(path, png.ToArray());
             UnityEngine.Object.Destroy(tex);
+            File.WriteAllBytes(path, png.ToArray());
             Result("snapshot", "saved " + path);
         }
         catch (System.Exception e) { Result("snapshot", "ERROR " + e.Message); }

@@ -299,10 +299,11 @@ public class UiPanel
         if (!_visible) return;
         // Match the screen resolution exactly: the screenshot blit is a 1:1 copy.
         int w = Screen.width, h = Screen.height;
-        // The texture is recreated at any resolution change, releasing the old one first.
+        // The texture is recreated at any resolution change, releasing and destroying the old one
+        // first.
         if (_capture == null || _capture.width != w || _capture.height != h)
         {
-            if (_capture != null) _capture.Release();
+            if (_capture != null) { _capture.Release(); Object.Destroy(_capture); }
             _capture = new RenderTexture(w, h, 0, RenderTextureFormat.ARGB32) { name = "SonsVR_UI" };
             _capture.Create();
             VRLog.Msg($"Menu panel capture {w}x{h}");
@@ -330,7 +331,7 @@ public class UiPanel
             yield return new WaitForEndOfFrame();
             try { Capture(); }
             catch (System.Exception e)
-            { VRLog.Error("UI capture failed, menu panel disabled: " + e.Message); _visible = false; CurrentMode = Mode.Off; yield break; }
+            { VRLog.Error("UI capture failed, menu panel disabled: " + e.Message); _visible = false; CurrentMode = Mode.Off; }
         }
     }
 }

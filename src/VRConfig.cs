@@ -515,11 +515,11 @@ namespace SonsVR
                 step = step >= 5f ? Mathf_Round(step, 5f)
                      : step >= 0.5f ? Mathf_Round(step, 0.5f)
                      : Mathf_Round(step, 0.05f);
-                // Clamps before snapping, so the clamped value is what gets rounded to the grid.
-                float v = Math.Clamp(f.Value + dir * step, Min, Max);
                 // Snaps the result to a multiple of step counted from zero, not from Min. Snap
                 // turn starts at 45 with a step of 4, so one step up gives 49 and then 48.
-                f.Value = (float)Math.Round(v / step) * step;
+                float v = (float)Math.Round((f.Value + dir * step) / step) * step;
+                // Clamps after snapping, so the range's own ends stay reachable.
+                f.Value = Math.Clamp(v, Min, Max);
             }
 
             private static float Mathf_Round(float v, float unit)

@@ -45,14 +45,16 @@ namespace SonsVR.Tests
 
         private void Press(Key key) { Keyboard.StandInKey(key, true); _g.Frames(2); Keyboard.StandInKey(key, false); _g.Frames(2); }
 
-        // Sets both hands' calibration by the stick-click gesture, with the left controller turned so
-        // that the result is q (the body faces +z).
-        private void Calibrate(Quaternion q)
+        // Sets the hands' calibration by the stick-click gesture, with each controller turned so that
+        // the result is q, or right for the right hand (the body faces +z).
+        private void Calibrate(Quaternion q, Quaternion? right = null)
         {
             var e = Quaternion.Inverse(q).eulerAngles;
-            _g.Run("fake on", FormattableString.Invariant($"rot l {e.x} {e.y} {e.z}"), "hold l stick on", "hold r stick on");
+            var r = Quaternion.Inverse(right ?? q).eulerAngles;
+            _g.Run("fake on", FormattableString.Invariant($"rot l {e.x} {e.y} {e.z}"), FormattableString.Invariant($"rot r {r.x} {r.y} {r.z}"),
+                "hold l stick on", "hold r stick on");
             _g.Frames(120);
-            _g.Run("hold l stick off", "hold r stick off");
+            _g.Run("hold l stick off", "hold r stick off", "rot r 0 0 0");
         }
 
         // Issue 4: a start in the game scene logs each hook as installed.
@@ -110,7 +112,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J19: both stick clicks held for a second calibrate and save the hands.
+        // J19: both stick clicks held for a second calibrate and save the hands, each from its own controller.
         [Fact]
         public void StickClicksCalibrateAndSaveTheHands()
         {
@@ -119,16 +121,16 @@ namespace SonsVR.Tests
             try
             {
                 int mark = _g.Mark;
-                Calibrate(Quaternion.Euler(0f, -90f, 0f));
+                Calibrate(Quaternion.Euler(0f, -90f, 0f), Quaternion.Euler(0f, 90f, 0f));
                 Assert.True(_g.Logged(mark, "Hands calibrated."));
                 var lines = File.ReadAllLines(file);
                 Assert.Equal(2, lines.Length);
-                foreach (var (line, tag) in lines.Zip(new[] { "L", "R" }))
+                foreach (var (line, tag, yaw) in lines.Zip(new[] { "L", "R" }, new[] { -90f, 90f }))
                 {
                     var p = line.Split(' ');
                     Assert.Equal(tag, p[0]);
                     var q = new Quaternion(F(p[1]), F(p[2]), F(p[3]), F(p[4]));
-                    Assert.True(Quaternion.Angle(q, Quaternion.Euler(0f, -90f, 0f)) < 1f, line);
+                    Assert.True(Quaternion.Angle(q, Quaternion.Euler(0f, yaw, 0f)) < 1f, line);
                 }
             }
             finally { Calibrate(DefaultCalib); End(); }
