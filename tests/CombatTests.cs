@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SonsVR.Tests
 {
-    // Hands, guns, bows, throwing and melee (J18-J28), driven through the fake controllers.
+    // Hands, guns, bows, throwing and melee, driven through the fake controllers.
     [Collection("game")]
     public class CombatTests
     {
@@ -57,7 +57,7 @@ namespace SonsVR.Tests
             _g.Run("hold l stick off", "hold r stick off", "rot r 0 0 0");
         }
 
-        // Issue 4: a start in the game scene logs each hook as installed.
+        // A start in the game scene logs each hook as installed.
         [Fact]
         public void EveryHookIsLoggedAsInstalled()
         {
@@ -66,7 +66,7 @@ namespace SonsVR.Tests
                 Assert.Contains(_g.Log, l => l.Contains(hook));
         }
 
-        // J18: the in-game arms follow the controllers, still placed after the game's animator has run.
+        // The in-game arms follow the controllers, still placed after the game's animator has run.
         [Fact]
         public void ArmsFollowTheControllers()
         {
@@ -83,7 +83,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J18: the right arm yields to a melee attack's animation for 0.8 s; F5 stops the tracking.
+        // The right arm yields to a melee attack's animation for 0.8 s; F5 stops the tracking.
         [Fact]
         public void ArmYieldsToAttacksAndF5TurnsTrackingOff()
         {
@@ -112,7 +112,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J19: both stick clicks held for a second calibrate and save the hands, each from its own controller.
+        // Both stick clicks held for a second calibrate and save the hands, each from its own controller.
         [Fact]
         public void StickClicksCalibrateAndSaveTheHands()
         {
@@ -136,7 +136,7 @@ namespace SonsVR.Tests
             finally { Calibrate(DefaultCalib); End(); }
         }
 
-        // J19: F4 calibrates too, but not while a controller is untracked (nothing saved then).
+        // F4 calibrates too, but not while a controller is untracked (nothing saved then).
         [Fact]
         public void F4NeedsBothControllersTracked()
         {
@@ -161,7 +161,7 @@ namespace SonsVR.Tests
             finally { SimulatedHeadset.Poses[SimulatedHeadset.LeftController].bPoseIsValid = true; Calibrate(DefaultCalib); End(); }
         }
     
-        // J19: a saved calibration is loaded at start (unknown or short lines skipped); a bad number keeps
+        // A saved calibration is loaded at start (unknown or short lines skipped); a bad number keeps
         // the values read so far.
         [Fact]
         public void SavedCalibrationIsLoadedAtStart()
@@ -181,7 +181,7 @@ namespace SonsVR.Tests
             finally { if (keep != null) File.WriteAllText(file, keep); else File.Delete(file); }
         }
 
-        // J20: the held gun is posed from the hand and the shot leaves along its barrel, not the camera; the
+        // The held gun is posed from the hand and the shot leaves along its barrel, not the camera; the
         // gun stays in the hand after a trigger pull.
         [Fact]
         public void ShotsLeaveAlongTheHandAimedBarrel()
@@ -204,7 +204,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J20: with head aiming the game's own constraint aims the gun where the camera looks.
+        // With head aiming the game's own constraint aims the gun where the camera looks.
         [Fact]
         public void HeadAimingLeavesTheShotToTheCamera()
         {
@@ -222,7 +222,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J21: the left grip near a long gun's foregrip supports it (latched while gripped) and holds aim (RMB).
+        // The left grip near a long gun's foregrip supports it (latched while gripped) and holds aim (RMB).
         [Fact]
         public void ForegripSupportHoldsAim()
         {
@@ -250,7 +250,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J22: the laser runs along the barrel to what it hits; no laser while the menu cursor is up.
+        // The laser runs along the barrel to what it hits; no laser while the menu cursor is up.
         [Fact]
         public void LaserEndsWhereTheBarrelHits()
         {
@@ -276,7 +276,7 @@ namespace SonsVR.Tests
             finally { Cursor.visible = false; End(); }
         }
 
-        // J23 (and issue 7): the pistol's magazine out with B, a new one from the hip into the Clip,
+        // The pistol's magazine out with B, a new one from the hip into the Clip,
         // then the Slide racked.
         [Fact]
         public void PistolMagazineOutInAndSlideRacked()
@@ -306,7 +306,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
     
-        // J23: the pump and the bolt must be worked by hand before the next shot; the trigger only clicks.
+        // The pump and the bolt must be worked by hand before the next shot; the trigger only clicks.
         [Fact]
         public void PumpAndBoltMustBeWorkedBeforeTheNextShot()
         {
@@ -331,7 +331,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J23: the revolver is loaded round by round with its cylinder out; the crossbow is cocked by
+        // The revolver is loaded round by round with its cylinder out; the crossbow is cocked by
         // pulling it back, then takes one bolt.
         [Fact]
         public void RevolverAndCrossbowLoadRoundByRound()
@@ -363,7 +363,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J23: the game's own reload is blocked in manual mode and runs in button mode; an empty
+        // The game's own reload is blocked in manual mode and runs in button mode; an empty
         // backpack gives nothing at the hip.
         [Fact]
         public void GameReloadOnlyInButtonModeAndEmptyBackpack()
@@ -383,7 +383,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J24: an arrow from over the shoulder is nocked on the rest, drawn (LMB held), the bow pointing from
+        // An arrow from over the shoulder is nocked on the rest, drawn (LMB held), the bow pointing from
         // the drawing hand to the rest, and loosed at the release.
         [Fact]
         public void BowIsNockedDrawnAndLoosed()
@@ -413,7 +413,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J24: no draw without an arrow, a gentle let-go shoots nothing, the slingshot takes rocks at the hip.
+        // No draw without an arrow, a gentle let-go shoots nothing, the slingshot takes rocks at the hip.
         [Fact]
         public void BowNeedsAnArrowAndAFullDrawAndSlingTakesRocks()
         {
@@ -441,7 +441,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J25: a rock let go during a fast swing leaves the hand and flies with the swing.
+        // A rock let go during a fast swing leaves the hand and flies with the swing.
         [Fact]
         public void RockLetGoInASwingIsThrown()
         {
@@ -459,7 +459,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J25: a grenade needs its pin pulled, then goes through the game's throw along the swing;
+        // A grenade needs its pin pulled, then goes through the game's throw along the swing;
         // in button mode a swing throws nothing.
         [Fact]
         public void GrenadeNeedsItsPinAndButtonModeDoesNotThrow()
@@ -490,7 +490,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J26: a fast swing with the axe into the tree cuts it through the game's tree calls.
+        // A fast swing with the axe into the tree cuts it through the game's tree calls.
         [Fact]
         public void AxeSwungIntoTheTreeCutsIt()
         {
@@ -510,7 +510,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J27: the hooks on the game's melee code report the axe's impact on the creature and buzz.
+        // The hooks on the game's melee code report the axe's impact on the creature and buzz.
         [Fact]
         public void AxeImpactOnTheCreatureIsReported()
         {
@@ -528,7 +528,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J26: a slow hand or a too-weak swing starts nothing; the assisted mode clicks the game's attack.
+        // A slow hand or a too-weak swing starts nothing; the assisted mode clicks the game's attack.
         [Fact]
         public void SwingSpeedGatesAndAssistedModeClicks()
         {
@@ -549,7 +549,7 @@ namespace SonsVR.Tests
             finally { _g.Run("meleemode physical"); End(); }
         }
 
-        // J28: the axe held still across the body in front of the eyes blocks (RMB) until it leaves the pose.
+        // The axe held still across the body in front of the eyes blocks (RMB) until it leaves the pose.
         [Fact]
         public void WeaponHeldAcrossBlocks()
         {
@@ -568,7 +568,7 @@ namespace SonsVR.Tests
             finally { End(); }
         }
 
-        // J28: an upright or moving weapon is no guard and the grip does not aim; in button mode the grip blocks.
+        // An upright or moving weapon is no guard and the grip does not aim; in button mode the grip blocks.
         [Fact]
         public void BlockNeedsTheWeaponStillAndAcrossOrTheButton()
         {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SonsVR.Tests
 {
-    // J46: the settings, kept in BepInEx's config file. VRConfig is static and every Init adds a
+    // The settings, kept in BepInEx's config file. VRConfig is static and every Init adds a
     // further set to All, so settings are looked up by ID among the latest entries.
     public class ConfigTests : IDisposable
     {

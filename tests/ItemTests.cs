@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SonsVR.Tests
 {
-    // Jobs J29-J40: backpack, quick draw, inventory mat and crafting drag, world grabbing, heavy carry,
+    // Backpack, quick draw, inventory mat and crafting drag, world grabbing, heavy carry,
     // doors, prompts, eating, cupped drinking, lighter and book. Each test starts from a fresh game
     // scene with the fake controllers on, and puts the hands back at rest afterwards.
     [Collection("game")]
@@ -29,7 +29,7 @@ namespace SonsVR.Tests
 
         private static int Presses(int scan) => User32.Key(scan).presses;
 
-        // J29: the left hand reached over the shoulder and gripped opens the backpack; again closes it.
+        // The left hand reached over the shoulder and gripped opens the backpack; again closes it.
         // R B closes it too, and that press, still held, is no inventory key; nor is one that closed the
         // pause menu. A fresh R B opens it.
         [Fact]
@@ -61,7 +61,7 @@ namespace SonsVR.Tests
             Assert.True(LocalPlayer.IsInInventory);
         }
 
-        // J30: the right hand gripped over the shoulder stows the held item, and a second grip draws it back.
+        // The right hand gripped over the shoulder stows the held item, and a second grip draws it back.
         [Fact]
         public void QuickDrawStowsAndDrawsTheRightHandItem()
         {
@@ -79,7 +79,7 @@ namespace SonsVR.Tests
             Assert.Equal(rmb, User32.Button(1).presses);   // the grip in the zone does not aim
         }
 
-        // J31: the open inventory fits the mat within reach, hides the body, and a hand touching the mat
+        // The open inventory fits the mat within reach, hides the body, and a hand touching the mat
         // moves the game's cursor onto an item; the trigger clicks it. Closing brings everything back.
         [Fact]
         public void InventoryMatTouchCursorPicksAnItem()
@@ -112,7 +112,7 @@ namespace SonsVR.Tests
             return lines.FindIndex(l => l.Contains("] " + name + "LayoutItem"));
         }
 
-        // J32: grip an item on the mat, carry it onto the crafting area and let go: the game adds it as an
+        // Grip an item on the mat, carry it onto the crafting area and let go: the game adds it as an
         // ingredient; grip the ingredient model, carry it off and let go: the game takes it back.
         [Fact]
         public void DragItemOntoAndOffTheCraftingArea()
@@ -141,7 +141,7 @@ namespace SonsVR.Tests
             Assert.True(_g.Logged(mark, "took Stick (ingredient) off the crafting area"));
         }
 
-        // J33: grip a rock on the ground: it follows the hand; let go over the shoulder: it goes into the backpack.
+        // Grip a rock on the ground: it follows the hand; let go over the shoulder: it goes into the backpack.
         [Fact]
         public void GrabbedItemFollowsTheHandAndGoesIntoTheBackpack()
         {
@@ -162,7 +162,7 @@ namespace SonsVR.Tests
             Assert.Contains("last='into backpack: Rock'", _g.One("grabstate"));
         }
 
-        // J34: both grips on a log lift it into the game's hands-free carry; closing and then opening both
+        // Both grips on a log lift it into the game's hands-free carry; closing and then opening both
         // hands puts it down again in front of the player.
         [Fact]
         public void LogIsLiftedWithBothHandsAndPutDown()
@@ -186,7 +186,7 @@ namespace SonsVR.Tests
             Assert.Contains("last='put down item 78'", _g.One("grabstate"));
         }
 
-        // J35: grip the door leaf and pull: the door is pushed towards the hand; a hand that moves off
+        // Grip the door leaf and pull: the door is pushed towards the hand; a hand that moves off
         // lets go of it.
         [Fact]
         public void DoorIsPulledByTheHand()
@@ -205,7 +205,7 @@ namespace SonsVR.Tests
             _g.Run("hold l grip off");
         }
 
-        // J36: grip next to the workbench's prompt and pull the hand away: the game gets the interact key.
+        // Grip next to the workbench's prompt and pull the hand away: the game gets the interact key.
         [Fact]
         public void PullingAPromptPressesInteract()
         {
@@ -222,7 +222,7 @@ namespace SonsVR.Tests
             Assert.Equal(rmb, User32.Button(1).presses);   // the grip belonged to the pull, not to aiming
         }
 
-        // J37: canned food held to the mouth is eaten once per trip: one can less, fuller stomach.
+        // Canned food held to the mouth is eaten once per trip: one can less, fuller stomach.
         [Fact]
         public void FoodBroughtToTheMouthIsEaten()
         {
@@ -236,7 +236,7 @@ namespace SonsVR.Tests
             Assert.Contains("last='ate / drank Canned Food'", _g.One("eat"));
         }
 
-        // J38: a hand dipped in the pond and then brought to the mouth drinks from it.
+        // A hand dipped in the pond and then brought to the mouth drinks from it.
         [Fact]
         public void CuppedHandsDrinkFromThePond()
         {
@@ -250,7 +250,7 @@ namespace SonsVR.Tests
             Assert.Equal(water + 0.1f, LocalPlayer.Vitals.GetHydrationFactor(), 3);
         }
 
-        // J39: a flick of the left wrist taps the lighter key, L.
+        // A flick of the left wrist taps the lighter key, L.
         [Fact]
         public void WristFlickTogglesTheLighter()
         {
@@ -261,7 +261,7 @@ namespace SonsVR.Tests
             Assert.False(User32.Key(38).down);
         }
 
-        // J40: a short tap of X opens the blueprint book (B key).
+        // A short tap of X opens the blueprint book (B key).
         [Fact]
         public void TapOfXOpensTheBook()
         {
@@ -273,7 +273,7 @@ namespace SonsVR.Tests
             Assert.Equal(l, Presses(38));
         }
 
-        // J29/J30 rules: a grip in front of the body or low behind it is no backpack (the left grip is the
+        // Rules: a grip in front of the body or low behind it is no backpack (the left grip is the
         // reload key there); in the inventory L B is Esc. Quick draw's fallbacks: the game's previous item,
         // and words for nothing remembered or an item no longer owned.
         [Fact]
@@ -303,7 +303,7 @@ namespace SonsVR.Tests
             Assert.Equal("couldn't draw item 441 (not in your backpack?)", _g.One("quickdraw"));
         }
 
-        // J31/J32 rules: a hand high above the mat aims the cursor with its laser (none when it points away);
+        // Rules: a hand high above the mat aims the cursor with its laser (none when it points away);
         // an item dropped back among the items is put back home and the trigger does not click while one is
         // held; the game refusing an ingredient is reported; closing the inventory mid-drag puts it back.
         [Fact]
@@ -358,7 +358,7 @@ namespace SonsVR.Tests
             Assert.Equal(home, item.position);
         }
 
-        // J33 rules: a right hand holding a game item does not grab; a fast release throws the item as a
+        // Rules: a right hand holding a game item does not grab; a fast release throws the item as a
         // falling body; "Straight to backpack" stows at the grip; a full stack stays on the ground.
         [Fact]
         public void GrabRules()
@@ -396,7 +396,7 @@ namespace SonsVR.Tests
             }
         }
 
-        // J34 rules: with "One hand" a single grip lifts a stone; back on "Both hands", opening both hands
+        // Rules: with "One hand" a single grip lifts a stone; back on "Both hands", opening both hands
         // fast throws the carried stone: it reappears and is flung at 1.5 times the hands' speed.
         [Fact]
         public void HeavyCarryOneHandAndThrow()
@@ -420,7 +420,7 @@ namespace SonsVR.Tests
             Assert.Contains("flung 'StonePickupPrefab(Clone)' at 4.5 m/s", _g.One("grabstate"));
         }
 
-        // J36 rules: sleeping is never pulled by accident (unless every prompt is allowed).
+        // Rules: sleeping is never pulled by accident (unless every prompt is allowed).
         [Fact]
         public void SleepPromptIsNotPulled()
         {
@@ -438,7 +438,7 @@ namespace SonsVR.Tests
             Assert.Contains("last='pulled SleepingBag/UsePrompt'", _g.One("grabstate"));
         }
 
-        // J37 rules: a rock at the mouth is not eaten; "Button" leaves food alone; "Mouth, keep going"
+        // Rules: a rock at the mouth is not eaten; "Button" leaves food alone; "Mouth, keep going"
         // takes a bite every 1.2 s while the food stays there.
         [Fact]
         public void EatingModes()
@@ -455,7 +455,7 @@ namespace SonsVR.Tests
             Assert.Equal(1, inv.AmountOf(441));
         }
 
-        // J39/J40 rules: no flick while the left grip is closed, one toggle per 0.8 s; in "Hold X" mode a
+        // Rules: no flick while the left grip is closed, one toggle per 0.8 s; in "Hold X" mode a
         // flick does nothing, X held over half a second toggles the lighter and opens no book.
         [Fact]
         public void LighterRules()
@@ -482,7 +482,7 @@ namespace SonsVR.Tests
             Assert.Equal(b, Presses(48));
         }
 
-        // J31-J33 harness commands used in the wrong state or on a missing object answer so, and do nothing.
+        // Harness commands used in the wrong state or on a missing object answer so, and do nothing.
         [Fact]
         public void HarnessRefusals()
         {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SonsVR.Tests
 {
-    // Locomotion and comfort (J11-J17) and the keys and mouse sent through Win32Input (issue 6).
+    // Locomotion and comfort and the keys and mouse sent through Win32Input.
     [Collection("game")]
     public class MoveTests
     {
@@ -21,7 +21,7 @@ namespace SonsVR.Tests
         private static int Presses(int scan) => User32.Key(scan).presses;
         private static int Releases(int scan) => User32.Key(scan).releases;
 
-        // J11: the left stick drives W (with hysteresis), its click latches sprint, the buttons give
+        // The left stick drives W (with hysteresis), its click latches sprint, the buttons give
         // jump, crouch, interact, reload, pause and inventory, the right trigger the left mouse button.
         [Fact]
         public void StickAndButtonsBecomeGameKeys()
@@ -80,7 +80,7 @@ namespace SonsVR.Tests
             finally { _g.Run("stick l 0 0", "fake off"); }
         }
 
-        // J11: losing the window's focus lets go of held keys and buttons and sends nothing more until
+        // Losing the window's focus lets go of held keys and buttons and sends nothing more until
         // focus is back; a misspelt button in the harness is an error line, not a press.
         [Fact]
         public void FocusLossReleasesKeysAndUnknownButtonIsAnError()
@@ -104,7 +104,7 @@ namespace SonsVR.Tests
             finally { Application.StandInSetFocused(true); _g.Run("stick l 0 0", "hold r trigger off", "fake off"); }
         }
 
-        // Issue 6: the harness's key and click go out through Win32Input to user32; the click puts the
+        // The harness's key and click go out through Win32Input to user32; the click puts the
         // cursor on the client point first. With Win32Input.Disabled (the background flag) nothing goes out.
         [Fact]
         public void KeysAndClicksReachUser32UnlessDisabled()
@@ -135,7 +135,7 @@ namespace SonsVR.Tests
         private static float Yaw => Camera.main.transform.eulerAngles.y;
         private static float Pitch => Mathf.DeltaAngle(0f, Camera.main.transform.eulerAngles.x);
 
-        // J12: the right stick turns the body by relative mouse motion (smooth at smooth_turn_speed,
+        // The right stick turns the body by relative mouse motion (smooth at smooth_turn_speed,
         // or one snap per push), and the game camera's pitch follows the headset's.
         [Fact]
         public void RightStickTurnsAndCameraPitchFollowsHead()
@@ -174,7 +174,7 @@ namespace SonsVR.Tests
             finally { _g.Run("stick r 0 0", "headpitch 0", "fakehead off", "fake off"); _g.Frames(60); }
         }
 
-        // J12: a game with inverted look moves the pitch the wrong way; after 4 such frames the mod
+        // A game with inverted look moves the pitch the wrong way; after 4 such frames the mod
         // flips its sign, logs it and still reaches the head's pitch (and flips back for a normal game).
         [Fact]
         public void InvertedLookIsDetectedAndFollowed()
@@ -199,7 +199,7 @@ namespace SonsVR.Tests
             finally { _g.Run("headpitch 0", "fakehead off"); _g.Frames(90); }
         }
 
-        // J13: ducking 0.4 m taps C and the game crouches; standing up taps it again.
+        // Ducking 0.4 m taps C and the game crouches; standing up taps it again.
         [Fact]
         public void DuckingTapsCrouch()
         {
@@ -222,7 +222,7 @@ namespace SonsVR.Tests
             finally { _g.Run("headheight 0", "fakehead off"); }
         }
 
-        // J13: a 0.3 m dip is no duck and a ducked head back up to 0.25 m stays ducked; seated play and
+        // A 0.3 m dip is no duck and a ducked head back up to 0.25 m stays ducked; seated play and
         // "Button only" send nothing; a game that stands up again after the tap while the player is
         // still down is hold-to-crouch, and C is then held for as long as the player stays down.
         [Fact]
@@ -278,7 +278,7 @@ namespace SonsVR.Tests
             _g.Frames(120);
         }
 
-        // J14: a grip on the rope presses E and the game puts the player on it; then a gripping hand
+        // A grip on the rope presses E and the game puts the player on it; then a gripping hand
         // pulled down holds W (the player climbs), pushed up holds S.
         [Fact]
         public void GrabRopeThenClimbHandOverHand()
@@ -307,7 +307,7 @@ namespace SonsVR.Tests
             finally { _g.Run("hold l grip off", "hand l -0.2 -0.35 0.35", "fake off"); }
         }
 
-        // J14: a grip within 0.21 m of a ladder holds W for 0.4 s and the game takes the player onto
+        // A grip within 0.21 m of a ladder holds W for 0.4 s and the game takes the player onto
         // it; not in "Button" mode nor from 0.3 m away. On the ladder only "Hand over hand" pulls, and
         // only with the grip held.
         [Fact]
@@ -346,7 +346,7 @@ namespace SonsVR.Tests
             finally { _g.Run("hold l grip off", "hand l -0.2 -0.35 0.35", "fake off"); }
         }
 
-        // J15: in the pond the game swims, and a hand stroked backwards at 1.5 m/s (along the body, here
+        // In the pond the game swims, and a hand stroked backwards at 1.5 m/s (along the body, here
         // turned to -x) holds W and the player swims forward.
         [Fact]
         public void ArmStrokeSwimsForward()
@@ -367,7 +367,7 @@ namespace SonsVR.Tests
             finally { _g.Run("hand r 0.2 -0.35 0.35", "fake off"); }
         }
 
-        // J15: no W for a slow stroke (0.6 m/s), a stroke forwards, a stroke in "Stick only" mode, or
+        // No W for a slow stroke (0.6 m/s), a stroke forwards, a stroke in "Stick only" mode, or
         // a stroke on dry land, where the game does not swim.
         [Fact]
         public void StrokesThatDoNotSwim()
@@ -402,7 +402,7 @@ namespace SonsVR.Tests
             return t.GetField(member, any)?.GetValue(null) ?? t.GetProperty(member, any).GetValue(null);
         }
 
-        // J16: calibrating with the eyes 1.55 m up and the character's 1.72 m sets the world scale to
+        // Calibrating with the eyes 1.55 m up and the character's 1.72 m sets the world scale to
         // 1.72 / 1.55, saves it, logs it and unticks the one-shot switch.
         [Fact]
         public void CalibrationScalesTheWorldToTheEyeHeight()
@@ -426,7 +426,7 @@ namespace SonsVR.Tests
             }
         }
 
-        // J16: a result over 1.4 is clamped; implausible heights and an unknown floor are refused with a
+        // A result over 1.4 is clamped; implausible heights and an unknown floor are refused with a
         // message and leave the scale alone.
         [Fact]
         public void CalibrationClampsAndRefuses()
@@ -493,7 +493,7 @@ namespace SonsVR.Tests
             return Darkening();
         }
 
-        // J17: with vignette 0.6 the left stick closes the view's rim to 0.6 within a fifth of a
+        // With vignette 0.6 the left stick closes the view's rim to 0.6 within a fifth of a
         // second (four black slabs per eye); let go, it opens again and nothing is drawn.
         [Fact]
         public void VignetteDarkensWhileStickMoves()
@@ -512,7 +512,7 @@ namespace SonsVR.Tests
             finally { _g.Run("stick l 0 0", "fake off"); _drawHook.UnpatchAll(_drawHook.Id); }
         }
 
-        // J17: strength 0 draws nothing; a snap turn does not darken but a half smooth turn gives half
+        // Strength 0 draws nothing; a snap turn does not darken but a half smooth turn gives half
         // the strength; an open menu opens the view again.
         [Fact]
         public void VignetteStrengthTurnModesAndMenus()

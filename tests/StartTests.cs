@@ -10,7 +10,7 @@ namespace SonsVR.Tests
     {
         private readonly Game _g = Game.Instance;
 
-        // J1: the start runs after 3 s and 30 frames, the eyes follow the game camera and frames reach SteamVR.
+        // The start runs after 3 s and 30 frames, the eyes follow the game camera and frames reach SteamVR.
         [Fact]
         public void StartsVrAndSubmitsBothEyes()
         {

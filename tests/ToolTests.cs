@@ -12,7 +12,7 @@ using Xunit;
 
 namespace SonsVR.Tests
 {
-    // Building (J41-J43): the blueprint book, the placing ghost and filling ghosts by hand.
+    // Building: the blueprint book, the placing ghost and filling ghosts by hand.
     [Collection("game")]
     public class ToolBuildTests : IDisposable
     {
@@ -29,7 +29,7 @@ namespace SonsVR.Tests
         private static int Buzzes(ushort us) =>
             SimulatedHeadset.Haptics.Count(h => h.Role == ETrackedControllerRole.RightHand && h.Microseconds == us);
 
-        // J41: while a blueprint is being placed its ghost lands where the right hand points.
+        // While a blueprint is being placed its ghost lands where the right hand points.
         [Fact]
         public void PlacingGhostFollowsTheRightHand()
         {
@@ -57,7 +57,7 @@ namespace SonsVR.Tests
             Assert.Equal("placement cancelled: placing=False", _g.One("cancelplace"));
         }
 
-        // J42: the right fingertip on a tab of the held book opens that tab's page, with a buzz.
+        // The right fingertip on a tab of the held book opens that tab's page, with a buzz.
         [Fact]
         public void FingertipOnTabTurnsTheBookPage()
         {
@@ -74,7 +74,7 @@ namespace SonsVR.Tests
             Assert.EndsWith(" Tab_Utility@0", _g.One("bookstate"));
         }
 
-        // J42 rules: one press per touch (lift the finger beyond the release distance to press again),
+        // Rules: one press per touch (lift the finger beyond the release distance to press again),
         // nothing in Button mode, nothing without the book in hand.
         [Fact]
         public void BookPressesOncePerTouchAndOnlyByFingerMode()
@@ -112,7 +112,7 @@ namespace SonsVR.Tests
             Assert.StartsWith("book: held=False active=False", _g.One("bookstate"));
         }
 
-        // J43: grip with the hand inside a blueprint ghost puts the next piece it needs in from the backpack.
+        // Grip with the hand inside a blueprint ghost puts the next piece it needs in from the backpack.
         [Fact]
         public void GripInsideGhostPutsInTheNextPiece()
         {
@@ -132,7 +132,7 @@ namespace SonsVR.Tests
             Assert.EndsWith("last='put item 78 into LogWallGhost'", _g.One("fillstate"));
         }
 
-        // J43 rules: a piece the backpack lacks is reported, not taken; Button mode leaves the ghost alone;
+        // Rules: a piece the backpack lacks is reported, not taken; Button mode leaves the ghost alone;
         // a hand out of reach does nothing.
         [Fact]
         public void GhostFillNeedsThePieceTheModeAndTheReach()
@@ -161,7 +161,7 @@ namespace SonsVR.Tests
         }
     }
 
-    // Display helpers (J44, J45): the GPS and the stats watch.
+    // Display helpers : the GPS and the stats watch.
     [Collection("game")]
     public class ToolDisplayTests : IDisposable
     {
@@ -169,7 +169,7 @@ namespace SonsVR.Tests
 
         public void Dispose() => ToolHands.Rest(_g);
 
-        // J44: the GPS in hand has its screen on and mirrored, and zooms in as it comes to the face.
+        // The GPS in hand has its screen on and mirrored, and zooms in as it comes to the face.
         [Fact]
         public void GpsInHandZoomsByDistanceToTheFace()
         {
@@ -189,7 +189,7 @@ namespace SonsVR.Tests
             Assert.Equal(0, gps._currentZoomLevel);
         }
 
-        // J44 modes: floating puts the device ahead of the head, the wrist mode on the right wrist;
+        // Modes: floating puts the device ahead of the head, the wrist mode on the right wrist;
         // put away, nothing is mirrored.
         [Fact]
         public void GpsFloatsOrSitsOnTheWrist()
@@ -217,7 +217,7 @@ namespace SonsVR.Tests
             Assert.Contains("mirror ok=False", _g.One("gps"));
         }
 
-        // J45 (issue 8): the left wrist turned toward the face shows the stats, which follow the vitals;
+        // The left wrist turned toward the face shows the stats, which follow the vitals;
         // turned away it hides; Floating shows it without the turn.
         [Fact]
         public void WristWatchShowsStatsWhenTurnedToTheFace()
@@ -245,7 +245,7 @@ namespace SonsVR.Tests
             }
         }
 
-        // J45 rules: "Wrist + low warnings" writes a low stat into the warning line; without hand
+        // Rules: "Wrist + low warnings" writes a low stat into the warning line; without hand
         // tracking the wrist pose goes stale and the watch hides.
         [Fact]
         public void LowStatWarnsAndStaleWristHides()
@@ -278,7 +278,7 @@ namespace SonsVR.Tests
         }
     }
 
-    // Settings, setup and diagnostics (J46-J51, issue 7).
+    // Settings, setup and diagnostics.
     [Collection("game")]
     public class ToolHarnessTests : IDisposable
     {
@@ -294,7 +294,7 @@ namespace SonsVR.Tests
             g.Frames(1);
         }
 
-        // J46: `setting` changes a live setting (the rest of the line is the value) and the config
+        // `setting` changes a live setting (the rest of the line is the value) and the config
         // file on disk follows, as `settingsfile` shows; an unknown id is named back.
         [Fact]
         public void SettingCommandSavesIntoTheConfigFile()
@@ -310,7 +310,7 @@ namespace SonsVR.Tests
             }
         }
 
-        // J47: on the title screen, after 2 s, the setup shows on a screen canvas; Start and Back walk
+        // On the title screen, after 2 s, the setup shows on a screen canvas; Start and Back walk
         // its pages and Skip turns it off for good (saved).
         [Fact]
         public void SetupShowsOnTitleAndSkipSavesItOff()
@@ -336,7 +336,7 @@ namespace SonsVR.Tests
             finally { _g.One("setting run_setup true"); }
         }
 
-        // J47 pages: 13 of them (welcome, height, hands, 9 sections, done); the first section page
+        // Pages: 13 of them (welcome, height, hands, 9 sections, done); the first section page
         // lists its settings, the last has Finish and no Next; nothing shows in the game scene.
         [Fact]
         public void SetupWalksToFinishAndStaysOffTheGame()
@@ -379,7 +379,7 @@ namespace SonsVR.Tests
             for (int i = 0; i < 15 && !_g.One("setup").Contains("page=0 "); i++) _g.One("uiclickname SVRS_back");
         }
 
-        // J48: F11 writes the rig dump: the camera's parent chain and the player's hierarchy.
+        // F11 writes the rig dump: the camera's parent chain and the player's hierarchy.
         [Fact]
         public void F11WritesTheRigDump()
         {
@@ -397,7 +397,7 @@ namespace SonsVR.Tests
             Assert.Matches(@"\nLocalPlayer  d=[\d.]+  \{FirstPersonCharacter PlayerInventory ", dump);
         }
 
-        // J49: commands.txt is read and deleted; `#` lines are skipped, words are case-blind, `wait`
+        // Commands.txt is read and deleted; `#` lines are skipped, words are case-blind, `wait`
         // holds back the rest; unknown words and failing commands answer ERROR.
         [Fact]
         public void HarnessRunsTheCommandFile()
@@ -416,7 +416,7 @@ namespace SonsVR.Tests
             Assert.Matches(@"\n\[\d\d:\d\d:\d\d\.\d{3}\] done second -> DONE second\n", File.ReadAllText(Path.Combine(_g.TestDir, "results.txt")));
         }
 
-        // J49: the inspection commands (tree, components, fakedrop, gpslayers, slot, craftinfo) and key
+        // The inspection commands (tree, components, fakedrop, gpslayers, slot, craftinfo) and key
         // answer without an error.
         [Fact]
         public void InspectionCommandsAnswer()
@@ -433,7 +433,7 @@ namespace SonsVR.Tests
             Assert.StartsWith("origin(IngredientLayoutGroups)=", more[0]);
         }
 
-        // J50: perf and bench report the frame rate (90 a second here), the mod's sections and
+        // Perf and bench report the frame rate (90 a second here), the mod's sections and
         // frame-time percentiles; a bench stopped at once has no frames.
         [Fact]
         public void PerfAndBenchReport()
@@ -452,7 +452,7 @@ namespace SonsVR.Tests
             Assert.Equal("quick: no frames", _g.Run("bench start", "bench quick")[1]);
         }
 
-        // J51: dumpfn, slot, symbols and raw read a method's native slot and code and write the files.
+        // Dumpfn, slot, symbols and raw read a method's native slot and code and write the files.
         [Fact]
         public void NativeDumpsWriteCodeAndSymbols()
         {

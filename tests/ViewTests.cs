@@ -12,8 +12,8 @@ using Xunit;
 
 namespace SonsVR.Tests
 {
-    // Jobs J1-J10: the stereo view, the title floor, recentre, VR on/off, flip, desktop mirror, eye effects,
-    // render size, the menu panel and its laser; and the SteamVR session (issue 5).
+    // The stereo view, the title floor, recentre, VR on/off, flip, desktop mirror, eye effects,
+    // render size, the menu panel and its laser; and the SteamVR session.
     [Collection("game")]
     public class ViewTests
     {
@@ -44,7 +44,7 @@ namespace SonsVR.Tests
         private static void Near(Vector3 want, Vector3 got, float tol = 0.002f) =>
             Assert.True(Vector3.Distance(want, got) < tol, $"want {want}, got {got}");
 
-        // J1 (issue 5): the eye cameras follow the headset's pose, converted from OpenVR's axes.
+        // The eye cameras follow the headset's pose, converted from OpenVR's axes.
         [Fact]
         public void EyesFollowTheHeadset()
         {
@@ -70,7 +70,7 @@ namespace SonsVR.Tests
             finally { Rest(); }
         }
 
-        // J2: on the title screen the eyes stand the player's real height above the water.
+        // On the title screen the eyes stand the player's real height above the water.
         [Fact]
         public void TitleScreenStandsYouOnTheWater()
         {
@@ -82,7 +82,7 @@ namespace SonsVR.Tests
             _g.Scene();
         }
 
-        // J2 rules: without a water plane the floor is just under the camera; outside the title scene there is none.
+        // Rules: without a water plane the floor is just under the camera; outside the title scene there is none.
         [Fact]
         public void TitleFloorFallsBackToTheCameraAndStaysOnTheTitleScreen()
         {
@@ -98,7 +98,7 @@ namespace SonsVR.Tests
             Assert.Equal(Camera.main.transform.position.y, Head.y, 2);
         }
 
-        // J3: head motion moves the view, capped at 0.35 m from the centre; F8 makes the head's place the centre.
+        // Head motion moves the view, capped at 0.35 m from the centre; F8 makes the head's place the centre.
         [Fact]
         public void F8RecentresTheView()
         {
@@ -118,7 +118,7 @@ namespace SonsVR.Tests
             finally { Rest(); }
         }
 
-        // J4: F10 turns VR off (eyes off, nothing submitted, held input let go, the paused desktop camera
+        // F10 turns VR off (eyes off, nothing submitted, held input let go, the paused desktop camera
         // renders again); the harness's `eyes on` turns it back on and pauses the desktop camera.
         [Fact]
         public void F10TurnsVrOffAndOn()
@@ -150,7 +150,7 @@ namespace SonsVR.Tests
             Assert.Equal(on + 5, SimulatedHeadset.FramesSubmitted[(int)EVREye.Eye_Left]);
         }
 
-        // J5 (issue 5): frames reach Submit flipped vertically while FlipVertical is on; F9 toggles it.
+        // Frames reach Submit flipped vertically while FlipVertical is on; F9 toggles it.
         [Fact]
         public void F9FlipsTheSubmittedImage()
         {
@@ -168,7 +168,7 @@ namespace SonsVR.Tests
             Assert.True(Settings.FlipVertical);
         }
 
-        // J6: in VR gameplay the flat camera skips the world and the desktop shows the left eye, cropped to the window.
+        // In VR gameplay the flat camera skips the world and the desktop shows the left eye, cropped to the window.
         [Fact]
         public void DesktopShowsTheLeftEye()
         {
@@ -194,7 +194,7 @@ namespace SonsVR.Tests
             Assert.True(hd.fullscreenPassthrough);
         }
 
-        // J6 rules: a camera without HDRP data is never skipped; a visible menu panel needs the flat camera.
+        // Rules: a camera without HDRP data is never skipped; a visible menu panel needs the flat camera.
         [Fact]
         public void DesktopCameraRendersForPlainCamerasAndMenus()
         {
@@ -214,7 +214,7 @@ namespace SonsVR.Tests
             Assert.True(hd.fullscreenPassthrough);
         }
 
-        // J7: the eye cameras drop the flat-screen effects and, at eye quality Fast, the heavy passes too.
+        // The eye cameras drop the flat-screen effects and, at eye quality Fast, the heavy passes too.
         [Fact]
         public void EyeCamerasDropFlatScreenEffects()
         {
@@ -228,7 +228,7 @@ namespace SonsVR.Tests
             Assert.Contains(" ShadowMaps ", on);
         }
 
-        // J7 rules: Balanced keeps the heavy passes, High with VR effects off leaves the game's settings alone;
+        // Rules: Balanced keeps the heavy passes, High with VR effects off leaves the game's settings alone;
         // the harness's `fs` sets one feature on both eyes and names an unknown one.
         [Fact]
         public void EyeQualityAndFrameSettingCommands()
@@ -262,7 +262,7 @@ namespace SonsVR.Tests
             finally { _g.Scene(); }
         }
 
-        // J8: the eye size is the headset's recommended size times render_scale.
+        // The eye size is the headset's recommended size times render_scale.
         [Fact]
         public void RenderScaleSizesTheEyes()
         {
@@ -274,7 +274,7 @@ namespace SonsVR.Tests
             }
         }
 
-        // J1 error path (issue 5): with no headset the session fails and says why, and the mod starts without VR;
+        // Error path: with no headset the session fails and says why, and the mod starts without VR;
         // with the harness's `noheadset` flag the session runs simulated, sending nothing to SteamVR.
         [Fact]
         public void SessionWithoutAHeadset()
@@ -310,7 +310,7 @@ namespace SonsVR.Tests
             finally { File.Delete(flag); }
         }
 
-        // J9: the game's menu shows on a panel pinned menu_distance ahead of the head, 0.15 m below the eyes.
+        // The game's menu shows on a panel pinned menu_distance ahead of the head, 0.15 m below the eyes.
         [Fact]
         public void MenuPanelShowsAheadOfTheHead()
         {
@@ -337,7 +337,7 @@ namespace SonsVR.Tests
             Assert.False(ui.Visible);
         }
 
-        // J9 rules: F7 cycles Auto -> AlwaysOn (shown in gameplay) -> Off (hidden over a menu) -> Auto; F6 flips the capture.
+        // Rules: F7 cycles Auto -> AlwaysOn (shown in gameplay) -> Off (hidden over a menu) -> Auto; F6 flips the capture.
         [Fact]
         public void F7CyclesThePanelModeAndF6FlipsIt()
         {
@@ -362,7 +362,7 @@ namespace SonsVR.Tests
             Assert.True(Settings.UiFlip);
         }
 
-        // J10 (issue 5): the right controller's ray moves the cursor onto the panel point, the trigger clicks,
+        // The right controller's ray moves the cursor onto the panel point, the trigger clicks,
         // the stick scrolls and B taps Esc, which closes the game's pause menu; GetController returns the fake hand.
         [Fact]
         public void MenuLaserPointsAndClicks()
@@ -403,7 +403,7 @@ namespace SonsVR.Tests
             finally { _g.Run("fake off", "pause off"); }
         }
 
-        // J10 harness: `buttons` lists the clickable UI, `uiclick2`/`uiclick` press a button by its label,
+        // Harness: `buttons` lists the clickable UI, `uiclick2`/`uiclick` press a button by its label,
         // `click` clicks a screen point; a label that is not there is reported.
         [Fact]
         public void HarnessClicksTheGameUi()
