@@ -94,8 +94,8 @@ namespace SonsVR
                         float dist = Vector3.Distance(p.transform.position, body);
                         if (dist > radius) continue;
                         Sons.Items.Core.ItemData item = p.GetItemData();
-                        var cols = p.GetComponentsInChildren<UnityEngine.Collider>(false);
-                        var rb = p.GetComponentInChildren<UnityEngine.Rigidbody>();
+                        var cols = p.GetComponentsInChildren<Collider>(false);
+                        var rb = p.GetComponentInChildren<Rigidbody>();
                         string cs = string.Join(",", cols.Take(4).Select(c => c.enabled ? c.GetType().Name : c.GetType().Name + "(off)"));
                         // count++ inside the string both numbers the line and counts it. "body="
                         // is the pickup's offset in the body frame.
@@ -115,18 +115,18 @@ namespace SonsVR
                 {
                     int L = (int)NumArg(1, 28);
                     var sb = new System.Text.StringBuilder(
-                        $"layer {L} '{UnityEngine.LayerMask.LayerToName(L)}' collides with:");
+                        $"layer {L} '{LayerMask.LayerToName(L)}' collides with:");
                     // Walks all 32 layers and lists only named ones that still collide with L.
                     for (int other = 0; other < 32; other++)
-                        if (!UnityEngine.Physics.GetIgnoreLayerCollision(L, other)
-                            && UnityEngine.LayerMask.LayerToName(other).Length > 0)
-                            sb.Append($" {other}:{UnityEngine.LayerMask.LayerToName(other)}");
+                        if (!Physics.GetIgnoreLayerCollision(L, other)
+                            && LayerMask.LayerToName(other).Length > 0)
+                            sb.Append($" {other}:{LayerMask.LayerToName(other)}");
                     // Casts from 1 m above the body straight down for 10 m, all layers, ignoring
                     // triggers. This reports the ground up to 9 m below the player.
-                    if (UnityEngine.Physics.Raycast(_rig.BodyPosition + UnityEngine.Vector3.up,
-                            UnityEngine.Vector3.down, out UnityEngine.RaycastHit fr, 10f, -1, UnityEngine.QueryTriggerInteraction.Ignore))
+                    if (Physics.Raycast(_rig.BodyPosition + Vector3.up,
+                            Vector3.down, out RaycastHit fr, 10f, -1, QueryTriggerInteraction.Ignore))
                         sb.Append($" | ground: '{fr.collider.name}' layer {fr.collider.gameObject.layer} "
-                            + $"({UnityEngine.LayerMask.LayerToName(fr.collider.gameObject.layer)}) {fr.collider.GetIl2CppType().Name}");
+                            + $"({LayerMask.LayerToName(fr.collider.gameObject.layer)}) {fr.collider.GetIl2CppType().Name}");
                     return sb.ToString();
                 }
 
@@ -144,23 +144,23 @@ namespace SonsVR
                 {
                     GameObject go = GameObject.Find(args[1]);
                     if (go == null) return "gone";
-                    var rb = go.GetComponent<UnityEngine.Rigidbody>();
+                    var rb = go.GetComponent<Rigidbody>();
                     return $"{args[1]} pos={go.transform.position} rb={(rb != null ? (rb.isKinematic ? "kin" : "dyn v=" + rb.velocity.magnitude.ToString("0.0")) : "-")} active={go.activeInHierarchy}";
                 }
 
                 case "timescale":
                     // Without a number the time scale goes back to 1.
-                    UnityEngine.Time.timeScale = NumArg(1, 1.0f);
-                    return "timeScale = " + UnityEngine.Time.timeScale;
+                    Time.timeScale = NumArg(1, 1.0f);
+                    return "timeScale = " + Time.timeScale;
 
                 case "physics":
                 {
-                    UnityEngine.Rigidbody rel = WorldGrab.LastReleased;
-                    string ps = $"simulationMode={UnityEngine.Physics.simulationMode} timeScale={UnityEngine.Time.timeScale} fixedDt={UnityEngine.Time.fixedDeltaTime} frame={UnityEngine.Time.frameCount} fixedTime={UnityEngine.Time.fixedTime:0.00}";
+                    Rigidbody rel = WorldGrab.LastReleased;
+                    string ps = $"simulationMode={Physics.simulationMode} timeScale={Time.timeScale} fixedDt={Time.fixedDeltaTime} frame={Time.frameCount} fixedTime={Time.fixedTime:0.00}";
                     return rel != null
                         ? ps + $" | released rb: pos={rel.position} tpos={rel.transform.position} vel={rel.velocity} kin={rel.isKinematic} interp={rel.interpolation} "
                             + $"mass={rel.mass} drag={rel.drag} detect={rel.detectCollisions} activeSelf={rel.gameObject.activeInHierarchy} "
-                            + $"enabledBehaviours={string.Join(",", rel.GetComponents<UnityEngine.Behaviour>().Where(b => b.enabled).Select(b => b.GetIl2CppType().Name))}"
+                            + $"enabledBehaviours={string.Join(",", rel.GetComponents<Behaviour>().Where(b => b.enabled).Select(b => b.GetIl2CppType().Name))}"
                         : ps;
                 }
 
@@ -196,16 +196,16 @@ namespace SonsVR
                 {
                     GameObject root = GameObject.Find(args[1]);
                     if (root == null) return "no " + args[1];
-                    UnityEngine.Rigidbody body = root.GetComponentInChildren<UnityEngine.Rigidbody>();
-                    UnityEngine.HingeJoint hinge = root.GetComponentInChildren<UnityEngine.HingeJoint>();
+                    Rigidbody body = root.GetComponentInChildren<Rigidbody>();
+                    HingeJoint hinge = root.GetComponentInChildren<HingeJoint>();
                     if (body != null && body.name != "CabinDoor")
-                        body = root.GetComponentsInChildren<UnityEngine.Rigidbody>()
+                        body = root.GetComponentsInChildren<Rigidbody>()
                             .FirstOrDefault(b => b.name != "CabinDoor");
                     string angle = hinge != null ? hinge.angle.ToString("0.0") : "-";
-                    UnityEngine.Collider col = body != null ? body.GetComponent<UnityEngine.Collider>() : null;
+                    Collider col = body != null ? body.GetComponent<Collider>() : null;
                     // With no collider the centre reads as the world origin, and distToPlayer then
                     // measures from there.
-                    Vector3 c = col != null ? col.bounds.center : UnityEngine.Vector3.zero;
+                    Vector3 c = col != null ? col.bounds.center : Vector3.zero;
                     return $"door {args[1]}: hingeAngle={angle} body='{body?.name}' yaw={body?.rotation.eulerAngles.y:0.0} "
                         + $"kin={body?.isKinematic} center=({c.x:0.000} {c.y:0.000} {c.z:0.000}) distToPlayer={Vector3.Distance(c, _rig.BodyPosition):0.00}";
                 }
@@ -230,7 +230,7 @@ namespace SonsVR
                     Vector3 me = _rig.BodyPosition;
                     var sb = new System.Text.StringBuilder();
                     int found = 0;
-                    foreach (var c in UnityEngine.Object.FindObjectsOfType<UnityEngine.MonoBehaviour>(true))
+                    foreach (var c in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true))
                     {
                         if (c == null || !c.GetIl2CppType().Name.Contains(args[1])) continue;
                         float d = Vector3.Distance(c.transform.position, me);
@@ -241,9 +241,9 @@ namespace SonsVR
                             sb.Append($"\n   {c.GetIl2CppType().FullName} on '{root.name}/" +
                                 $"{c.name}' d={d:0.0} active={c.gameObject.activeInHierarchy} enabled={c.enabled} " +
                                 $"parentComps=[{string.Join(",",
-                                    root.GetComponents<UnityEngine.Component>().Select(x=>x.GetIl2CppType().Name).Take(16))}] " +
+                                    root.GetComponents<Component>().Select(x=>x.GetIl2CppType().Name).Take(16))}] " +
                                 $"children=[{string.Join(",",
-                                    Enumerable.Range(0, System.Math.Min(root.childCount, 8))
+                                    Enumerable.Range(0, Math.Min(root.childCount, 8))
                                         .Select(i=>root.GetChild(i).name))}]");
                         }
                     }
@@ -274,7 +274,7 @@ namespace SonsVR
                 {
                     GameObject player = GameObject.Find("LocalPlayer");
                     Vector3 to = new Vector3(NumArg(1), NumArg(2), NumArg(3));
-                    var cc = player.GetComponent<UnityEngine.CharacterController>();
+                    var cc = player.GetComponent<CharacterController>();
                     // An enabled CharacterController can overwrite a direct transform move, so it
                     // is switched off around the warp and switched back on afterwards.
                     if (cc != null) cc.enabled = false;
@@ -319,7 +319,7 @@ namespace SonsVR
                     // The offset is in the body frame: x right, y up, z forward of the body.
                     Vector3 at = _rig.BodyPosition
                         + _rig.BodyRotation * new Vector3(NumArg(2), NumArg(3), NumArg(4));
-                    UnityEngine.GameObject go = UnityEngine.Object.Instantiate(item.PickupPrefab.gameObject, at, _rig.BodyRotation);
+                    GameObject go = UnityEngine.Object.Instantiate(item.PickupPrefab.gameObject, at, _rig.BodyRotation);
                     var rb = go.GetComponentInChildren<Rigidbody>();
                     // Made kinematic so the spawned pickup stays at the offset instead of falling.
                     if (rb != null) rb.isKinematic = true;
@@ -338,7 +338,7 @@ namespace SonsVR
                         : ManualReload.PartPosition(args[1]);
                     if (spot == null) return "no such part now (" + ManualReload.Describe() + ")";
                     Sons.Weapon.RangedWeaponController heldGun = GunAim.Held;
-                    UnityEngine.Transform barrel = heldGun != null
+                    Transform barrel = heldGun != null
                         ? GunAim.Barrel(heldGun.GetRangedWeapon()) : null;
                     // The second number moves the hand that many metres along the barrel, or along
                     // world forward when no barrel is found.
@@ -365,23 +365,23 @@ namespace SonsVR
                     if (layout == null) return "no crafting system";
                     var sbA = new System.Text.StringBuilder();
                     int nA = 0;
-                    foreach (var r in layout.GetComponentsInChildren<UnityEngine.Renderer>(false))
+                    foreach (var r in layout.GetComponentsInChildren<Renderer>(false))
                     {
                         if (r == null || !r.enabled) continue;
                         var tr = r.transform;
                         // Leaves out transforms, renderers, mesh filters, colliders and
                         // rigidbodies so only the distinctive components show.
-                        string comps = string.Join(" ", tr.GetComponents<UnityEngine.Component>()
-                            .Where(c => !(c is UnityEngine.Transform || c is UnityEngine.Renderer
-                                || c is UnityEngine.MeshFilter || c is UnityEngine.MeshCollider || c is UnityEngine.BoxCollider
-                                || c is UnityEngine.Collider || c is UnityEngine.Rigidbody))
+                        string comps = string.Join(" ", tr.GetComponents<Component>()
+                            .Where(c => !(c is Transform || c is Renderer
+                                || c is MeshFilter || c is MeshCollider || c is BoxCollider
+                                || c is Collider || c is Rigidbody))
                             .Select(c => c.GetIl2CppType().Name)
                             .Where(n => n.Length > 0));
                         string pc = tr.parent == null ? "" : string.Join(" ",
-                            tr.parent.GetComponents<UnityEngine.Component>()
-                            .Where(c => !(c is UnityEngine.Transform || c is UnityEngine.Renderer
-                                || c is UnityEngine.MeshFilter || c is UnityEngine.MeshCollider || c is UnityEngine.BoxCollider
-                                || c is UnityEngine.Collider || c is UnityEngine.Rigidbody))
+                            tr.parent.GetComponents<Component>()
+                            .Where(c => !(c is Transform || c is Renderer
+                                || c is MeshFilter || c is MeshCollider || c is BoxCollider
+                                || c is Collider || c is Rigidbody))
                             .Select(c => c.GetIl2CppType().Name)
                             .Where(n => n.Length > 0));
                         // Every visible renderer is counted, but only 12 are listed.
@@ -431,12 +431,12 @@ namespace SonsVR
                     if (pl == null) return "no player";
                     var sbR = new System.Text.StringBuilder();
                     int nR = 0;
-                    foreach (var r in UnityEngine.Object.FindObjectsOfType<UnityEngine.Renderer>())
+                    foreach (var r in UnityEngine.Object.FindObjectsOfType<Renderer>())
                     {
                         if (r == null || !r.enabled || !r.gameObject.activeInHierarchy) continue;
                         // Keeps renderers whose bounds centre lies within 1.2 m of a point 1 m
                         // above the player's position.
-                        if (UnityEngine.Vector3.Distance(r.bounds.center, pl.transform.position + UnityEngine.Vector3.up) > 1.2f) continue;
+                        if (Vector3.Distance(r.bounds.center, pl.transform.position + Vector3.up) > 1.2f) continue;
                         // Skips renderers whose bounds diagonal is under 0.3 m.
                         if (r.bounds.size.magnitude < 0.3f) continue;
                         var path = new System.Text.StringBuilder(r.name);
@@ -456,10 +456,10 @@ namespace SonsVR
                     int n = 0;
                     // Searches inactive children too. Any word other than "on" disables the
                     // renderers.
-                    foreach (var t in player.GetComponentsInChildren<UnityEngine.Transform>(true))
+                    foreach (var t in player.GetComponentsInChildren<Transform>(true))
                     {
                         if (t.name != args[1]) continue;
-                        foreach (var r in t.GetComponents<UnityEngine.Renderer>())
+                        foreach (var r in t.GetComponents<Renderer>())
                         { r.enabled = args[2] == "on"; n++; }
                     }
                     return $"{n} renderers on '{args[1]}' -> {args[2]}";
@@ -475,7 +475,7 @@ namespace SonsVR
                     var sb = new System.Text.StringBuilder(
                         $"camera {(cam != null ? cam.name : "-")} at {from} scene '{UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}'");
                     int n = 0;
-                    foreach (var r in UnityEngine.Object.FindObjectsOfType<UnityEngine.Renderer>())
+                    foreach (var r in UnityEngine.Object.FindObjectsOfType<Renderer>())
                     {
                         if (r == null || !r.enabled) continue;
                         Material mat = r.sharedMaterial;
@@ -566,11 +566,11 @@ namespace SonsVR
                     Sons.Crafting.HeldBookInteraction item = BuildBook.Part(args[1]);
                     if (item == null) return "no active part " + args[1] + " (" + BuildBook.Describe() + ")";
                     // Aim at the collider's centre.
-                    UnityEngine.Bounds hb = item.GetComponent<UnityEngine.Collider>().bounds;
+                    Bounds hb = item.GetComponent<Collider>().bounds;
                     Vector3 center = hb.center;
                     // "away": stop 0.15 m short of the centre, toward the camera.
                     if (args.Length > 2)
-                        center -= UnityEngine.Camera.main.transform.forward * 0.15f;
+                        center -= Camera.main.transform.forward * 0.15f;
                     _right.Rot = Quaternion.Euler(30f, 0f, 0f);
                     // Uses the same body-relative conversion and 5 cm fingertip offset as
                     // reachitem, with a 30° tilt.
@@ -597,7 +597,7 @@ namespace SonsVR
                     // Adds at most eight ancestor names.
                     for (int hops = 0; up != null && hops < 8; hops++, up = up.parent)
                         path = up.name + "/" + path;
-                    Transform cam = UnityEngine.Camera.main.transform;
+                    Transform cam = Camera.main.transform;
                     // Positions are in the main camera's local frame so they read the same
                     // wherever the player stands.
                     sb.Append($"book {path} page={book._currentPageIndex} pos(cam local)={cam.InverseTransformPoint(book.transform.position)}");
@@ -618,7 +618,7 @@ namespace SonsVR
                     foreach (var part in parts)
                     {
                         if (part == null) continue;
-                        UnityEngine.Collider col = part.GetComponent<UnityEngine.Collider>();
+                        Collider col = part.GetComponent<Collider>();
                         sb.Append($"\n   {part.name} type={part.LayoutItemType} slot={part.PageSlot} active={part.isActiveAndEnabled} "
                             + $"col={(col == null ? "-" : col.GetIl2CppType().Name + (col.enabled ? "" : "(off)") + " layer " + col.gameObject.layer)} "
                             + $"at {cam.InverseTransformPoint(part.transform.position)}");
@@ -680,12 +680,12 @@ namespace SonsVR
                     sh.Spin = new Vector3(NumArg(2), NumArg(3), NumArg(4));
                     // Uses unscaled time, so the time scale does not stretch the spin. The default
                     // is 0.1 s.
-                    sh.SpinUntil = UnityEngine.Time.unscaledTime + NumArg(5, 0.1f);
+                    sh.SpinUntil = Time.unscaledTime + NumArg(5, 0.1f);
                     return "spinning " + sh.Spin;
                 }
 
                 case "lighterstate":
-                    return Lighter.Describe() + $" Lheld={UnityEngine.Time.unscaledTime < Lighter.PressUntil}";
+                    return Lighter.Describe() + $" Lheld={Time.unscaledTime < Lighter.PressUntil}";
 
                 case "blockstate":
                     return Blocking.Describe();
@@ -736,7 +736,7 @@ namespace SonsVR
                         how = "add"; pc.OnAddIngredientToStructureAction(new UnityEngine.InputSystem.InputAction.CallbackContext());
                         how = "ok";
                     }
-                    catch (System.Exception e) { how += " threw " + e.GetType().Name; }
+                    catch (Exception e) { how += " threw " + e.GetType().Name; }
                     return $"addvia: {how}; backpack {before} -> {inv.AmountOf(id, true, false)}; added={near.CountAddedIngredients()} "
                          + $"active={sys.ActiveStructureNode != null} buildMode={pc.InBuildMode}";
                 }
@@ -765,7 +765,7 @@ namespace SonsVR
                     // Each call gets its own catch, so one failing read still leaves a full
                     // report. "?" marks a value that could not be read.
                     try { outcome = near.TryAddIngredient(id, 1, true).ToString(); }
-                    catch (System.Exception e) { outcome = "threw " + e.GetType().Name; }
+                    catch (Exception e) { outcome = "threw " + e.GetType().Name; }
                     string now = "?", next = "?";
                     try { now = inv.AmountOf(id, true, false).ToString(); } catch { }
                     try { next = near.GetNextRequiredIngredientId().ToString(); } catch { }
@@ -785,7 +785,7 @@ namespace SonsVR
                 {
                     // FindObjectsOfTypeAll also returns inactive menus, so a hidden one is still
                     // found.
-                    var menus = UnityEngine.Resources.FindObjectsOfTypeAll<Sons.Gui.PauseMenu>();
+                    var menus = Resources.FindObjectsOfTypeAll<Sons.Gui.PauseMenu>();
                     if (menus.Length == 0) return "no PauseMenu";
                     Sons.Gui.PauseMenu menu = menus[0];
                     // Only "off" closes. Anything else, or nothing, opens.
@@ -857,7 +857,7 @@ namespace SonsVR
                         args.Length > 1 ? args[1] : "ik|aim|look|spine|constraint|rig|animat|bone|procedural",
                         System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     var sb = new System.Text.StringBuilder();
-                    foreach (var b in player.GetComponentsInChildren<UnityEngine.Behaviour>(false))
+                    foreach (var b in player.GetComponentsInChildren<Behaviour>(false))
                     {
                         if (b == null) continue;
                         string type = b.GetIl2CppType().FullName;
@@ -891,7 +891,7 @@ namespace SonsVR
                 {
                     GameObject player = GameObject.Find("LocalPlayer");
                     int n = 0;
-                    foreach (var b in player.GetComponentsInChildren<UnityEngine.Behaviour>(true))
+                    foreach (var b in player.GetComponentsInChildren<Behaviour>(true))
                         if (b != null && b.GetIl2CppType().FullName.Contains(args[1]))
                         { b.enabled = args[2] == "on"; n++; }
                     return $"{n} '{args[1]}' -> {args[2]}";
@@ -954,7 +954,7 @@ namespace SonsVR
                 {
                     var sb = new System.Text.StringBuilder();
                     int n = 0;
-                    foreach (var mb in UnityEngine.Object.FindObjectsOfType<UnityEngine.MonoBehaviour>())
+                    foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
                     {
                         if (mb == null || !mb.isActiveAndEnabled) continue;
                         bool clickable = false;
@@ -973,7 +973,7 @@ namespace SonsVR
                 case "uiclick2":
                 {
                     string want = string.Join(" ", args.Skip(1)).ToLowerInvariant();
-                    foreach (var mb in UnityEngine.Object.FindObjectsOfType<UnityEngine.MonoBehaviour>())
+                    foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
                     {
                         if (mb == null || !mb.isActiveAndEnabled) continue;
                         UnityEngine.EventSystems.IPointerClickHandler handler = null;
@@ -1127,9 +1127,9 @@ namespace SonsVR
                         .Where(t => t != null && t.isActiveAndEnabled)
                         .OrderBy(t => Vector3.Distance(t.transform.position, player.transform.position)).FirstOrDefault();
                     if (tr == null) return "no cut tree nearby";
-                    UnityEngine.Transform root = tr.transform.root;
+                    Transform root = tr.transform.root;
                     int barkTotal = 0, barkAlive = 0, woodTotal = 0, woodAlive = 0;
-                    foreach (var r in root.GetComponentsInChildren<UnityEngine.Renderer>(true))
+                    foreach (var r in root.GetComponentsInChildren<Renderer>(true))
                     {
                         if (r == null) continue;
                         // Bark counts renderers named BarkFrac. Wood counts renderers whose parent
@@ -1142,7 +1142,7 @@ namespace SonsVR
                     try { hit = tr.HasBeenHit(); } catch { }
                     string broken = "?";
                     try { broken = tr._broken.ToString(); } catch { }
-                    UnityEngine.Transform tip = root.Find("Top");
+                    Transform tip = root.Find("Top");
                     // Tilt is the angle between the Top transform's up and world up.
                     string lean = tip != null ? $"topY={tip.position.y:0.00} topTilt={Vector3.Angle(tip.up, Vector3.up):0}deg" : "top=gone";
                     return $"tree '{root.name}' dist={Vector3.Distance(tr.transform.position, player.transform.position):0.0} hasBeenHit={hit} broken={broken} {lean} "
@@ -1158,13 +1158,13 @@ namespace SonsVR
                     if (tr == null) return "no cut tree nearby";
                     var sb = new System.Text.StringBuilder();
                     int n = 0;
-                    foreach (var comp in tr.transform.root.GetComponentsInChildren<UnityEngine.Component>(true))
+                    foreach (var comp in tr.transform.root.GetComponentsInChildren<Component>(true))
                     {
                         if (comp == null) continue;
                         bool isDamage = false;
                         try { isDamage = comp.TryCast<IDamage>() != null; } catch { }
                         if (!isDamage) continue;
-                        UnityEngine.Collider col = comp.GetComponent<UnityEngine.Collider>();
+                        Collider col = comp.GetComponent<Collider>();
                         // Every IDamage component is counted, but only 25 are listed.
                         if (n++ < 25) sb.Append($"\n   {comp.gameObject.name}: {comp.GetIl2CppType().Name} tag={comp.gameObject.tag} layer={comp.gameObject.layer} active={comp.gameObject.activeInHierarchy} "
                             + $"collider={(col != null ? col.GetIl2CppType().Name + (col.isTrigger ? "(trigger)" : "") + (col.enabled ? "" : "(off)") : "none")}");
@@ -1203,10 +1203,10 @@ namespace SonsVR
                 case "canvases":
                 { // world-space canvases near the body
                     var cbp = new System.Text.StringBuilder();
-                    foreach (var c in UnityEngine.Object.FindObjectsOfType<UnityEngine.Canvas>())
+                    foreach (var c in UnityEngine.Object.FindObjectsOfType<Canvas>())
                     {
-                        if (c == null || c.renderMode != UnityEngine.RenderMode.WorldSpace) continue;
-                        if (UnityEngine.Vector3.Distance(c.transform.position, _rig.BodyPosition) > 3f) continue;
+                        if (c == null || c.renderMode != RenderMode.WorldSpace) continue;
+                        if (Vector3.Distance(c.transform.position, _rig.BodyPosition) > 3f) continue;
                         cbp.Append($"\n   '{c.transform.parent?.name}/{c.name}' on={c.enabled} layer={c.gameObject.layer} " +
                             $"order={c.sortingOrder} cam={(c.worldCamera != null ? c.worldCamera.name : "-")} scale={c.transform.lossyScale.x:0.0000}");
                     }
@@ -1229,13 +1229,13 @@ namespace SonsVR
                     var all = GameObject.Find("LocalPlayer").GetComponentsInChildren<Transform>(true);
                     Transform canvasT = all.FirstOrDefault(t => t.name == "centralCanvas");
                     Transform dispT = all.FirstOrDefault(t => t.name == "DisplayConsole");
-                    UnityEngine.Camera main = UnityEngine.Camera.main;
+                    Camera main = Camera.main;
                     int eyeMask = _rig.EyeCullingMask;
                     return $"canvas layer={LayerOf(canvasT)} display layer={LayerOf(dispT)} " +
                         $"mainCamMask={main?.cullingMask:X8} eyeMask={eyeMask:X8} " +
                         $"canvasInMain={(canvasT != null && main != null && (main.cullingMask & (1 << canvasT.gameObject.layer)) != 0)} " +
                         $"canvasInEye={(canvasT != null && (eyeMask & (1 << canvasT.gameObject.layer)) != 0)} " +
-                        $"otherCams=[{string.Join(",", UnityEngine.Camera.allCameras.Select(c => $"{c.name}:d{c.depth}:0x{c.cullingMask:X8}"))}]";
+                        $"otherCams=[{string.Join(",", Camera.allCameras.Select(c => $"{c.name}:d{c.depth}:0x{c.cullingMask:X8}"))}]";
                 }
                 case "emptyammo":
                 {
@@ -1252,19 +1252,19 @@ namespace SonsVR
 
                 case "perf":
                     if (args.Length > 1 && args[1] == "start")
-                    { _perfStart = UnityEngine.Time.unscaledTime; _perfFrame = UnityEngine.Time.frameCount; SonsVRMod.ResetModTiming(); return "perf sampling"; }
-                    float dt = UnityEngine.Time.unscaledTime - _perfStart;
-                    int df = UnityEngine.Time.frameCount - _perfFrame;
+                    { _perfStart = Time.unscaledTime; _perfFrame = Time.frameCount; SonsVRMod.ResetModTiming(); return "perf sampling"; }
+                    float dt = Time.unscaledTime - _perfStart;
+                    int df = Time.frameCount - _perfFrame;
                     if (args.Length > 1 && args[1] == "parts")
                         return "mod parts (ms/frame): " + string.Join(", ",
                             SonsVRMod.Sections.OrderByDescending(s => s.Value)
-                                .Select(s => $"{s.Key} {s.Value / UnityEngine.Mathf.Max(1, SonsVRMod.ModFrames):0.00}"));
+                                .Select(s => $"{s.Key} {s.Value / Mathf.Max(1, SonsVRMod.ModFrames):0.00}"));
                     // Frames per second is frames divided by seconds since "perf start": 90 frames
                     // over 1.0 s gives 90 fps and 11.1 ms per frame. The Max guards keep a zero
                     // interval or zero frame count from dividing by zero.
-                    return $"perf: {df / UnityEngine.Mathf.Max(0.001f, dt):0.0} fps over {dt:0.0}s ({1000f * dt / UnityEngine.Mathf.Max(1, df):0.0} ms/frame) "
-                        + $"mod={SonsVRMod.ModMs / UnityEngine.Mathf.Max(1, SonsVRMod.ModFrames):0.00} ms/frame (worst {SonsVRMod.WorstModMs:0.0}) "
-                        + $"worstFrame={SonsVRMod.WorstFrameMs:0} ms desktopSkipped={_rig.MainCameraSkipped} vsync={UnityEngine.QualitySettings.vSyncCount} targetFps={UnityEngine.Application.targetFrameRate}";
+                    return $"perf: {df / Mathf.Max(0.001f, dt):0.0} fps over {dt:0.0}s ({1000f * dt / Mathf.Max(1, df):0.0} ms/frame) "
+                        + $"mod={SonsVRMod.ModMs / Mathf.Max(1, SonsVRMod.ModFrames):0.00} ms/frame (worst {SonsVRMod.WorstModMs:0.0}) "
+                        + $"worstFrame={SonsVRMod.WorstFrameMs:0} ms desktopSkipped={_rig.MainCameraSkipped} vsync={QualitySettings.vSyncCount} targetFps={Application.targetFrameRate}";
 
                 case "bench":
                     return Bench(args);
@@ -1274,7 +1274,7 @@ namespace SonsVR
                     // The slot must be a whole number. A non-number throws here.
                     int slot = int.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture);
                     Sons.Gui.LoadMenu panel = null;
-                    foreach (var menu in UnityEngine.Resources.FindObjectsOfTypeAll<Sons.Gui.LoadMenu>())
+                    foreach (var menu in Resources.FindObjectsOfTypeAll<Sons.Gui.LoadMenu>())
                         if (menu != null && menu.name == "SinglePlayerLoadPanel") { panel = menu; break; }
                     if (panel == null) return "no SinglePlayerLoadPanel (not on the title screen yet?)";
                     Sons.Save.GameStateData data = Sons.Save.SaveGameManager.GetData<Sons.Save.GameStateData>(Sons.Save.SaveGameType.SinglePlayer, slot);
@@ -1286,16 +1286,16 @@ namespace SonsVR
                 case "cameras":
                 {
                     var sb = new System.Text.StringBuilder();
-                    foreach (var cam in UnityEngine.Camera.allCameras)
+                    foreach (var cam in Camera.allCameras)
                     {
                         if (cam == null) continue;
                         var hd = cam.GetComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData>();
-                        UnityEngine.RenderTexture target = cam.targetTexture;
+                        RenderTexture target = cam.targetTexture;
                         sb.Append($"\n   {cam.name} depth={cam.depth} target={(target == null ? "screen" : target.width + "x" + target.height)} "
                             + $"far={cam.farClipPlane:0} type={cam.cameraType} pass={(hd != null ? hd.fullscreenPassthrough.ToString() : "-")} "
                             + $"custom={(hd != null ? hd.customRenderingSettings.ToString() : "-")} mask=0x{cam.cullingMask:X}");
                     }
-                    return $"{UnityEngine.Camera.allCamerasCount} enabled cameras" + sb;
+                    return $"{Camera.allCamerasCount} enabled cameras" + sb;
                 }
 
                 case "eyes":
@@ -1309,7 +1309,7 @@ namespace SonsVR
 
                 case "headturn":
                     _headTurnSpeed = NumArg(1);
-                    _headTurnUntil = UnityEngine.Time.unscaledTime + NumArg(2, 5f);
+                    _headTurnUntil = Time.unscaledTime + NumArg(2, 5f);
                     return $"head turning {_headTurnSpeed} deg/s for {NumArg(2, 5f)} s";
 
                 case "glide":
@@ -1317,14 +1317,14 @@ namespace SonsVR
                     GameObject player = Player.Root;
                     if (player == null) return "no player";
                     // Height above the ground, clamped to 0–2 m.
-                    _glideLift = UnityEngine.Mathf.Clamp(player.transform.position.y - GroundY(player.transform.position), 0f, 2f);
+                    _glideLift = Mathf.Clamp(player.transform.position.y - GroundY(player.transform.position), 0f, 2f);
                     _glideSpeed = NumArg(1);
-                    _glideUntil = UnityEngine.Time.unscaledTime + NumArg(2, 5f);
+                    _glideUntil = Time.unscaledTime + NumArg(2, 5f);
                     return $"gliding {_glideSpeed} m/s for {NumArg(2, 5f)} s from {player.transform.position} (lift {_glideLift:0.00})";
                 }
 
                 case "repeat":
-                    _repeatUntil = UnityEngine.Time.unscaledTime + NumArg(1);
+                    _repeatUntil = Time.unscaledTime + NumArg(1);
                     _repeatEvery = NumArg(2);
                     _repeatNext = 0f;
                     // Everything after the duration and interval is the command to repeat.
@@ -1356,13 +1356,13 @@ namespace SonsVR
                     Vector3 screen = _rig.GameCamera.WorldToScreenPoint(_items[item].transform.position);
                     // AimAtScreen takes y from the top, so y is flipped. On a 1080-pixel screen, a
                     // point at y 1000 becomes 80.
-                    return AimAtScreen(HandArg(1), screen.x, UnityEngine.Screen.height - screen.y) + " (item " + _items[item].name + ")";
+                    return AimAtScreen(HandArg(1), screen.x, Screen.height - screen.y) + " (item " + _items[item].name + ")";
                 }
 
                 case "press":
                 {
                     Valve.VR.EVRButtonId button = Button(args[2]);
-                    HandArg(1).Timed[button] = UnityEngine.Time.unscaledTime + NumArg(3, 0.25f);
+                    HandArg(1).Timed[button] = Time.unscaledTime + NumArg(3, 0.25f);
                     return $"pressing {button}";
                 }
 
@@ -1383,7 +1383,7 @@ namespace SonsVR
                     FakeHand hand = HandArg(1);
                     hand.Stick = new Vector2(NumArg(2), NumArg(3));
                     // -1 marks that no duration was given.
-                    hand.StickUntil = args.Length > 4 ? UnityEngine.Time.unscaledTime + NumArg(4) : -1f;
+                    hand.StickUntil = args.Length > 4 ? Time.unscaledTime + NumArg(4) : -1f;
                     return "ok";
                 }
 
@@ -1391,7 +1391,7 @@ namespace SonsVR
                 {
                     FakeHand hand = HandArg(1);
                     hand.SwingSpeed = NumArg(2, 4f);
-                    hand.SwingUntil = UnityEngine.Time.unscaledTime + 0.12f;
+                    hand.SwingUntil = Time.unscaledTime + 0.12f;
                     return $"swinging at {hand.SwingSpeed} m/s";
                 }
 
@@ -1402,8 +1402,8 @@ namespace SonsVR
                     hand.SweepTo = new Vector3(NumArg(5), NumArg(6), NumArg(7));
                     // The duration is at least 0.02 s, which keeps the speed below finite. Going
                     // from 0 to 0.5 m over 0.25 s reports 2 m/s.
-                    hand.SweepDur = UnityEngine.Mathf.Max(0.02f, NumArg(8, 0.25f));
-                    hand.SweepStart = UnityEngine.Time.unscaledTime;
+                    hand.SweepDur = Mathf.Max(0.02f, NumArg(8, 0.25f));
+                    hand.SweepStart = Time.unscaledTime;
                     // The hand starts at the sweep's first point.
                     hand.Pos = hand.SweepFrom;
                     return $"sweeping at {(hand.SweepTo - hand.SweepFrom).magnitude / hand.SweepDur:0.0} m/s";
@@ -1419,7 +1419,7 @@ namespace SonsVR
                         .Select(c => c.name + (c.enabled ? "" : "(off)")));
                     return $"swingType={Safe(() => w._swingType)} impactType={Safe(() => w.ImpactType)} active={Safe(() => w.IsActive)} "
                         + $"firstHit={Safe(() => w.FirstHit)} vel={Safe(() => w.Velocity)} noTreeCut={Safe(() => w.NoTreeCut)} "
-                        + $"lastImpact={Safe(() => w.LastImpact)} cols=[{cols}] t={UnityEngine.Time.time:0.00}";
+                        + $"lastImpact={Safe(() => w.LastImpact)} cols=[{cols}] t={Time.time:0.00}";
                 }
 
                 case "components":
@@ -1479,14 +1479,14 @@ namespace SonsVR
                     var away = cam.transform.forward; away.y = 0f; away.Normalize();
                     Vector3 spot = target - away * NumArg(2, 1.2f);
                     // Onto the ground, not into it.
-                    if (UnityEngine.Physics.Raycast(spot + UnityEngine.Vector3.up * 5f, UnityEngine.Vector3.down,
-                            out UnityEngine.RaycastHit gh, 20f, -1, UnityEngine.QueryTriggerInteraction.Ignore))
+                    if (Physics.Raycast(spot + Vector3.up * 5f, Vector3.down,
+                            out RaycastHit gh, 20f, -1, QueryTriggerInteraction.Ignore))
                         spot.y = gh.point.y + 0.1f;
                     // Warp the whole hierarchy: root and Rigidbody.
-                    var rb = player.GetComponent<UnityEngine.Rigidbody>();
+                    var rb = player.GetComponent<Rigidbody>();
                     // The Rigidbody is moved and stopped before the transform is set, so physics
                     // does not carry the player off the new spot.
-                    if (rb != null) { rb.velocity = UnityEngine.Vector3.zero; rb.position = spot; }
+                    if (rb != null) { rb.velocity = Vector3.zero; rb.position = spot; }
                     player.transform.position = spot;
                     return $"moved next to {Try(() => _actors[i].name)} at {target}";
                 }
@@ -1507,8 +1507,8 @@ namespace SonsVR
                 case "inittree":
                 {
                     weaponInfo w2 = UnityEngine.Object.FindObjectsOfType<weaponInfo>().FirstOrDefault(x => x);
-                    UnityEngine.GameObject pl = GameObject.Find("LocalPlayer");
-                    UnityEngine.Collider pc = pl?.GetComponent<UnityEngine.Collider>();
+                    GameObject pl = GameObject.Find("LocalPlayer");
+                    Collider pc = pl?.GetComponent<Collider>();
                     if (w2 == null || pc == null) return "need a held weapon";
                     w2.CheckTreeImpact(pc);
                     return "CheckTreeImpact ran once";
@@ -1519,7 +1519,7 @@ namespace SonsVR
                     for (int i = 1; i < args.Length; i++)
                     {
                         long a = System.Runtime.InteropServices.Marshal.ReadInt64(
-                            new System.IntPtr(System.Convert.ToInt64(args[i], 16)));
+                            new IntPtr(Convert.ToInt64(args[i], 16)));
                         sbw.Append($"\n   {args[i]} = {a:X}");
                     }
                     return "raw" + sbw;
@@ -1546,38 +1546,38 @@ namespace SonsVR
                     int x = (int)NumArg(1, 0f), y = (int)NumArg(2, 0f);
                     // Keeps the laser cursor from moving the mouse for 2 s while the hover takes
                     // effect.
-                    SuppressLaserCursorUntil = UnityEngine.Time.unscaledTime + 2f;
+                    SuppressLaserCursorUntil = Time.unscaledTime + 2f;
                     // Flips the top-left y into a bottom-row-first y. The -1 keeps y 0 on the last
                     // pixel row, so 0 maps to height-1.
-                    Win32Input.SetCursorInGame(x, UnityEngine.Screen.height - 1 - y, UnityEngine.Screen.height);
+                    Win32Input.SetCursorInGame(x, Screen.height - 1 - y, Screen.height);
                     Win32Input.MouseMove(2, 0); Win32Input.MouseMove(-2, 0); // force input poll
                     return $"hover ({x},{y})";
                 }
                 case "click":
                 {
                     int x = (int)NumArg(1, 0f), y = (int)NumArg(2, 0f);
-                    SuppressLaserCursorUntil = UnityEngine.Time.unscaledTime + 1.5f;
-                    Win32Input.SetCursorInGame(x, UnityEngine.Screen.height - 1 - y, UnityEngine.Screen.height);
+                    SuppressLaserCursorUntil = Time.unscaledTime + 1.5f;
+                    Win32Input.SetCursorInGame(x, Screen.height - 1 - y, Screen.height);
                     Win32Input.MouseButton(Win32Input.Button.Left, true);
                     Win32Input.MouseButton(Win32Input.Button.Left, false);
-                    return $"clicked ({x},{y}) focused={UnityEngine.Application.isFocused}";
+                    return $"clicked ({x},{y}) focused={Application.isFocused}";
                 }
                 case "key":
                 {
                     ushort sc = Key(args[1]);
                     Win32Input.Key(sc, true); Win32Input.Key(sc, false);
-                    return $"tapped {args[1]} focused={UnityEngine.Application.isFocused}";
+                    return $"tapped {args[1]} focused={Application.isFocused}";
                 }
 
                 case "wait":
                     // Measured in unscaled time, so the time scale does not change the wait.
-                    _waitUntil = UnityEngine.Time.unscaledTime + NumArg(1, 0f);
+                    _waitUntil = Time.unscaledTime + NumArg(1, 0f);
                     return "waiting";
 
                 case "screenshot":
                 {
                     string path = System.IO.Path.Combine(Dir, args[1] + ".png");
-                    UnityEngine.ScreenCapture.CaptureScreenshot(path);
+                    ScreenCapture.CaptureScreenshot(path);
                     return "saving " + path;
                 }
 
@@ -1595,15 +1595,15 @@ namespace SonsVR
                     return Pick(NumArg(1), NumArg(2));
 
                 case "invcursor":
-                    UnityEngine.Transform sel = InventoryCursor.Transform;
+                    Transform sel = InventoryCursor.Transform;
                     if (sel == null) return "no inventory cursor";
-                    UnityEngine.Vector3 ss = _rig.GameCamera.WorldToScreenPoint(sel.position);
+                    Vector3 ss = _rig.GameCamera.WorldToScreenPoint(sel.position);
                     return $"cursor '{sel.name}' world={sel.position} local={sel.localPosition} "
-                        + $"screen=({ss.x:0},{UnityEngine.Screen.height - ss.y:0}) "
-                        + $"rect={(sel.TryCast<UnityEngine.RectTransform>() != null)} "
+                        + $"screen=({ss.x:0},{Screen.height - ss.y:0}) "
+                        + $"rect={(sel.TryCast<RectTransform>() != null)} "
                         + $"parent={(sel.parent != null ? sel.parent.name : "-")} hovered={InventoryCursor.Hovered()}";
                 case "setcursor":
-                    return InventoryCursor.MoveToScreen(_rig.GameCamera, NumArg(1), UnityEngine.Screen.height - NumArg(2));
+                    return InventoryCursor.MoveToScreen(_rig.GameCamera, NumArg(1), Screen.height - NumArg(2));
 
                 case "mouse":
                     Win32Input.MouseMove((int)NumArg(1), (int)NumArg(2));
