@@ -22,8 +22,8 @@ namespace SonsVR
                 {
                     // The index refers to the list last filled by listitems, so that command must
                     // run first.
-                    int item = (int)NumArg(2);
-                    if (item < 0 || item >= _items.Count || _items[item] == null)
+                    int index = (int)NumArg(2);
+                    if (index < 0 || index >= _items.Count || _items[index] == null)
                         return "ERROR run listitems first";
                     Transform cursor = InventoryCursor.Transform;
                     if (cursor == null) return "no inventory cursor";
@@ -31,7 +31,7 @@ namespace SonsVR
                     // Takes the up axis from the cursor's parent so the plane follows the
                     // inventory's tilt. World up is used only when the cursor has no parent.
                     Vector3 up = cursor.parent != null ? cursor.parent.up : Vector3.up;
-                    Vector3 target = _items[item].transform.position;
+                    Vector3 target = _items[index].transform.position;
                     // Moves the item's position onto the plane through the cursor whose normal is
                     // up, then lifts it 2 cm. With up (0,1,0), a cursor at y 1.0 and an item at y
                     // 1.3, the dot product is 0.3 and the goal ends at y 1.02, at the item's place
@@ -48,21 +48,21 @@ namespace SonsVR
                     // of 2, a goal 1 m ahead of the body becomes 0.5 ahead, less the offset.
                     hand.Pos = Quaternion.Inverse(_rig.BodyRotation)
                         * (goal - _rig.BodyPosition) / VRRig.WorldScaleNow - visualOffset;
-                    return $"hand at {hand.Pos} (item {_items[item].name})";
+                    return $"hand at {hand.Pos} (item {_items[index].name})";
                 }
                 case "reacharea":
                 {
                     Vector3? area = InventoryDrag.CraftingAreaCenter();
-                    Transform cursorA = InventoryCursor.Transform;
-                    if (!area.HasValue || cursorA == null) return "no crafting area / inventory";
-                    Vector3 upA = cursorA.parent != null ? cursorA.parent.up : Vector3.up;
-                    Vector3 goalA = area.Value - upA * Vector3.Dot(area.Value - cursorA.position, upA) + upA * 0.02f;
-                    FakeHand handA = HandArg(1);
-                    handA.Rot = Quaternion.Euler(70f, 0f, 0f);
-                    handA.Pos = Quaternion.Inverse(_rig.BodyRotation)
-                        * (goalA - _rig.BodyPosition) / VRRig.WorldScaleNow
-                        - handA.Rot * new Vector3(0f, 0f, 0.05f);
-                    return $"hand over crafting area at {handA.Pos}";
+                    Transform cursor = InventoryCursor.Transform;
+                    if (!area.HasValue || cursor == null) return "no crafting area / inventory";
+                    Vector3 up = cursor.parent != null ? cursor.parent.up : Vector3.up;
+                    Vector3 goal = area.Value - up * Vector3.Dot(area.Value - cursor.position, up) + up * 0.02f;
+                    FakeHand hand = HandArg(1);
+                    hand.Rot = Quaternion.Euler(70f, 0f, 0f);
+                    hand.Pos = Quaternion.Inverse(_rig.BodyRotation)
+                        * (goal - _rig.BodyPosition) / VRRig.WorldScaleNow
+                        - hand.Rot * new Vector3(0f, 0f, 0.05f);
+                    return $"hand over crafting area at {hand.Pos}";
                 }
                 case "reachforegrip":
                     if (!GunAim.IsLongGun) return "no long gun held (" + GunAim.HoldInfo + ")";
@@ -96,11 +96,11 @@ namespace SonsVR
                         Sons.Items.Core.ItemData item = p.GetItemData();
                         var cols = p.GetComponentsInChildren<Collider>(false);
                         var rb = p.GetComponentInChildren<Rigidbody>();
-                        string cs = string.Join(",", cols.Take(4).Select(c => c.enabled ? c.GetType().Name : c.GetType().Name + "(off)"));
+                        string colNames = string.Join(",", cols.Take(4).Select(c => c.enabled ? c.GetType().Name : c.GetType().Name + "(off)"));
                         // count++ inside the string both numbers the line and counts it. "body="
                         // is the pickup's offset in the body frame.
                         sb.Append($"\n   [{count++}] {p.GetIl2CppType().Name}{(p.enabled ? "" : "(disabled)")} '{p.name}' used={p.Used} item={(item != null ? item.Name + "=" + item.Id : "-")} d={dist:0.00} "
-                            + $"body={GunAim.Fmt(Quaternion.Inverse(_rig.BodyRotation) * (p.transform.position - body))} cols=[{cs}] rb={(rb == null ? "-" : rb.isKinematic ? "kinematic" : "dynamic")}");
+                            + $"body={GunAim.Fmt(Quaternion.Inverse(_rig.BodyRotation) * (p.transform.position - body))} cols=[{colNames}] rb={(rb == null ? "-" : rb.isKinematic ? "kinematic" : "dynamic")}");
                     }
                     return $"{count} pickups within {radius} m" + sb;
                 }
@@ -113,20 +113,20 @@ namespace SonsVR
 
                 case "layers":
                 {
-                    int L = (int)NumArg(1, 28);
+                    int layer = (int)NumArg(1, 28);
                     var sb = new System.Text.StringBuilder(
-                        $"layer {L} '{LayerMask.LayerToName(L)}' collides with:");
-                    // Walks all 32 layers and lists only named ones that still collide with L.
+                        $"layer {layer} '{LayerMask.LayerToName(layer)}' collides with:");
+                    // Walks all 32 layers and lists only named ones that still collide with layer.
                     for (int other = 0; other < 32; other++)
-                        if (!Physics.GetIgnoreLayerCollision(L, other)
+                        if (!Physics.GetIgnoreLayerCollision(layer, other)
                             && LayerMask.LayerToName(other).Length > 0)
                             sb.Append($" {other}:{LayerMask.LayerToName(other)}");
                     // Casts from 1 m above the body straight down for 10 m, all layers, ignoring
                     // triggers. This reports the ground up to 9 m below the player.
                     if (Physics.Raycast(_rig.BodyPosition + Vector3.up,
-                            Vector3.down, out RaycastHit fr, 10f, -1, QueryTriggerInteraction.Ignore))
-                        sb.Append($" | ground: '{fr.collider.name}' layer {fr.collider.gameObject.layer} "
-                            + $"({LayerMask.LayerToName(fr.collider.gameObject.layer)}) {fr.collider.GetIl2CppType().Name}");
+                            Vector3.down, out RaycastHit ground, 10f, -1, QueryTriggerInteraction.Ignore))
+                        sb.Append($" | ground: '{ground.collider.name}' layer {ground.collider.gameObject.layer} "
+                            + $"({LayerMask.LayerToName(ground.collider.gameObject.layer)}) {ground.collider.GetIl2CppType().Name}");
                     return sb.ToString();
                 }
 
@@ -155,13 +155,13 @@ namespace SonsVR
 
                 case "physics":
                 {
-                    Rigidbody rel = WorldGrab.LastReleased;
-                    string ps = $"simulationMode={Physics.simulationMode} timeScale={Time.timeScale} fixedDt={Time.fixedDeltaTime} frame={Time.frameCount} fixedTime={Time.fixedTime:0.00}";
-                    return rel != null
-                        ? ps + $" | released rb: pos={rel.position} tpos={rel.transform.position} vel={rel.velocity} kin={rel.isKinematic} interp={rel.interpolation} "
-                            + $"mass={rel.mass} drag={rel.drag} detect={rel.detectCollisions} activeSelf={rel.gameObject.activeInHierarchy} "
-                            + $"enabledBehaviours={string.Join(",", rel.GetComponents<Behaviour>().Where(b => b.enabled).Select(b => b.GetIl2CppType().Name))}"
-                        : ps;
+                    Rigidbody released = WorldGrab.LastReleased;
+                    string physicsState = $"simulationMode={Physics.simulationMode} timeScale={Time.timeScale} fixedDt={Time.fixedDeltaTime} frame={Time.frameCount} fixedTime={Time.fixedTime:0.00}";
+                    return released != null
+                        ? physicsState + $" | released rb: pos={released.position} tpos={released.transform.position} vel={released.velocity} kin={released.isKinematic} interp={released.interpolation} "
+                            + $"mass={released.mass} drag={released.drag} detect={released.detectCollisions} activeSelf={released.gameObject.activeInHierarchy} "
+                            + $"enabledBehaviours={string.Join(",", released.GetComponents<Behaviour>().Where(b => b.enabled).Select(b => b.GetIl2CppType().Name))}"
+                        : physicsState;
                 }
 
                 case "prompts":
@@ -205,9 +205,9 @@ namespace SonsVR
                     Collider col = body != null ? body.GetComponent<Collider>() : null;
                     // With no collider the centre reads as the world origin, and distToPlayer then
                     // measures from there.
-                    Vector3 c = col != null ? col.bounds.center : Vector3.zero;
+                    Vector3 center = col != null ? col.bounds.center : Vector3.zero;
                     return $"door {args[1]}: hingeAngle={angle} body='{body?.name}' yaw={body?.rotation.eulerAngles.y:0.0} "
-                        + $"kin={body?.isKinematic} center=({c.x:0.000} {c.y:0.000} {c.z:0.000}) distToPlayer={Vector3.Distance(c, _rig.BodyPosition):0.00}";
+                        + $"kin={body?.isKinematic} center=({center.x:0.000} {center.y:0.000} {center.z:0.000}) distToPlayer={Vector3.Distance(center, _rig.BodyPosition):0.00}";
                 }
 
                 case "allprompts":
@@ -217,24 +217,24 @@ namespace SonsVR
 
                 case "reachpos":
                 {
-                    Vector3 g = new Vector3(NumArg(2), NumArg(3), NumArg(4));
-                    FakeHand hg = HandArg(1);
-                    hg.Pos = Quaternion.Inverse(Quaternion.Euler(0f, _rig.CenterYaw, 0f))
-                        * (_rig.WorldToTracking(g) - _rig.CenterPosition);
-                    return "hand at " + g;
+                    Vector3 goal = new Vector3(NumArg(2), NumArg(3), NumArg(4));
+                    FakeHand hand = HandArg(1);
+                    hand.Pos = Quaternion.Inverse(Quaternion.Euler(0f, _rig.CenterYaw, 0f))
+                        * (_rig.WorldToTracking(goal) - _rig.CenterPosition);
+                    return "hand at " + goal;
                 }
 
                 case "findtype":
                 { // components whose type name contains args[1] within args[2] m of the player
-                    float r = NumArg(2, 60f);
-                    Vector3 me = _rig.BodyPosition;
+                    float radius = NumArg(2, 60f);
+                    Vector3 body = _rig.BodyPosition;
                     var sb = new System.Text.StringBuilder();
                     int found = 0;
                     foreach (var c in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true))
                     {
                         if (c == null || !c.GetIl2CppType().Name.Contains(args[1])) continue;
-                        float d = Vector3.Distance(c.transform.position, me);
-                        if (d > r) continue;
+                        float d = Vector3.Distance(c.transform.position, body);
+                        if (d > radius) continue;
                         if (found++ < 15)
                         {
                             Transform root = c.transform.parent != null ? c.transform.parent : c.transform;
@@ -247,17 +247,17 @@ namespace SonsVR
                                         .Select(i=>root.GetChild(i).name))}]");
                         }
                     }
-                    return $"{found} '{args[1]}' within {r} m" + sb;
+                    return $"{found} '{args[1]}' within {radius} m" + sb;
                 }
 
                 case "pullhand":
                 {
-                    FakeHand fh = HandArg(1);
+                    FakeHand hand = HandArg(1);
                     Quaternion bodyYaw = Quaternion.Euler(0f, _rig.CenterYaw, 0f);
                     // Hand positions are tracking offsets from the centre, turned by the centre
                     // yaw. This line maps one back to the world, the inverse of the conversion the
                     // other placing commands use.
-                    Vector3 handWorld = _rig.TrackingToWorld(_rig.CenterPosition + bodyYaw * fh.Pos);
+                    Vector3 handWorld = _rig.TrackingToWorld(_rig.CenterPosition + bodyYaw * hand.Pos);
                     // Points horizontally from the hand to the body, because y is zeroed. A
                     // positive distance moves the hand toward the player and a negative one moves
                     // it away. A hand straight above or below the body gives a zero vector, and
@@ -266,7 +266,7 @@ namespace SonsVR
                     awayFromMe.y = 0f;
                     awayFromMe.Normalize();
                     Vector3 target = handWorld + awayFromMe * NumArg(2);
-                    fh.Pos = Quaternion.Inverse(bodyYaw) * (_rig.WorldToTracking(target) - _rig.CenterPosition);
+                    hand.Pos = Quaternion.Inverse(bodyYaw) * (_rig.WorldToTracking(target) - _rig.CenterPosition);
                     return $"hand moved {NumArg(2)} m toward you";
                 }
 
@@ -279,10 +279,10 @@ namespace SonsVR
                     // is switched off around the warp and switched back on afterwards.
                     if (cc != null) cc.enabled = false;
                     player.transform.position = to;
-                    Rigidbody prb = player.GetComponent<Rigidbody>();
+                    Rigidbody rb = player.GetComponent<Rigidbody>();
                     // The Rigidbody gets the same position and zero velocity, so it neither pulls
                     // the player back nor carries old momentum.
-                    if (prb != null) { prb.position = to; prb.velocity = Vector3.zero; }
+                    if (rb != null) { rb.position = to; rb.velocity = Vector3.zero; }
                     if (cc != null) cc.enabled = true;
                     return "teleported to " + to;
                 }
@@ -349,22 +349,22 @@ namespace SonsVR
                 }
 
                 case "foregripdbg":
-                    VRSession.Controller fcs = _vr.GetController(Valve.VR.ETrackedControllerRole.LeftHand);
-                    Vector3 fctrl = _rig.TrackingToWorld(fcs.Position);
-                    Vector3 fb = _rig.BodyPosition;
-                    Quaternion finv = Quaternion.Inverse(_rig.BodyRotation);
+                    VRSession.Controller leftController = _vr.GetController(Valve.VR.ETrackedControllerRole.LeftHand);
+                    Vector3 leftWorld = _rig.TrackingToWorld(leftController.Position);
+                    Vector3 bodyPos = _rig.BodyPosition;
+                    Quaternion toBody = Quaternion.Inverse(_rig.BodyRotation);
                     // All three points are given in the body frame so they compare directly.
-                    return $"target(body)={GunAim.Fmt(finv * (_foregripTarget - fb))} "
-                        + $"ctrl(body)={GunAim.Fmt(finv * (fctrl - fb))} "
-                        + $"foregrip now(body)={GunAim.Fmt(finv * (GunAim.LeftGripPos - fb))} bodyPos={fb} "
+                    return $"target(body)={GunAim.Fmt(toBody * (_foregripTarget - bodyPos))} "
+                        + $"ctrl(body)={GunAim.Fmt(toBody * (leftWorld - bodyPos))} "
+                        + $"foregrip now(body)={GunAim.Fmt(toBody * (GunAim.LeftGripPos - bodyPos))} bodyPos={bodyPos} "
                         + GunAim.HoldInfo;
 
                 case "ingredientobjs":
                 { // visible renderers under the crafting area's ingredient layout
                     var layout = Sons.Crafting.CraftingSystem.Instance?.IngredientLayoutGroups;
                     if (layout == null) return "no crafting system";
-                    var sbA = new System.Text.StringBuilder();
-                    int nA = 0;
+                    var sb = new System.Text.StringBuilder();
+                    int n = 0;
                     foreach (var r in layout.GetComponentsInChildren<Renderer>(false))
                     {
                         if (r == null || !r.enabled) continue;
@@ -377,7 +377,7 @@ namespace SonsVR
                                 || c is Collider || c is Rigidbody))
                             .Select(c => c.GetIl2CppType().Name)
                             .Where(n => n.Length > 0));
-                        string pc = tr.parent == null ? "" : string.Join(" ",
+                        string parentComps = tr.parent == null ? "" : string.Join(" ",
                             tr.parent.GetComponents<Component>()
                             .Where(c => !(c is Transform || c is Renderer
                                 || c is MeshFilter || c is MeshCollider || c is BoxCollider
@@ -385,10 +385,10 @@ namespace SonsVR
                             .Select(c => c.GetIl2CppType().Name)
                             .Where(n => n.Length > 0));
                         // Every visible renderer is counted, but only 12 are listed.
-                        if (nA++ < 12)
-                            sbA.Append($"\n   {tr.name} <- {(tr.parent != null ? tr.parent.name : "-")} {{{comps}}} parent{{{pc}}} inArea={InventoryDrag.InCraftingArea(tr.position, Vector3.up)}");
+                        if (n++ < 12)
+                            sb.Append($"\n   {tr.name} <- {(tr.parent != null ? tr.parent.name : "-")} {{{comps}}} parent{{{parentComps}}} inArea={InventoryDrag.InCraftingArea(tr.position, Vector3.up)}");
                     }
-                    return $"{nA} visible objects on the crafting area" + sbA;
+                    return $"{n} visible objects on the crafting area" + sb;
                 }
 
                 case "reachingredient":
@@ -409,44 +409,44 @@ namespace SonsVR
 
                 case "craftstate":
                 {
-                    var cs = Sons.Crafting.CraftingSystem.Instance;
-                    if (cs == null) return "no crafting system";
-                    var ing = cs.CurrentIngredients;
-                    var sbC = new System.Text.StringBuilder();
-                    int nC = 0;
-                    if (ing != null)
-                        foreach (var e in ing)
+                    var crafting = Sons.Crafting.CraftingSystem.Instance;
+                    if (crafting == null) return "no crafting system";
+                    var ingredients = crafting.CurrentIngredients;
+                    var sb = new System.Text.StringBuilder();
+                    int n = 0;
+                    if (ingredients != null)
+                        foreach (var e in ingredients)
                         {
-                            nC++;
-                            sbC.Append($" [{Describe(e)}]");
+                            n++;
+                            sb.Append($" [{Describe(e)}]");
                         }
                     Vector3? area = InventoryDrag.CraftingAreaCenter();
-                    return $"crafting area at {(area.HasValue ? area.Value.ToString() : "?")}, {nC} ingredient(s){sbC}; "
+                    return $"crafting area at {(area.HasValue ? area.Value.ToString() : "?")}, {n} ingredient(s){sb}; "
                          + $"drag: added={InventoryDrag.Added} removed={InventoryDrag.Removed} grabbed={InventoryDrag.Grabbed} last='{InventoryDrag.Last}'";
                 }
 
                 case "bodyrenderers":
                 { // visible renderers around the player's body
-                    GameObject pl = GameObject.Find("LocalPlayer");
-                    if (pl == null) return "no player";
-                    var sbR = new System.Text.StringBuilder();
-                    int nR = 0;
+                    GameObject player = GameObject.Find("LocalPlayer");
+                    if (player == null) return "no player";
+                    var sb = new System.Text.StringBuilder();
+                    int n = 0;
                     foreach (var r in UnityEngine.Object.FindObjectsOfType<Renderer>())
                     {
                         if (r == null || !r.enabled || !r.gameObject.activeInHierarchy) continue;
                         // Keeps renderers whose bounds centre lies within 1.2 m of a point 1 m
                         // above the player's position.
-                        if (Vector3.Distance(r.bounds.center, pl.transform.position + Vector3.up) > 1.2f) continue;
+                        if (Vector3.Distance(r.bounds.center, player.transform.position + Vector3.up) > 1.2f) continue;
                         // Skips renderers whose bounds diagonal is under 0.3 m.
                         if (r.bounds.size.magnitude < 0.3f) continue;
                         var path = new System.Text.StringBuilder(r.name);
                         var up = r.transform.parent;
                         // Stops adding parent names once the path reaches 160 characters.
                         while (up != null && path.Length < 160) { path.Insert(0, up.name + "/"); up = up.parent; }
-                        if (nR++ < 25)
-                            sbR.Append($"\n   [{r.GetIl2CppType().Name} layer={r.gameObject.layer} size={r.bounds.size.magnitude:0.0}] {path}");
+                        if (n++ < 25)
+                            sb.Append($"\n   [{r.GetIl2CppType().Name} layer={r.gameObject.layer} size={r.bounds.size.magnitude:0.0}] {path}");
                     }
-                    return $"{nR} renderers near the player" + sbR;
+                    return $"{n} renderers near the player" + sb;
                 }
 
                 case "render":
@@ -497,38 +497,38 @@ namespace SonsVR
 
                 case "craftinfo":
                 {
-                    var cs = Sons.Crafting.CraftingSystem.Instance;
+                    var crafting = Sons.Crafting.CraftingSystem.Instance;
                     var cursor = InventoryCursor.Transform;
-                    if (cs == null || cursor == null) return "need inventory open";
+                    if (crafting == null || cursor == null) return "need inventory open";
                     var up = cursor.parent != null ? cursor.parent.up : Vector3.up;
                     Vector3 fwd = Vector3.ProjectOnPlane(_rig.BodyRotation * Vector3.forward, up);
                     // Builds the basis stored in UiBasis. Its origin is the ingredient layout.
                     // Forward is the body's forward flattened onto the inventory plane, and right
                     // is up crossed with that forward. If the body looked straight along up, the
                     // forward would be zero.
-                    UiBasis = (cs.IngredientLayoutGroups.position, fwd.normalized, Vector3.Cross(up, fwd.normalized));
-                    var sbI = new System.Text.StringBuilder($"origin(IngredientLayoutGroups)={UiBasis.origin}");
-                    var layout = cs.IngredientLayoutGroups;
-                    sbI.Append($"\n   {layout.childCount} ingredient slots:");
+                    UiBasis = (crafting.IngredientLayoutGroups.position, fwd.normalized, Vector3.Cross(up, fwd.normalized));
+                    var sb = new System.Text.StringBuilder($"origin(IngredientLayoutGroups)={UiBasis.origin}");
+                    var layout = crafting.IngredientLayoutGroups;
+                    sb.Append($"\n   {layout.childCount} ingredient slots:");
                     // Lists at most 30 slots, and the items below at most 40.
                     for (int i = 0; i < layout.childCount && i < 30; i++)
                     {
                         var tr = layout.GetChild(i);
-                        sbI.Append($" {tr.name}@{_U(tr.position)}");
+                        sb.Append($" {tr.name}@{_U(tr.position)}");
                     }
                     // Candidate objects in the crafting area, by likely names.
-                    foreach (var cand in new[] { "CraftingMat", "Crafting", "Cog", "Gear", "Mat" })
+                    foreach (var candidate in new[] { "CraftingMat", "Crafting", "Cog", "Gear", "Mat" })
                     {
-                        var go = GameObject.Find(cand);
-                        if (go != null) sbI.Append($"\n   object '{cand}' @ {_U(go.transform.position)}");
+                        var go = GameObject.Find(candidate);
+                        if (go != null) sb.Append($"\n   object '{candidate}' @ {_U(go.transform.position)}");
                     }
-                    sbI.Append("\n   items:");
+                    sb.Append("\n   items:");
                     var items = UnityEngine.Object.FindObjectsOfType<Sons.Inventory.InventoryLayoutItem>()
                         .Where(i => i && i.name.Contains("Blueprint")).Take(40);
                     foreach (var it in items)
-                        sbI.Append($" {it.name.Replace("LayoutItem", "")}@{_U(it.transform.position)}");
-                    sbI.Append($"\n   cursor@{_U(cursor.position)}");
-                    return sbI.ToString();
+                        sb.Append($" {it.name.Replace("LayoutItem", "")}@{_U(it.transform.position)}");
+                    sb.Append($"\n   cursor@{_U(cursor.position)}");
+                    return sb.ToString();
                 }
 
                 case "stashcraft":
@@ -537,12 +537,12 @@ namespace SonsVR
 
                 case "cursoritem":
                 {
-                    Transform cur = InventoryCursor.Transform;
-                    if (cur == null) return "no inventory cursor";
+                    Transform cursor = InventoryCursor.Transform;
+                    if (cursor == null) return "no inventory cursor";
                     // Picks the blueprint layout item nearest the cursor.
                     var nearest = UnityEngine.Object.FindObjectsOfType<Sons.Inventory.InventoryLayoutItem>()
                         .Where(l => l && l.name.Contains("Blueprint"))
-                        .Select(l => (l, d: Vector3.Distance(l.transform.position, cur.position)))
+                        .Select(l => (l, d: Vector3.Distance(l.transform.position, cursor.position)))
                         .OrderBy(t => t.d).FirstOrDefault();
                     // On an empty list the default tuple has a null item, which is reported as "no
                     // items". The distance is printed in centimetres.
@@ -566,8 +566,8 @@ namespace SonsVR
                     Sons.Crafting.HeldBookInteraction item = BuildBook.Part(args[1]);
                     if (item == null) return "no active part " + args[1] + " (" + BuildBook.Describe() + ")";
                     // Aim at the collider's centre.
-                    Bounds hb = item.GetComponent<Collider>().bounds;
-                    Vector3 center = hb.center;
+                    Bounds bounds = item.GetComponent<Collider>().bounds;
+                    Vector3 center = bounds.center;
                     // "away": stop 0.15 m short of the centre, toward the camera.
                     if (args.Length > 2)
                         center -= Camera.main.transform.forward * 0.15f;
@@ -676,12 +676,12 @@ namespace SonsVR
 
                 case "spin":
                 {
-                    FakeHand sh = HandArg(1);
-                    sh.Spin = new Vector3(NumArg(2), NumArg(3), NumArg(4));
+                    FakeHand hand = HandArg(1);
+                    hand.Spin = new Vector3(NumArg(2), NumArg(3), NumArg(4));
                     // Uses unscaled time, so the time scale does not stretch the spin. The default
                     // is 0.1 s.
-                    sh.SpinUntil = Time.unscaledTime + NumArg(5, 0.1f);
-                    return "spinning " + sh.Spin;
+                    hand.SpinUntil = Time.unscaledTime + NumArg(5, 0.1f);
+                    return "spinning " + hand.Spin;
                 }
 
                 case "lighterstate":
@@ -724,7 +724,7 @@ namespace SonsVR
                     if (near == null) return "no node";
                     TheForest.Items.Inventory.PlayerInventory inv = TheForest.Utils.LocalPlayer.Inventory;
                     int before = inv.AmountOf(id, true, false);
-                    var pc = Player.Root.GetComponentInChildren<TheForest.Player.Actions.PlayerStructureCraftingAction>(true);
+                    var craftAction = Player.Root.GetComponentInChildren<TheForest.Player.Actions.PlayerStructureCraftingAction>(true);
                     var sys = near.StructureCraftingSystem;
                     // Set before each step so the report names the step that threw: grab, active
                     // or add.
@@ -733,12 +733,12 @@ namespace SonsVR
                     {
                         how = "grab"; near.GrabEnter();
                         how = "active"; sys.SetActiveStructureNode(near);
-                        how = "add"; pc.OnAddIngredientToStructureAction(new UnityEngine.InputSystem.InputAction.CallbackContext());
+                        how = "add"; craftAction.OnAddIngredientToStructureAction(new UnityEngine.InputSystem.InputAction.CallbackContext());
                         how = "ok";
                     }
                     catch (Exception e) { how += " threw " + e.GetType().Name; }
                     return $"addvia: {how}; backpack {before} -> {inv.AmountOf(id, true, false)}; added={near.CountAddedIngredients()} "
-                         + $"active={sys.ActiveStructureNode != null} buildMode={pc.InBuildMode}";
+                         + $"active={sys.ActiveStructureNode != null} buildMode={craftAction.InBuildMode}";
                 }
 
                 case "cancelplace":
@@ -871,17 +871,17 @@ namespace SonsVR
                 {
                     GameObject player = GameObject.Find("LocalPlayer");
                     var sb = new System.Text.StringBuilder();
-                    foreach (var pc in player.GetComponentsInChildren<UnityEngine.Animations.ParentConstraint>(false))
+                    foreach (var constraint in player.GetComponentsInChildren<UnityEngine.Animations.ParentConstraint>(false))
                     {
-                        string path = pc.name;
-                        for (Transform up = pc.transform.parent; up != null && up != player.transform; up = up.parent)
+                        string path = constraint.name;
+                        for (Transform up = constraint.transform.parent; up != null && up != player.transform; up = up.parent)
                             path = up.name + "/" + path;
-                        sb.Append($"\n   {path} active={pc.constraintActive} weight={pc.weight} sources={pc.sourceCount} locked={pc.locked}");
-                        for (int i = 0; i < pc.sourceCount; i++)
+                        sb.Append($"\n   {path} active={constraint.constraintActive} weight={constraint.weight} sources={constraint.sourceCount} locked={constraint.locked}");
+                        for (int i = 0; i < constraint.sourceCount; i++)
                         {
-                            UnityEngine.Animations.ConstraintSource src = pc.GetSource(i);
+                            UnityEngine.Animations.ConstraintSource src = constraint.GetSource(i);
                             sb.Append($"\n      src[{i}] '{(src.sourceTransform != null ? src.sourceTransform.name : "-")}' w={src.weight} "
-                                + $"posOff={pc.GetTranslationOffset(i)} rotOff={pc.GetRotationOffset(i)}");
+                                + $"posOff={constraint.GetTranslationOffset(i)} rotOff={constraint.GetRotationOffset(i)}");
                         }
                     }
                     return sb.ToString();
@@ -936,12 +936,12 @@ namespace SonsVR
                         string label = "";
                         // A TextMeshPro label is preferred, with the legacy UI Text as the
                         // fallback.
-                        var tmp = btn.GetComponentInChildren<TMPro.TMP_Text>();
-                        if (tmp != null) label = tmp.text;
+                        var tmpText = btn.GetComponentInChildren<TMPro.TMP_Text>();
+                        if (tmpText != null) label = tmpText.text;
                         else
                         {
-                            var txt = btn.GetComponentInChildren<UnityEngine.UI.Text>();
-                            if (txt != null) label = txt.text;
+                            var uiText = btn.GetComponentInChildren<UnityEngine.UI.Text>();
+                            if (uiText != null) label = uiText.text;
                         }
                         if (label.Trim().ToLowerInvariant() != want) continue;
                         btn.onClick.Invoke();
@@ -962,8 +962,8 @@ namespace SonsVR
                         try { clickable = mb.TryCast<UnityEngine.EventSystems.IPointerClickHandler>() != null; } catch { }
                         if (!clickable) continue;
                         string label = "";
-                        var tmp = mb.GetComponentInChildren<TMPro.TMP_Text>();
-                        if (tmp != null) label = tmp.text;
+                        var tmpText = mb.GetComponentInChildren<TMPro.TMP_Text>();
+                        if (tmpText != null) label = tmpText.text;
                         if (n++ < 40)
                             sb.Append($"\n   [{mb.GetIl2CppType().Name}] '{mb.name}' label='{label.Trim()}'");
                     }
@@ -979,8 +979,8 @@ namespace SonsVR
                         UnityEngine.EventSystems.IPointerClickHandler handler = null;
                         try { handler = mb.TryCast<UnityEngine.EventSystems.IPointerClickHandler>(); } catch { }
                         if (handler == null) continue;
-                        var tmp = mb.GetComponentInChildren<TMPro.TMP_Text>();
-                        string label = tmp != null ? tmp.text.Trim().ToLowerInvariant() : "";
+                        var tmpText = mb.GetComponentInChildren<TMPro.TMP_Text>();
+                        string label = tmpText != null ? tmpText.text.Trim().ToLowerInvariant() : "";
                         // Matches on the exact trimmed label or on the object name containing the
                         // text.
                         if (label != want && !mb.name.ToLowerInvariant().Contains(want)) continue;
@@ -1003,17 +1003,17 @@ namespace SonsVR
 
                 case "eat":
                 {
-                    string vit = "";
+                    string vitals = "";
                     try
                     {
                         Vitals v = TheForest.Utils.LocalPlayer.Vitals;
-                        vit = $" food={v.GetFullnessFactor():0.000} water={v.GetHydrationFactor():0.000}";
+                        vitals = $" food={v.GetFullnessFactor():0.000} water={v.GetHydrationFactor():0.000}";
                     }
                     catch { }
                     int owned = 0;
                     // The same default id feeds the count and the report, so the two match.
                     try { owned = TheForest.Utils.LocalPlayer.Inventory.AmountOf((int)NumArg(1, 441f), true, false); } catch { }
-                    return Eating.Describe() + vit + $" owned({(int)NumArg(1, 441f)})={owned}";
+                    return Eating.Describe() + vitals + $" owned({(int)NumArg(1, 441f)})={owned}";
                 }
 
                 case "waternode":
@@ -1073,14 +1073,14 @@ namespace SonsVR
                     }
                     catch { }
                     Sons.Weapon.RangedWeaponController held = GunAim.Held;
-                    string ws = "";
+                    string weaponState = "";
                     try
                     {
-                        if (held != null) ws = $" attackState={held._attackState} inAttack={held.IsInAttackState()} blockFiring={held._blockFiring}";
+                        if (held != null) weaponState = $" attackState={held._attackState} inAttack={held.IsInAttackState()} blockFiring={held._blockFiring}";
                     }
                     catch { }
                     return Throwing.Describe()
-                        + $" rocks={rocks} grenades={grenades} molotovs={molotovs} shots={GunAim.Shots} throwsSeen={GunAim.GameThrows}{ws} fling='{WorldGrab.LastFlung}' | {GunAim.LastThrow}";
+                        + $" rocks={rocks} grenades={grenades} molotovs={molotovs} shots={GunAim.Shots} throwsSeen={GunAim.GameThrows}{weaponState} fling='{WorldGrab.LastFlung}' | {GunAim.LastThrow}";
                 }
 
                 case "gps":
@@ -1096,8 +1096,8 @@ namespace SonsVR
                     return "hud: " + WristHud.Last + " visible=" + WristHud.WatchVisible;
 
                 case "fistl":
-                    Quaternion calL0 = SonsVRMod._hands != null ? SonsVRMod._hands.CalibrationRight : Quaternion.identity;
-                    _left.Rot = Quaternion.Euler(NumArg(1), NumArg(2), NumArg(3)) * Quaternion.Inverse(calL0);
+                    Quaternion calibration = SonsVRMod._hands != null ? SonsVRMod._hands.CalibrationRight : Quaternion.identity;
+                    _left.Rot = Quaternion.Euler(NumArg(1), NumArg(2), NumArg(3)) * Quaternion.Inverse(calibration);
                     return "ok";
 
                 case "fist":
@@ -1123,11 +1123,11 @@ namespace SonsVR
                 {
                     GameObject player = GameObject.Find("LocalPlayer");
                     if (player == null) return "no player";
-                    var tr = UnityEngine.Object.FindObjectsOfType<Sons.Gameplay.TreeCutting.TreeCutManager>()
+                    var tree = UnityEngine.Object.FindObjectsOfType<Sons.Gameplay.TreeCutting.TreeCutManager>()
                         .Where(t => t != null && t.isActiveAndEnabled)
                         .OrderBy(t => Vector3.Distance(t.transform.position, player.transform.position)).FirstOrDefault();
-                    if (tr == null) return "no cut tree nearby";
-                    Transform root = tr.transform.root;
+                    if (tree == null) return "no cut tree nearby";
+                    Transform root = tree.transform.root;
                     int barkTotal = 0, barkAlive = 0, woodTotal = 0, woodAlive = 0;
                     foreach (var r in root.GetComponentsInChildren<Renderer>(true))
                     {
@@ -1139,26 +1139,26 @@ namespace SonsVR
                         { woodTotal++; if (r.gameObject.activeInHierarchy && r.enabled) woodAlive++; }
                     }
                     bool hit = false;
-                    try { hit = tr.HasBeenHit(); } catch { }
+                    try { hit = tree.HasBeenHit(); } catch { }
                     string broken = "?";
-                    try { broken = tr._broken.ToString(); } catch { }
+                    try { broken = tree._broken.ToString(); } catch { }
                     Transform tip = root.Find("Top");
                     // Tilt is the angle between the Top transform's up and world up.
                     string lean = tip != null ? $"topY={tip.position.y:0.00} topTilt={Vector3.Angle(tip.up, Vector3.up):0}deg" : "top=gone";
-                    return $"tree '{root.name}' dist={Vector3.Distance(tr.transform.position, player.transform.position):0.0} hasBeenHit={hit} broken={broken} {lean} "
+                    return $"tree '{root.name}' dist={Vector3.Distance(tree.transform.position, player.transform.position):0.0} hasBeenHit={hit} broken={broken} {lean} "
                          + $"bark {barkAlive}/{barkTotal} intact, wood chunks {woodAlive}/{woodTotal} intact";
                 }
 
                 case "idamage":
                 {
                     GameObject player = GameObject.Find("LocalPlayer");
-                    var tr = UnityEngine.Object.FindObjectsOfType<Sons.Gameplay.TreeCutting.TreeCutManager>()
+                    var tree = UnityEngine.Object.FindObjectsOfType<Sons.Gameplay.TreeCutting.TreeCutManager>()
                         .Where(t => t != null && t.isActiveAndEnabled)
                         .OrderBy(t => Vector3.Distance(t.transform.position, player.transform.position)).FirstOrDefault();
-                    if (tr == null) return "no cut tree nearby";
+                    if (tree == null) return "no cut tree nearby";
                     var sb = new System.Text.StringBuilder();
                     int n = 0;
-                    foreach (var comp in tr.transform.root.GetComponentsInChildren<Component>(true))
+                    foreach (var comp in tree.transform.root.GetComponentsInChildren<Component>(true))
                     {
                         if (comp == null) continue;
                         bool isDamage = false;
@@ -1169,7 +1169,7 @@ namespace SonsVR
                         if (n++ < 25) sb.Append($"\n   {comp.gameObject.name}: {comp.GetIl2CppType().Name} tag={comp.gameObject.tag} layer={comp.gameObject.layer} active={comp.gameObject.activeInHierarchy} "
                             + $"collider={(col != null ? col.GetIl2CppType().Name + (col.isTrigger ? "(trigger)" : "") + (col.enabled ? "" : "(off)") : "none")}");
                     }
-                    return $"{n} IDamage components on '{tr.transform.root.name}'" + sb;
+                    return $"{n} IDamage components on '{tree.transform.root.name}'" + sb;
                 }
 
                 case "fake":
@@ -1202,27 +1202,27 @@ namespace SonsVR
                     return "eye camera depth " + NumArg(1);
                 case "canvases":
                 { // world-space canvases near the body
-                    var cbp = new System.Text.StringBuilder();
+                    var sb = new System.Text.StringBuilder();
                     foreach (var c in UnityEngine.Object.FindObjectsOfType<Canvas>())
                     {
                         if (c == null || c.renderMode != RenderMode.WorldSpace) continue;
                         if (Vector3.Distance(c.transform.position, _rig.BodyPosition) > 3f) continue;
-                        cbp.Append($"\n   '{c.transform.parent?.name}/{c.name}' on={c.enabled} layer={c.gameObject.layer} " +
+                        sb.Append($"\n   '{c.transform.parent?.name}/{c.name}' on={c.enabled} layer={c.gameObject.layer} " +
                             $"order={c.sortingOrder} cam={(c.worldCamera != null ? c.worldCamera.name : "-")} scale={c.transform.lossyScale.x:0.0000}");
                     }
-                    return cbp.ToString();
+                    return sb.ToString();
                 }
                 case "custompasses":
                 {
-                    var cbp = new System.Text.StringBuilder();
+                    var sb = new System.Text.StringBuilder();
                     foreach (var v in UnityEngine.Object.FindObjectsOfType<UnityEngine.Rendering.HighDefinition.CustomPassVolume>(true))
                     {
                         if (v == null) continue;
-                        cbp.Append($"\n   '{v.name}' active={v.isActiveAndEnabled} global={v.isGlobal} inject={v.injectionPoint} target={(v.targetCamera != null ? v.targetCamera.name : "-")} passes=[");
-                        foreach (var p in v.customPasses) cbp.Append(p == null ? "null," : $"{p.GetIl2CppType().Name}:{p.name},");
-                        cbp.Append("]");
+                        sb.Append($"\n   '{v.name}' active={v.isActiveAndEnabled} global={v.isGlobal} inject={v.injectionPoint} target={(v.targetCamera != null ? v.targetCamera.name : "-")} passes=[");
+                        foreach (var p in v.customPasses) sb.Append(p == null ? "null," : $"{p.GetIl2CppType().Name}:{p.name},");
+                        sb.Append("]");
                     }
-                    return cbp.ToString();
+                    return sb.ToString();
                 }
                 case "gpslayers":
                 {
@@ -1349,14 +1349,14 @@ namespace SonsVR
 
                 case "aimitem":
                 {
-                    int item = (int)NumArg(2);
-                    if (item < 0 || item >= _items.Count || _items[item] == null)
+                    int index = (int)NumArg(2);
+                    if (index < 0 || index >= _items.Count || _items[index] == null)
                         return "ERROR no such item (run listitems)";
                     // Unity screen points start at the bottom left.
-                    Vector3 screen = _rig.GameCamera.WorldToScreenPoint(_items[item].transform.position);
+                    Vector3 screen = _rig.GameCamera.WorldToScreenPoint(_items[index].transform.position);
                     // AimAtScreen takes y from the top, so y is flipped. On a 1080-pixel screen, a
                     // point at y 1000 becomes 80.
-                    return AimAtScreen(HandArg(1), screen.x, Screen.height - screen.y) + " (item " + _items[item].name + ")";
+                    return AimAtScreen(HandArg(1), screen.x, Screen.height - screen.y) + " (item " + _items[index].name + ")";
                 }
 
                 case "press":
@@ -1451,20 +1451,20 @@ namespace SonsVR
                 {
                     GameObject player = GameObject.Find("LocalPlayer");
                     if (player == null) return "no player";
-                    float r = NumArg(1, 80f);
+                    float radius = NumArg(1, 80f);
                     // Rebuilt on every call. The printed indexes are the ones tocreature and
                     // health take.
                     _actors.Clear();
                     var found = UnityEngine.Object.FindObjectsOfType<Sons.Ai.Vail.VailActor>().Where(a => a != null)
                         .Select(a => (a, d: Vector3.Distance(a.transform.position, player.transform.position)))
-                        .Where(t => t.d <= r).OrderBy(t => t.d).Take(15).ToList();
+                        .Where(t => t.d <= radius).OrderBy(t => t.d).Take(15).ToList();
                     var sb = new System.Text.StringBuilder();
                     foreach (var (a, d) in found)
                     {
                         sb.Append($"\n   [{_actors.Count}] {Try(() => a.name)} ({Try(() => a.ActorName)}) dist={d:0.0} dead={Try(() => a.IsDead)} health={Health(a)}");
                         _actors.Add(a);
                     }
-                    return $"{_actors.Count} creatures within {r}m" + sb;
+                    return $"{_actors.Count} creatures within {radius}m" + sb;
                 }
 
                 case "tocreature":
@@ -1480,8 +1480,8 @@ namespace SonsVR
                     Vector3 spot = target - away * NumArg(2, 1.2f);
                     // Onto the ground, not into it.
                     if (Physics.Raycast(spot + Vector3.up * 5f, Vector3.down,
-                            out RaycastHit gh, 20f, -1, QueryTriggerInteraction.Ignore))
-                        spot.y = gh.point.y + 0.1f;
+                            out RaycastHit ground, 20f, -1, QueryTriggerInteraction.Ignore))
+                        spot.y = ground.point.y + 0.1f;
                     // Warp the whole hierarchy: root and Rigidbody.
                     var rb = player.GetComponent<Rigidbody>();
                     // The Rigidbody is moved and stopped before the transform is set, so physics
@@ -1506,23 +1506,23 @@ namespace SonsVR
                     return NativeDump.DumpFunction(Dir, args[1], args[2], (int)NumArg(3, 4096f));
                 case "inittree":
                 {
-                    weaponInfo w2 = UnityEngine.Object.FindObjectsOfType<weaponInfo>().FirstOrDefault(x => x);
-                    GameObject pl = GameObject.Find("LocalPlayer");
-                    Collider pc = pl?.GetComponent<Collider>();
-                    if (w2 == null || pc == null) return "need a held weapon";
-                    w2.CheckTreeImpact(pc);
+                    weaponInfo weapon = UnityEngine.Object.FindObjectsOfType<weaponInfo>().FirstOrDefault(x => x);
+                    GameObject player = GameObject.Find("LocalPlayer");
+                    Collider playerCollider = player?.GetComponent<Collider>();
+                    if (weapon == null || playerCollider == null) return "need a held weapon";
+                    weapon.CheckTreeImpact(playerCollider);
                     return "CheckTreeImpact ran once";
                 }
                 case "raw":
                 {
-                    var sbw = new System.Text.StringBuilder();
+                    var sb = new System.Text.StringBuilder();
                     for (int i = 1; i < args.Length; i++)
                     {
-                        long a = System.Runtime.InteropServices.Marshal.ReadInt64(
+                        long value = System.Runtime.InteropServices.Marshal.ReadInt64(
                             new IntPtr(Convert.ToInt64(args[i], 16)));
-                        sbw.Append($"\n   {args[i]} = {a:X}");
+                        sb.Append($"\n   {args[i]} = {value:X}");
                     }
-                    return "raw" + sbw;
+                    return "raw" + sb;
                 }
                 case "slot":
                     return NativeDump.Slot(args[1], args[2]);
@@ -1595,13 +1595,13 @@ namespace SonsVR
                     return Pick(NumArg(1), NumArg(2));
 
                 case "invcursor":
-                    Transform sel = InventoryCursor.Transform;
-                    if (sel == null) return "no inventory cursor";
-                    Vector3 ss = _rig.GameCamera.WorldToScreenPoint(sel.position);
-                    return $"cursor '{sel.name}' world={sel.position} local={sel.localPosition} "
-                        + $"screen=({ss.x:0},{Screen.height - ss.y:0}) "
-                        + $"rect={(sel.TryCast<RectTransform>() != null)} "
-                        + $"parent={(sel.parent != null ? sel.parent.name : "-")} hovered={InventoryCursor.Hovered()}";
+                    Transform invCursor = InventoryCursor.Transform;
+                    if (invCursor == null) return "no inventory cursor";
+                    Vector3 cursorScreen = _rig.GameCamera.WorldToScreenPoint(invCursor.position);
+                    return $"cursor '{invCursor.name}' world={invCursor.position} local={invCursor.localPosition} "
+                        + $"screen=({cursorScreen.x:0},{Screen.height - cursorScreen.y:0}) "
+                        + $"rect={(invCursor.TryCast<RectTransform>() != null)} "
+                        + $"parent={(invCursor.parent != null ? invCursor.parent.name : "-")} hovered={InventoryCursor.Hovered()}";
                 case "setcursor":
                     return InventoryCursor.MoveToScreen(_rig.GameCamera, NumArg(1), Screen.height - NumArg(2));
 
