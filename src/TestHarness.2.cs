@@ -180,9 +180,9 @@ namespace SonsVR
                         // Prompts under a PickUp are skipped, so only non-item prompts remain.
                         if (el == null || el.GetComponentInParent<Sons.Gameplay.PickUp>() != null) continue;
                         Transform t = el.transform;
-                        string path = t.name; Transform up = t.parent; int hops = 0;
+                        string path = t.name; Transform ancestor = t.parent; int hops = 0;
                         // Adds at most four ancestor names in front of the prompt's own name.
-                        while (hops++ < 4 && up != null) { path = up.name + "/" + path; up = up.parent; }
+                        while (hops++ < 4 && ancestor != null) { path = ancestor.name + "/" + path; ancestor = ancestor.parent; }
                         near.Add((Vector3.Distance(t.position, body), $"{path} active={el.gameObject.activeInHierarchy}", t.position));
                     }
                     var sb = new System.Text.StringBuilder($"{near.Count} non-item prompts loaded");
@@ -253,20 +253,20 @@ namespace SonsVR
                 case "pullhand":
                 {
                     FakeHand hand = HandArg(1);
-                    Quaternion bodyYaw = Quaternion.Euler(0f, _rig.CenterYaw, 0f);
+                    Quaternion centerYaw = Quaternion.Euler(0f, _rig.CenterYaw, 0f);
                     // Hand positions are tracking offsets from the centre, turned by the centre
                     // yaw. This line maps one back to the world, the inverse of the conversion the
                     // other placing commands use.
-                    Vector3 handWorld = _rig.TrackingToWorld(_rig.CenterPosition + bodyYaw * hand.Pos);
+                    Vector3 handWorld = _rig.TrackingToWorld(_rig.CenterPosition + centerYaw * hand.Pos);
                     // Points horizontally from the hand to the body, because y is zeroed. A
                     // positive distance moves the hand toward the player and a negative one moves
                     // it away. A hand straight above or below the body gives a zero vector, and
                     // the hand then stays put.
-                    Vector3 awayFromMe = _rig.BodyPosition - handWorld;
-                    awayFromMe.y = 0f;
-                    awayFromMe.Normalize();
-                    Vector3 target = handWorld + awayFromMe * NumArg(2);
-                    hand.Pos = Quaternion.Inverse(bodyYaw) * (_rig.WorldToTracking(target) - _rig.CenterPosition);
+                    Vector3 towardBody = _rig.BodyPosition - handWorld;
+                    towardBody.y = 0f;
+                    towardBody.Normalize();
+                    Vector3 target = handWorld + towardBody * NumArg(2);
+                    hand.Pos = Quaternion.Inverse(centerYaw) * (_rig.WorldToTracking(target) - _rig.CenterPosition);
                     return $"hand moved {NumArg(2)} m toward you";
                 }
 
@@ -440,9 +440,9 @@ namespace SonsVR
                         // Skips renderers whose bounds diagonal is under 0.3 m.
                         if (r.bounds.size.magnitude < 0.3f) continue;
                         var path = new System.Text.StringBuilder(r.name);
-                        var up = r.transform.parent;
+                        var ancestor = r.transform.parent;
                         // Stops adding parent names once the path reaches 160 characters.
-                        while (up != null && path.Length < 160) { path.Insert(0, up.name + "/"); up = up.parent; }
+                        while (ancestor != null && path.Length < 160) { path.Insert(0, ancestor.name + "/"); ancestor = ancestor.parent; }
                         if (n++ < 25)
                             sb.Append($"\n   [{r.GetIl2CppType().Name} layer={r.gameObject.layer} size={r.bounds.size.magnitude:0.0}] {path}");
                     }
@@ -563,10 +563,10 @@ namespace SonsVR
 
                 case "booktouch":
                 {
-                    Sons.Crafting.HeldBookInteraction item = BuildBook.Part(args[1]);
-                    if (item == null) return "no active part " + args[1] + " (" + BuildBook.Describe() + ")";
+                    Sons.Crafting.HeldBookInteraction part = BuildBook.Part(args[1]);
+                    if (part == null) return "no active part " + args[1] + " (" + BuildBook.Describe() + ")";
                     // Aim at the collider's centre.
-                    Bounds bounds = item.GetComponent<Collider>().bounds;
+                    Bounds bounds = part.GetComponent<Collider>().bounds;
                     Vector3 center = bounds.center;
                     // "away": stop 0.15 m short of the centre, toward the camera.
                     if (args.Length > 2)
@@ -593,10 +593,10 @@ namespace SonsVR
                     if (book == null) return "no book out";
                     var sb = new System.Text.StringBuilder();
                     string path = book.name;
-                    Transform up = book.transform.parent;
+                    Transform ancestor = book.transform.parent;
                     // Adds at most eight ancestor names.
-                    for (int hops = 0; up != null && hops < 8; hops++, up = up.parent)
-                        path = up.name + "/" + path;
+                    for (int hops = 0; ancestor != null && hops < 8; hops++, ancestor = ancestor.parent)
+                        path = ancestor.name + "/" + path;
                     Transform cam = Camera.main.transform;
                     // Positions are in the main camera's local frame so they read the same
                     // wherever the player stands.
@@ -874,8 +874,8 @@ namespace SonsVR
                     foreach (var constraint in player.GetComponentsInChildren<UnityEngine.Animations.ParentConstraint>(false))
                     {
                         string path = constraint.name;
-                        for (Transform up = constraint.transform.parent; up != null && up != player.transform; up = up.parent)
-                            path = up.name + "/" + path;
+                        for (Transform ancestor = constraint.transform.parent; ancestor != null && ancestor != player.transform; ancestor = ancestor.parent)
+                            path = ancestor.name + "/" + path;
                         sb.Append($"\n   {path} active={constraint.constraintActive} weight={constraint.weight} sources={constraint.sourceCount} locked={constraint.locked}");
                         for (int i = 0; i < constraint.sourceCount; i++)
                         {
@@ -1434,8 +1434,8 @@ namespace SonsVR
                         {
                             Transform t = _trees[index].transform;
                             var chain = new System.Text.StringBuilder();
-                            for (Transform up = t; up != null; up = up.parent)
-                                chain.Append(up.name).Append(" <- ");
+                            for (Transform ancestor = t; ancestor != null; ancestor = ancestor.parent)
+                                chain.Append(ancestor.name).Append(" <- ");
                             root = (t.parent != null ? t.parent : t).gameObject;
                             args[1] = chain.ToString();
                         }
