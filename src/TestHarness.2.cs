@@ -452,7 +452,6 @@ namespace SonsVR
                 case "render":
                 { // switch the renderers on the player's objects with a given name on or off
                     var player = GameObject.Find("LocalPlayer");
-                    var sbB = new System.Text.StringBuilder();
                     int n = 0;
                     // Searches inactive children too. Any word other than "on" disables the
                     // renderers.
