@@ -156,7 +156,7 @@ internal static class WorldGrab
 
     /// <summary>Snapshot of rigidbodies near the player before a throw. The thrown item is
     /// the nearest one NOT in this snapshot.</summary>
-    static readonly HashSet<System.IntPtr> _beforeThrow = new();
+    static readonly HashSet<IntPtr> _beforeThrow = new();
     public static string LastFlung = "";
 
     /// <summary>Start a throw: record what exists around the player NOW, so the next
@@ -506,8 +506,7 @@ internal static class WorldGrab
         // Releasing over the shoulder means "into the backpack".
         if (!grip)
         {
-            bool into = OverShoulder(c);
-            Release(h, into, h.Vel);
+            Release(h, OverShoulder(c), h.Vel);
         }
     }
 
@@ -526,7 +525,7 @@ internal static class WorldGrab
         {
             try
             {
-                var inv = TheForest.Utils.LocalPlayer.Inventory;
+                var inv = LocalPlayer.Inventory;
                 // A failed inventory lookup is treated as an empty hand.
                 if (inv != null && inv.RightHandItem != null) return false;
             }
@@ -535,8 +534,7 @@ internal static class WorldGrab
         }
 
         // The left hand cannot grab while it supports a weapon or is near its foregrip.
-        bool leftUnaffected = !GunAim.Supporting && !GunAim.NearForegrip;
-        if (!leftUnaffected) return false;
+        if (GunAim.Supporting || GunAim.NearForegrip) return false;
 
         // Nor while it is busy with a manual reload.
         return !ManualReload.LeftBusy;
@@ -770,9 +768,9 @@ internal static class WorldGrab
 
             step = "overlap";
             var hits = Physics.OverlapSphere(pos, Reach, ~0, QueryTriggerInteraction.Collide);
-            int hn = hits == null ? 0 : hits.Length;
-            sb.Append($" hits={hn}:");
-            for (int k = 0; k < hn && k < 6; k++)
+            int hitCount = hits == null ? 0 : hits.Length;
+            sb.Append($" hits={hitCount}:");
+            for (int k = 0; k < hitCount && k < 6; k++)
             {
                 step = "hit " + k;
                 var hit = hits[k];
@@ -784,8 +782,8 @@ internal static class WorldGrab
             step = "canGrab";
             sb.Append($" canGrab={CanGrab(h, c)}");
             step = "nearest";
-            var n = Nearest(pos);
-            sb.Append($" nearest={(n != null ? n.name : "-")}");
+            var nearest = Nearest(pos);
+            sb.Append($" nearest={(nearest != null ? nearest.name : "-")}");
         }
         catch (Exception e) { sb.Append($" FAILED at {step}: {e.GetType().Name} {e.Message}"); }
         return "probe " + (left ? "L" : "R") + ": " + sb;
