@@ -270,7 +270,7 @@ internal static class WorldGrab
         {
             var ctl = HeldCtl;
             if (ctl == null) return;
-            bool toss = vel.magnitude > 2f;
+            bool toss = vel.magnitude > Settings.ThrowSpeed;
             Vector3 between = _rig.TrackingToWorld((left.Position + right.Position) * 0.5f);
             // Only a gentle release can fill a blueprint; a toss (over 2 m/s) always goes to
             // PutDown.
@@ -288,7 +288,7 @@ internal static class WorldGrab
                 // The thrown item gets 1.5 times the hands' averaged speed, so hands moving at 3
                 // m/s throw at 4.5 m/s. It has only a 1 s window to appear, against 3 s in
                 // ThrowNext.
-                _throwVel = vel * 1.5f;
+                _throwVel = vel * Settings.HeavyThrowBoost;
                 _throwId = id;
                 _throwUntil = Time.unscaledTime + 1f;
                 LastEvent = "throwing item " + id;
@@ -511,9 +511,9 @@ internal static class WorldGrab
     }
 
     /// <summary>Where to look for something to grab: a sphere of this radius at the palm.</summary>
-    const float Reach = 0.15f;
+    const float Reach = Settings.GrabReach;
     /// <summary>How far the hand must move with grip held to trigger a prompt.</summary>
-    const float PullTrigger = 0.08f;
+    const float PullTrigger = Settings.PullDistance;
 
     static bool CanGrab(Hand h, VRSession.Controller c)
     {
@@ -589,7 +589,7 @@ internal static class WorldGrab
     static string NearestInteraction(Vector3 pos)
     {
         string best = null;
-        float bestDist = 0.35f;
+        float bestDist = Settings.InteractReach;
         try
         {
             var prompts = LinkUiElement.LinkUiElements;
@@ -741,7 +741,7 @@ internal static class WorldGrab
         Vector3 local = Quaternion.Euler(0f, -_rig.CenterYaw, 0f) * (c.Position - _vr.HeadPosition);
         // Behind the head and no more than 35 cm below it. A hand 0.1 m behind and 0.2 m below
         // counts.
-        return local.z < 0f && local.y > -0.35f;
+        return local.z < Settings.BackpackBehind && local.y > Settings.BackpackBelow;
     }
 
     static string Name(PickUp p)
