@@ -30,10 +30,10 @@ internal static class MeleeHooks
             if (onTrigger != null) harmony.Patch(onTrigger, postfix: new HarmonyMethod(typeof(MeleeHooks), nameof(OnTriggerEnterPostfix)));
             if (doImpact != null) harmony.Patch(doImpact, postfix: new HarmonyMethod(typeof(MeleeHooks), nameof(DoImpactPostfix)));
             // Scales the weapon's frame velocity while a physical swing is live.
-            var updVel = AccessTools.Method(typeof(weaponInfo), "UpdateVelocity");
-            if (updVel != null) harmony.Patch(updVel, prefix: new HarmonyMethod(typeof(MeleeHooks), nameof(UpdateVelocityPrefix)));
-            var cti = AccessTools.Method(typeof(weaponInfo), "CheckTreeImpact");
-            if (cti != null) harmony.Patch(cti, postfix: new HarmonyMethod(typeof(MeleeHooks), nameof(TreeCheckPostfix)));
+            var updateVelocity = AccessTools.Method(typeof(weaponInfo), "UpdateVelocity");
+            if (updateVelocity != null) harmony.Patch(updateVelocity, prefix: new HarmonyMethod(typeof(MeleeHooks), nameof(UpdateVelocityPrefix)));
+            var treeCheck = AccessTools.Method(typeof(weaponInfo), "CheckTreeImpact");
+            if (treeCheck != null) harmony.Patch(treeCheck, postfix: new HarmonyMethod(typeof(MeleeHooks), nameof(TreeCheckPostfix)));
             VRLog.Msg($"Melee hooks installed (trigger={onTrigger != null}, impact={doImpact != null}).");
         }
         catch (System.Exception e)
