@@ -37,8 +37,8 @@ namespace SonsVR
             {
                 var c = Controller;
                 // Errors come back as "? message" rather than as an exception.
-                var l = c != null ? c._currentlySnappedLayoutItem : null;
-                return l != null ? l.name : "-";
+                var item = c != null ? c._currentlySnappedLayoutItem : null;
+                return item != null ? item.name : "-";
             }
             catch (Exception e) { return "? " + e.Message; }
         }
