@@ -57,17 +57,17 @@ internal static partial class TestHarness
     private static string State()
     {
         var sb = new StringBuilder();
-        bool inv = false;
+        bool inInventory = false;
         // The player may not exist yet; the report still returns with inventory=false.
-        try { inv = LocalPlayer.IsInInventory; } catch { }
+        try { inInventory = LocalPlayer.IsInInventory; } catch { }
         var cam = _rig.GameCamera;
-        sb.Append($"inventory={inv} camera={(cam != null ? cam.name : "none")} cursorVisible={Cursor.visible} lock={Cursor.lockState} ");
+        sb.Append($"inventory={inInventory} camera={(cam != null ? cam.name : "none")} cursorVisible={Cursor.visible} lock={Cursor.lockState} ");
         sb.Append($"focused={Application.isFocused} headValid={_vr.HeadValid} fake={FakeActive} vr={_rig.Enabled} ");
         try
         {
-            var inv2 = LocalPlayer.Inventory;
-            if (inv2 != null)
-                sb.Append($"rightHand={Describe(inv2.RightHandItem)} leftHand={Describe(inv2.LeftHandItem)} ");
+            var inventory = LocalPlayer.Inventory;
+            if (inventory != null)
+                sb.Append($"rightHand={Describe(inventory.RightHandItem)} leftHand={Describe(inventory.LeftHandItem)} ");
         }
         catch (Exception e) { sb.Append($"hands=? ({e.Message}) "); }
         try
@@ -231,9 +231,9 @@ internal static partial class TestHarness
         if (rb != null) { rb.position = next; rb.velocity = Vector3.zero; }
     }
 
-    private static string Bench(string[] a)
+    private static string Bench(string[] args)
     {
-        if (a.Length > 1 && a[1] == "start")
+        if (args.Length > 1 && args[1] == "start")
         {
             _frameMs.Clear();
             _presentWaitMs = _gpuMs = _cpuRenderMs = _cpuMainMs = 0; _timingFrames = 0;
@@ -245,25 +245,25 @@ internal static partial class TestHarness
         }
         // Any argument other than "start" stops sampling and is used as the report label.
         _benchOn = false;
-        string label = a.Length > 1 ? a[1] : "bench";
+        string label = args.Length > 1 ? args[1] : "bench";
         // Two frames are needed because the first one is dropped below.
         if (_frameMs.Count < 2) return $"{label}: no frames";
-        var s = _frameMs.Skip(1).OrderBy(x => x).ToList(); // drop the first frame (scene churn)
+        var sorted = _frameMs.Skip(1).OrderBy(x => x).ToList(); // drop the first frame (scene churn)
         // Percentile by truncated rank: with 101 sorted frames, p95 reads index (int)(0.95 * 100)
         // = 95.
-        float P(float q) => s[Mathf.Clamp((int)(q * (s.Count - 1)), 0, s.Count - 1)];
-        float avg = s.Sum() / s.Count;
+        float P(float q) => sorted[Mathf.Clamp((int)(q * (sorted.Count - 1)), 0, sorted.Count - 1)];
+        float avg = sorted.Sum() / sorted.Count;
         // Thresholds sit just above 1000/90 = 11.1 ms and 1000/45 = 22.2 ms.
-        int over90 = s.Count(x => x > 11.3f); // missed a 90 Hz display
-        int over45 = s.Count(x => x > 22.4f); // missed 45 Hz reprojection: hard juddering
+        int over90 = sorted.Count(x => x > 11.3f); // missed a 90 Hz display
+        int over45 = sorted.Count(x => x > 22.4f); // missed 45 Hz reprojection: hard juddering
         // The slowest 1%, at least one frame: 500 frames give the 5 slowest, and "1% low" is 1000
         // over their mean.
-        int top1 = Mathf.Max(1, s.Count / 100);
-        float lows = 1000f / s.Skip(s.Count - top1).Average();
+        int top1 = Mathf.Max(1, sorted.Count / 100);
+        float lows = 1000f / sorted.Skip(sorted.Count - top1).Average();
         var sb = new StringBuilder();
-        sb.Append($"{label}: {1000f / avg:0.0} fps avg, 1% low {lows:0.0} fps | frame ms p50 {P(.5f):0.0} p95 {P(.95f):0.0} p99 {P(.99f):0.0} max {s[^1]:0.0}");
-        sb.Append($" | missed 90Hz {100f * over90 / s.Count:0}% 45Hz {100f * over45 / s.Count:0}%");
-        sb.Append($" | {s.Count} frames, mod {SonsVRMod.ModMs / Mathf.Max(1, SonsVRMod.ModFrames):0.00} ms (worst {SonsVRMod.WorstModMs:0.0}), render-thread wait {SonsVRMod.SyncWaitMs / Mathf.Max(1, SonsVRMod.ModFrames):0.0} ms");
+        sb.Append($"{label}: {1000f / avg:0.0} fps avg, 1% low {lows:0.0} fps | frame ms p50 {P(.5f):0.0} p95 {P(.95f):0.0} p99 {P(.99f):0.0} max {sorted[^1]:0.0}");
+        sb.Append($" | missed 90Hz {100f * over90 / sorted.Count:0}% 45Hz {100f * over45 / sorted.Count:0}%");
+        sb.Append($" | {sorted.Count} frames, mod {SonsVRMod.ModMs / Mathf.Max(1, SonsVRMod.ModFrames):0.00} ms (worst {SonsVRMod.WorstModMs:0.0}), render-thread wait {SonsVRMod.SyncWaitMs / Mathf.Max(1, SonsVRMod.ModFrames):0.0} ms");
         if (_timingFrames > 0)
             sb.Append($" | cpu main {_cpuMainMs / _timingFrames:0.0} (waiting {_presentWaitMs / _timingFrames:0.0}) render {_cpuRenderMs / _timingFrames:0.0} gpu {_gpuMs / _timingFrames:0.0} ms");
         sb.Append($" | eyes {_vr.EyeWidth}x{_vr.EyeHeight} mode {VRSession.ThreadingMode}, submit {(_vr.RenderThreaded ? "via render event" : "direct")} ({VRSession.RenderThreadSubmits} total, {VRSession.SubmitWaitTimeouts} slow)");
@@ -287,11 +287,11 @@ internal static partial class TestHarness
         var gun = ctrl.GetRangedWeapon();
         var cam = _rig.GameCamera;
         var sb = new StringBuilder($"gun ctrl='{ctrl.name}'");
-        void T(string label, Transform by)
+        void AppendTransform(string label, Transform tr)
         {
-            if (by == null) { sb.Append($"\n   {label}: -"); return; }
-            Vector3 inCam = cam != null ? cam.transform.InverseTransformPoint(by.position) : by.position;
-            sb.Append($"\n   {label} '{by.name}': fwd={GunAim.Fmt(by.forward)} up={GunAim.Fmt(by.up)} right={GunAim.Fmt(by.right)} posInCam={GunAim.Fmt(inCam)} parent={(by.parent != null ? by.parent.name : "-")}");
+            if (tr == null) { sb.Append($"\n   {label}: -"); return; }
+            Vector3 inCam = cam != null ? cam.transform.InverseTransformPoint(tr.position) : tr.position;
+            sb.Append($"\n   {label} '{tr.name}': fwd={GunAim.Fmt(tr.forward)} up={GunAim.Fmt(tr.up)} right={GunAim.Fmt(tr.right)} posInCam={GunAim.Fmt(inCam)} parent={(tr.parent != null ? tr.parent.name : "-")}");
         }
         if (gun == null) return sb + " (no RangedWeapon)";
         var ammo = gun.GetAmmo();
@@ -299,12 +299,12 @@ internal static partial class TestHarness
         var rHand = _vr.GetController(ETrackedControllerRole.RightHand);
         if (rHand.PoseValid) sb.Append($"\n   right controller fwd={GunAim.Fmt(_rig.TrackingToWorld(rHand.Rotation) * Vector3.forward)}");
         if (cam != null) sb.Append($"\n   camera fwd={GunAim.Fmt(cam.transform.forward)} pos={cam.transform.position}");
-        T("projectile", gun._projectileTransform);
-        T("projVisual", gun._projectileVisualTransform);
-        T("aim", gun._aimTransform);
-        T("physSpawn", gun._projectilePhysicalSpawnPoint);
-        T("renderable", ctrl._renderableTransform);
-        T("weaponObj", gun.transform);
+        AppendTransform("projectile", gun._projectileTransform);
+        AppendTransform("projVisual", gun._projectileVisualTransform);
+        AppendTransform("aim", gun._aimTransform);
+        AppendTransform("physSpawn", gun._projectilePhysicalSpawnPoint);
+        AppendTransform("renderable", ctrl._renderableTransform);
+        AppendTransform("weaponObj", gun.transform);
         var barrel = GunAim.Barrel(gun);
         if (barrel != null)
         {
@@ -324,8 +324,8 @@ internal static partial class TestHarness
             sb.Append($"\n   late body reapplies so far: {SonsVRMod.LateBodyReapplies}; hold: {GunAim.HoldInfo}");
             if (GunAim.IsLongGun)
             {
-                var lh = GameObject.Find("LocalPlayer").GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == "LeftHand");
-                if (lh != null) sb.Append($"\n   left hand to foregrip: {Vector3.Distance(lh.position, GunAim.LeftGripPos):0.000} m; foregrip in body space {GunAim.Fmt(Quaternion.Inverse(_rig.BodyRotation) * (GunAim.LeftGripPos - _rig.BodyPosition))}");
+                var leftHand = GameObject.Find("LocalPlayer").GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == "LeftHand");
+                if (leftHand != null) sb.Append($"\n   left hand to foregrip: {Vector3.Distance(leftHand.position, GunAim.LeftGripPos):0.000} m; foregrip in body space {GunAim.Fmt(Quaternion.Inverse(_rig.BodyRotation) * (GunAim.LeftGripPos - _rig.BodyPosition))}");
             }
             // The barrel direction as recorded at the end of our LateUpdate, in body space.
             var atEnd = Quaternion.Inverse(_rig.BodyRotation) * GunAim.EndOfFrameBarrel;
@@ -355,16 +355,16 @@ internal static partial class TestHarness
         if (cons != null)
         {
             sb.Append($"\n   constraint active={cons._isActive} target={(cons._target != null ? cons._target.name : "-")}");
-            T("constraintObj", cons.transform);
-            T("constraintTarget", cons._target);
+            AppendTransform("constraintObj", cons.transform);
+            AppendTransform("constraintTarget", cons._target);
         }
         var rx = new Regex(_gunRx, RegexOptions.IgnoreCase);
         foreach (var t in gun.transform.GetComponentsInChildren<Transform>(true))
-            if (rx.IsMatch(t.name)) T("child", t);
+            if (rx.IsMatch(t.name)) AppendTransform("child", t);
         // Children under the gun were already listed, so only the controller's other matches are
         // printed.
         foreach (var t in ctrl.transform.GetComponentsInChildren<Transform>(true))
-            if (rx.IsMatch(t.name) && !t.IsChildOf(gun.transform)) T("ctrlChild", t);
+            if (rx.IsMatch(t.name) && !t.IsChildOf(gun.transform)) AppendTransform("ctrlChild", t);
         return sb.ToString();
     }
 
@@ -386,10 +386,9 @@ internal static partial class TestHarness
                     if (c == null) continue;
                     var local = _rig.GameCamera != null
                         ? _rig.GameCamera.transform.InverseTransformPoint(c.transform.position) : Vector3.zero;
-                    string ground;
                     // how far above the ground the collider sits
-                    ground = Physics.Raycast(c.transform.position + Vector3.up * 3f, Vector3.down, out var gh, 10f, ~0, QueryTriggerInteraction.Ignore)
-                        ? $"{c.transform.position.y - gh.point.y:0.00}m above '{gh.collider.name}'" : "no ground";
+                    string ground = Physics.Raycast(c.transform.position + Vector3.up * 3f, Vector3.down, out var groundHit, 10f, ~0, QueryTriggerInteraction.Ignore)
+                        ? $"{c.transform.position.y - groundHit.point.y:0.00}m above '{groundHit.collider.name}'" : "no ground";
                     sb.Append($"\n      collider '{c.name}' ({c.GetIl2CppType().Name}) enabled={c.enabled} trigger={c.isTrigger} layer={c.gameObject.layer} " +
                         $"size={c.bounds.size} posFromCam={local} {ground}");
                 }
