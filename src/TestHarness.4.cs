@@ -20,7 +20,7 @@ namespace SonsVR;
 internal static partial class TestHarness
 {
     // ---- fake devices ----
-    private static readonly System.Collections.Generic.Queue<string> _queue = [];
+    private static readonly Queue<string> _queue = [];
     private class FakeHand
     {
         public Vector3 Pos;
@@ -40,34 +40,34 @@ internal static partial class TestHarness
     public static float SuppressLaserCursorUntil = -1f;
     private static float _headTurnUntil = -1f, _glideUntil = -1f, _repeatUntil = -1f;
     private static string _gunRx = "muzzle|grip|left|hand|ik|target|mag|clip|slide|pump|bolt";
-    private static readonly List<Sons.Inventory.InventoryLayoutItem> _items = [];
+    private static readonly List<InventoryLayoutItem> _items = [];
     private static readonly List<float> _frameMs = [];
     private static readonly List<Collider> _trees = [];
     private static readonly List<VailActor> _actors = [];
 
 
-    private static string BodyInfo(ref ObjectScope a)
+    private static string BodyInfo(ref ObjectScope scope)
     {
-        var rb = a.go.GetComponent<Rigidbody>();
-        var cols = a.go.GetComponentsInChildren<Collider>(false);
-        return $"pos={a.go.transform.position} rb={(rb == null ? "-" : (rb.isKinematic ? "kin" : "dyn v=" + rb.velocity.magnitude.ToString("0.0")))} " +
-               $"colLayers={string.Join(",", cols.Select(c => c.gameObject.layer.ToString() + (c.enabled ? "" : "x")).Distinct())} rootLayer={a.go.layer}";
+        var rb = scope.go.GetComponent<Rigidbody>();
+        var cols = scope.go.GetComponentsInChildren<Collider>(false);
+        return $"pos={scope.go.transform.position} rb={(rb == null ? "-" : (rb.isKinematic ? "kin" : "dyn v=" + rb.velocity.magnitude.ToString("0.0")))} " +
+               $"colLayers={string.Join(",", cols.Select(c => c.gameObject.layer.ToString() + (c.enabled ? "" : "x")).Distinct())} rootLayer={scope.go.layer}";
     }
 
     /// <summary>
     /// Offset of a point from the frame's origin along its right and forward axes, in centimetres.
     /// </summary>
-    private static string Relative(Vector3 p, ref PlayerFrame a)
+    private static string Relative(Vector3 p, ref PlayerFrame frame)
     {
         // For d = (0.3, 0, 0.5) with right along x and fwd along z, this gives "(30,50)".
-        var d = p - a.origin;
-        return $"({Vector3.Dot(d, a.right) * 100f:0},{Vector3.Dot(d, a.fwd) * 100f:0})";
+        var d = p - frame.origin;
+        return $"({Vector3.Dot(d, frame.right) * 100f:0},{Vector3.Dot(d, frame.fwd) * 100f:0})";
     }
 
-    private static void DumpTree(Transform t, int d, ref DumpState a)
+    private static void DumpTree(Transform t, int depth, ref DumpState state)
     {
         // The root is depth 0, so max = 2 prints three levels.
-        if (d > a.max) return;
+        if (depth > state.max) return;
         // Skip(1) drops the first component, which Unity always returns as the Transform.
         var comps = string.Join(",", t.GetComponents<UnityEngine.Component>().Skip(1).Select(c =>
         {
@@ -80,26 +80,26 @@ internal static partial class TestHarness
             if (rd != null) n += $"(on={rd.enabled},mat={(rd.sharedMaterial != null ? rd.sharedMaterial.name : "-")})";
             return n;
         }));
-        a.sb.Append($"\n{new string(' ', d * 2)}{t.name}{(t.gameObject.activeSelf ? "" : " [off]")} {{{comps}}}");
-        for (var i = 0; i < t.childCount; i++) DumpTree(t.GetChild(i), d + 1, ref a);
+        state.sb.Append($"\n{new string(' ', depth * 2)}{t.name}{(t.gameObject.activeSelf ? "" : " [off]")} {{{comps}}}");
+        for (var i = 0; i < t.childCount; i++) DumpTree(t.GetChild(i), depth + 1, ref state);
     }
 
     internal static string LayerOf(Transform t) => t == null ? "-" : $"{t.gameObject.layer}({LayerMask.LayerToName(t.gameObject.layer)})";
 
-    internal static string Safe(System.Func<object> f)
+    internal static string Safe(Func<object> f)
     {
         // A throwing getter turns into "?" plus the exception type name rather than aborting the
         // whole dump.
         try { return f()?.ToString() ?? "null"; }
-        catch (System.Exception e) { return "?" + e.GetType().Name; }
+        catch (Exception e) { return "?" + e.GetType().Name; }
     }
 
-    private static void DumpComponents(Transform t, int d, int max, ref DumpState a)
+    private static void DumpComponents(Transform t, int depth, int max, ref DumpState state)
     {
         var comps = t.GetComponents<UnityEngine.Component>().Where(c => c != null).Select(c => c.GetIl2CppType().Name).Where(n => n != "Transform");
-        a.sb.Append($"\n{new string(' ', d * 2)}{t.name}{(t.gameObject.activeSelf ? "" : " [inactive]")}  {{{string.Join(" ", comps)}}}");
+        state.sb.Append($"\n{new string(' ', depth * 2)}{t.name}{(t.gameObject.activeSelf ? "" : " [inactive]")}  {{{string.Join(" ", comps)}}}");
         // Each node lists at most 40 children, and nothing goes deeper than max.
-        if (d < max) for (var i = 0; i < t.childCount && i < 40; i++) DumpComponents(t.GetChild(i), d + 1, max, ref a);
+        if (depth < max) for (var i = 0; i < t.childCount && i < 40; i++) DumpComponents(t.GetChild(i), depth + 1, max, ref state);
     }
 
     private struct ObjectScope { public GameObject go; }
@@ -110,8 +110,8 @@ internal static partial class TestHarness
     private static (Vector3 origin, Vector3 fwd, Vector3 right) UiBasis;
     private static string _U(Vector3 p)
     {
-        var f = new PlayerFrame { origin = UiBasis.origin, right = UiBasis.right, fwd = UiBasis.fwd };
-        return Relative(p, ref f);
+        var frame = new PlayerFrame { origin = UiBasis.origin, right = UiBasis.right, fwd = UiBasis.fwd };
+        return Relative(p, ref frame);
     }
 
     private static string Near(float radius)
@@ -126,44 +126,44 @@ internal static partial class TestHarness
         // Nearest first, capped, so a trigger-saturated spot doesn't drown the answer.
         foreach (var c in cols.OrderBy(c => Vector3.Distance(c.ClosestPoint(cam.transform.position), cam.transform.position)).Take(25))
         {
-            var s = cam.WorldToScreenPoint(c.bounds.center);
+            var screenPos = cam.WorldToScreenPoint(c.bounds.center);
             // Unity's screen y counts up from the bottom, so it is flipped to count from the top.
             // A negative z means the collider's centre is behind the camera.
-            sb.Append($"\n   '{c.name}' root='{c.transform.root.name}' layer={c.gameObject.layer} dist={Vector3.Distance(c.ClosestPoint(cam.transform.position), cam.transform.position):0.0} screen=({s.x:0},{Screen.height - s.y:0}) z={s.z:0.0}");
+            sb.Append($"\n   '{c.name}' root='{c.transform.root.name}' layer={c.gameObject.layer} dist={Vector3.Distance(c.ClosestPoint(cam.transform.position), cam.transform.position):0.0} screen=({screenPos.x:0},{Screen.height - screenPos.y:0}) z={screenPos.z:0.0}");
         }
         return $"{cols.Length} colliders" + sb;
     }
 
-    private static string Try(System.Func<object> f)
+    private static string Try(Func<object> f)
     {
         try { return f.Invoke()?.ToString() ?? "null"; }
-        catch (System.Exception x) { return "?" + x.GetType().Name; }
+        catch (Exception e) { return "?" + e.GetType().Name; }
     }
 
     /// <summary>
     /// The stat's value member isn't uniformly named, so walk the common shapes rather than
     /// hard-coding one.
     /// </summary>
-    private static string Health(VailActor a)
+    private static string Health(VailActor actor)
     {
         try
         {
-            var s = a.GetStat("Health");
-            if (s == null) return "n/a";
+            var stat = actor.GetStat("Health");
+            if (stat == null) return "n/a";
             // The first listed property with a non-null value wins. If none match, the stat's type
             // name is returned instead.
             foreach (var prop in new[] { "CurrentValue", "Value", "_currentValue", "_value", "Current" })
             {
-                var pi = s.GetType().GetProperty(prop);
+                var pi = stat.GetType().GetProperty(prop);
                 if (pi != null)
                 {
-                    var v = pi.GetValue(s);
+                    var v = pi.GetValue(stat);
                     if (v != null) return $"{v}";
                 }
             }
-            return s.GetType().Name;
+            return stat.GetType().Name;
         }
-        catch (System.Exception e) { return "?" + e.GetType().Name; }
+        catch (Exception e) { return "?" + e.GetType().Name; }
     }
 
     /// <summary>
@@ -202,8 +202,8 @@ internal static partial class TestHarness
         var cam = _rig.GameCamera;
         if (player == null || cam == null) return "no player";
 
-        var c = _trees[i];
-        var center = c.bounds.center;
+        var tree = _trees[i];
+        var center = tree.bounds.center;
         // Stand on the camera's side of the trunk, `distance` metres back from its near face, on
         // the horizontal plane from the *camera* (so the view faces the tree), then ride the ray
         // down to the ground so the feet land on it.
@@ -212,20 +212,20 @@ internal static partial class TestHarness
         // Backs off from the trunk's centre by the gap plus the smaller horizontal half-extent.
         // With distance 1.5 and extents x 0.4, z 0.5, the spot is 1.9 m from the centre, against
         // the camera's flattened forward.
-        var face = new Vector3(center.x, 0f, center.z) - fwd * (distance + Mathf.Min(c.bounds.extents.x, c.bounds.extents.z));
+        var face = new Vector3(center.x, 0f, center.z) - fwd * (distance + Mathf.Min(tree.bounds.extents.x, tree.bounds.extents.z));
         // Used only when the ray hits nothing; it puts the feet 1 m above the bottom of the
         // collider's bounds.
-        var groundY = c.bounds.min.y + 1f;
+        var groundY = tree.bounds.min.y + 1f;
         // The ray starts 5 m above the top of the tree's bounds so it begins above the terrain,
         // and it reaches up to 200 m down.
-        if (Physics.Raycast(new Vector3(face.x, c.bounds.max.y + 5f, face.z), Vector3.down, out var hit, 200f, -1, QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(new Vector3(face.x, tree.bounds.max.y + 5f, face.z), Vector3.down, out var hit, 200f, -1, QueryTriggerInteraction.Ignore))
             groundY = hit.point.y + 0.1f;
         face.y = groundY;
 
         var rb = player.GetComponent<Rigidbody>();
         if (rb != null) { rb.velocity = Vector3.zero; rb.position = face; }
         player.transform.position = face;
-        return $"moved player to {face}, {c.name} ahead";
+        return $"moved player to {face}, {tree.name} ahead";
     }
 
     /// <summary>Pull a readable label off an inventory item, whatever shape it is.</summary>
@@ -252,7 +252,7 @@ internal static partial class TestHarness
         "a" or "x" => EVRButtonId.k_EButton_A,
         "b" or "y" or "menu" => EVRButtonId.k_EButton_ApplicationMenu,
         "stick" => EVRButtonId.k_EButton_Axis0,
-        _ => throw new System.Exception("unknown button " + s),
+        _ => throw new Exception("unknown button " + s),
     };
 
     // PC scancodes, for keyboard-driving the native input path.
@@ -268,7 +268,7 @@ internal static partial class TestHarness
         "tab" => 0x0F,
         "w" => 0x11, "a" => 0x1E, "s" => 0x1F, "d" => 0x20, "q" => 0x10, "f" => 0x21, "m" => 0x32,
         "shift" => 0x2A,
-        _ => throw new System.Exception("unknown key " + s),
+        _ => throw new Exception("unknown key " + s),
     };
 
     /// <summary>
@@ -303,12 +303,12 @@ internal static partial class TestHarness
             File.WriteAllBytes(path, png.ToArray());
             Result("snapshot", "saved " + path);
         }
-        catch (System.Exception e) { Result("snapshot", "ERROR " + e.Message); }
+        catch (Exception e) { Result("snapshot", "ERROR " + e.Message); }
     }
 
     private static void Result(string cmd, string result)
     {
-        var line = $"[{System.DateTime.Now:HH:mm:ss.fff}] {cmd} -> {result}";
+        var line = $"[{DateTime.Now:HH:mm:ss.fff}] {cmd} -> {result}";
         VRLog.Msg("TEST " + line);
         // A failed file write is ignored, so the log line above still stands as the record.
         try { File.AppendAllText(ResultsPath, line + "\n"); } catch { }
