@@ -50,7 +50,7 @@ public class VRInput
     private string _invHitName = "";
 
     // Last cursor position the menu laser set.
-    private UnityEngine.Vector2Int _lastCursor = new(-1, -1);
+    private Vector2Int _lastCursor = new(-1, -1);
 
     // Whether each hand was in the backpack zone last frame.
     private bool _lInPack, _rInPack;
@@ -96,7 +96,7 @@ public class VRInput
             // Keys and buttons must be let go here, or the game keeps seeing them held while
             // unfocused.
             ReleaseAll();
-            _ui?.SetLaser(false, UnityEngine.Vector3.zero, UnityEngine.Vector3.zero);
+            _ui?.SetLaser(false, Vector3.zero, Vector3.zero);
             // Stale camera angles would otherwise be read as a huge turn on the first frame back.
             _haveLast = false;
             return;
@@ -128,10 +128,10 @@ public class VRInput
             // Closing the inventory always brings back life size.
             VRRig.Scale = 1f;
         }
-        _ui?.SetHandMarker(false, UnityEngine.Vector3.zero);
+        _ui?.SetHandMarker(false, Vector3.zero);
         // A visible or unlocked cursor is taken as a menu. The inventory check above takes
         // precedence.
-        bool menuOpen = UnityEngine.Cursor.visible || UnityEngine.Cursor.lockState != UnityEngine.CursorLockMode.Locked;
+        bool menuOpen = Cursor.visible || Cursor.lockState != CursorLockMode.Locked;
         _rBFromMenu = (inventory || menuOpen || _rBFromMenu) && _r.Pressed(EVRButtonId.k_EButton_ApplicationMenu);
 
         if (inventory) InventoryControls();
@@ -155,7 +155,7 @@ public class VRInput
                 return;
             }
 
-            var player = UnityEngine.GameObject.Find("LocalPlayer")?.transform;
+            var player = GameObject.Find("LocalPlayer")?.transform;
             if (player == null) return;
             string[] parts = { "PlayerAnimator", "ClothingSystem", "RaceSystem" };
             foreach (var name in parts)
@@ -177,43 +177,43 @@ public class VRInput
     /// Expects v sorted and non-empty; an empty list throws. p is a fraction, so 20 values at p =
     /// 0.95 read index (int)(0.95 * 19) = 18.
     /// </summary>
-    internal static float Percentile(System.Collections.Generic.List<float> v, float p)
-        => v[UnityEngine.Mathf.Clamp((int)(p * (v.Count - 1)), 0, v.Count - 1)];
+    internal static float Percentile(List<float> v, float p)
+        => v[Mathf.Clamp((int)(p * (v.Count - 1)), 0, v.Count - 1)];
 
     // Puts the inventory mat where its items' own bounds are (with half a metre
     // of slack around the crafting area), scaled down so that every one of them
     // is within arm's length.
-    private void PlaceMatWithinReach(UnityEngine.Camera cam)
+    private void PlaceMatWithinReach(Camera cam)
     {
-        static float Pct(System.Collections.Generic.List<float> values, float at)
-            => values[UnityEngine.Mathf.Clamp((int)(at * (values.Count - 1)), 0, values.Count - 1)];
+        static float Pct(List<float> values, float at)
+            => values[Mathf.Clamp((int)(at * (values.Count - 1)), 0, values.Count - 1)];
 
         // Runs once per opening and only while the inventory camera is the game camera, so the mat
         // stays put while the player reaches over it.
         if (_matPlaced || cam == null || !cam.name.Contains("Inventory")) return;
         var ic = InventoryCursor.Transform;
         if (ic == null) return;
-        var normal = ic.parent != null ? ic.parent.up : UnityEngine.Vector3.up;
-        var toCam = UnityEngine.Vector3.ProjectOnPlane(cam.transform.forward, normal);
+        var normal = ic.parent != null ? ic.parent.up : Vector3.up;
+        var toCam = Vector3.ProjectOnPlane(cam.transform.forward, normal);
         // The camera is looking along the mat normal, so there is no facing to build from. Bail
         // out and try again next frame.
         if (toCam.sqrMagnitude < 1e-4f) return;
         toCam.Normalize();
-        var right = UnityEngine.Vector3.Cross(normal, toCam);
+        var right = Vector3.Cross(normal, toCam);
 
         // Keep only the yaw, so the player never faces up or down.
-        var flatToCam = new UnityEngine.Vector3(toCam.x, 0, toCam.z);
-        var matRot = UnityEngine.Quaternion.LookRotation(flatToCam.normalized);
+        var flatToCam = new Vector3(toCam.x, 0, toCam.z);
+        var matRot = Quaternion.LookRotation(flatToCam.normalized);
 
         // Extent of the items along each axis, percentiles rather than outliers.
-        var rs = new System.Collections.Generic.List<float>();
-        var us = new System.Collections.Generic.List<float>();
+        var rs = new List<float>();
+        var us = new List<float>();
         foreach (var item in UnityEngine.Object.FindObjectsOfType<Sons.Inventory.InventoryLayoutItem>())
         {
             if (item == null || !item.gameObject.activeInHierarchy) continue;
             var delta = item.transform.position - ic.position;
-            rs.Add(UnityEngine.Vector3.Dot(delta, right));
-            us.Add(UnityEngine.Vector3.Dot(delta, toCam));
+            rs.Add(Vector3.Dot(delta, right));
+            us.Add(Vector3.Dot(delta, toCam));
         }
         if (rs.Count == 0) return;
         rs.Sort(); us.Sort();
@@ -224,23 +224,23 @@ public class VRInput
         if (craft.HasValue)
         {
             var cd = craft.Value - ic.position;
-            float cr = UnityEngine.Vector3.Dot(cd, right);
-            float cu = UnityEngine.Vector3.Dot(cd, toCam);
+            float cr = Vector3.Dot(cd, right);
+            float cu = Vector3.Dot(cd, toCam);
             // The crafting area gets 0.5 m of slack to each side and 0.25 m in depth, so it is
             // always inside the reachable span even when no items lie near it.
-            r0 = UnityEngine.Mathf.Min(r0, cr - 0.5f); r1 = UnityEngine.Mathf.Max(r1, cr + 0.5f);
-            u0 = UnityEngine.Mathf.Min(u0, cu - 0.25f); u1 = UnityEngine.Mathf.Max(u1, cu + 0.25f);
+            r0 = Mathf.Min(r0, cr - 0.5f); r1 = Mathf.Max(r1, cr + 0.5f);
+            u0 = Mathf.Min(u0, cu - 0.25f); u1 = Mathf.Max(u1, cu + 0.25f);
         }
         float w = r1 - r0, d = u1 - u0;
         var center = ic.position + right * ((r0 + r1) * 0.5f) + toCam * ((u0 + u1) * 0.5f);
 
         // The scale is clamped, so a very large mat is shown at most at 1/8 size.
-        float scale = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.Max(w / 1.2f, d / 0.6f), 1f, 8f);
+        float scale = Mathf.Clamp(Mathf.Max(w / 1.2f, d / 0.6f), 1f, 8f);
         // The mat is fitted to a 1.2 m wide, 0.6 m deep reach. A 3.6 x 1.2 m span gives max(3, 2)
         // = 3, so it is shown at 1/3 size. Anything smaller stays at 1.
         VRRig.Scale = scale;
         // Position: stand at the near edge of the mat, looking across it.
-        var stand = center - matRot * (new UnityEngine.Vector3(0, -0.5f, 0.38f) * scale);
+        var stand = center - matRot * (new Vector3(0, -0.5f, 0.38f) * scale);
         // The yaw-only rotation keeps "up" vertical, so the pose sits 0.5 m above and 0.38 m back
         // from the centre, times scale. At scale 3 that is 1.5 m above and 1.14 m back.
         _rig.SetFrozenPose(stand, matRot);
@@ -251,18 +251,18 @@ public class VRInput
 
     // The hand, if it's within a short stretch of the mat plane (either side, so
     // items can still be picked up and dragged). The hand closest to the plane wins.
-    private (string, UnityEngine.Vector3) TouchingHand()
+    private (string, Vector3) TouchingHand()
     {
         var cursor = InventoryCursor.Transform;
         if (cursor == null) return (null, default);
-        var normal = cursor.parent != null ? cursor.parent.up : UnityEngine.Vector3.up;
-        (string, UnityEngine.Vector3, float)? best = null;
+        var normal = cursor.parent != null ? cursor.parent.up : Vector3.up;
+        (string, Vector3, float)? best = null;
         foreach (var (name, c) in new[] { ("R", _r), ("L", _l) })
         {
             if (!c.PoseValid) continue;
             // A few centimetres past the grip, where items are actually held.
-            var hand = _rig.TrackingToWorld(c.Position + c.Rotation * new UnityEngine.Vector3(0, 0, 0.05f));
-            float h = UnityEngine.Vector3.Dot(hand - cursor.position, normal);
+            var hand = _rig.TrackingToWorld(c.Position + c.Rotation * new Vector3(0, 0, 0.05f));
+            float h = Vector3.Dot(hand - cursor.position, normal);
             // The band is scaled with the mat: 8 cm above and 20 cm below at scale 1, 24 cm and 60
             // cm at scale 3. More room is given below so a hand pressing through the mat still
             // counts.
@@ -271,7 +271,7 @@ public class VRInput
             var onPlane = hand - normal * h;
             // Strictly closer wins, and the right hand is checked first, so a tie goes to the
             // right hand.
-            if (best == null || UnityEngine.Mathf.Abs(h) < UnityEngine.Mathf.Abs(best.Value.Item3))
+            if (best == null || Mathf.Abs(h) < Mathf.Abs(best.Value.Item3))
                 best = (name, onPlane, h);
         }
         return best.HasValue ? (best.Value.Item1, best.Value.Item2) : (null, default);
@@ -279,7 +279,7 @@ public class VRInput
 
     // Logs the first grabs: where the mouse was and what the camera sees under
     // the cursor, so a grab that misses can be read in the log.
-    private void LogGrab(UnityEngine.Camera cam)
+    private void LogGrab(Camera cam)
     {
         // The counter rises even when there is no camera, so at most 12 grabs are ever logged.
         if (_grabLogs++ >= 12 || cam == null) return;
@@ -294,8 +294,8 @@ public class VRInput
             string impos = im != null ? $"({im.position.ReadValue().x:0},{im.position.ReadValue().y:0})" : "n/a";
             string hit = "(nothing)";
             bool item = false;
-            if (UnityEngine.Physics.Raycast(cam.ScreenPointToRay(new UnityEngine.Vector3(_lastCursor.x, _lastCursor.y, 0f)),
-                    out var h, 50f, ~0, UnityEngine.QueryTriggerInteraction.Collide) && h.collider != null)
+            if (Physics.Raycast(cam.ScreenPointToRay(new Vector3(_lastCursor.x, _lastCursor.y, 0f)),
+                    out var h, 50f, ~0, QueryTriggerInteraction.Collide) && h.collider != null)
             {
                 hit = $"{h.collider.name} (layer {h.collider.gameObject.layer}, trigger={h.collider.isTrigger})";
                 item = h.collider.GetComponentInParent<Sons.Inventory.InventoryLayoutItem>() != null;
@@ -327,10 +327,10 @@ public class VRInput
         if (!c.PoseValid || !_vr.HeadValid) return false;
         // Undoing the rig's centre yaw makes z the player's facing direction, so z < 0 means
         // behind the head. Lower than 35 cm below it doesn't count.
-        var local = UnityEngine.Quaternion.Euler(0, -_rig.CenterYaw, 0) * (c.Position - _vr.HeadPosition);
+        var local = Quaternion.Euler(0, -_rig.CenterYaw, 0) * (c.Position - _vr.HeadPosition);
         return local.z < 0 && local.y > -0.35f;
     }
-    private bool BackpackHand(VRSession.Controller c, VRSession.Controller prev, ref bool wasIn, Valve.VR.ETrackedControllerRole role)
+    private bool BackpackHand(VRSession.Controller c, VRSession.Controller prev, ref bool wasIn, ETrackedControllerRole role)
     {
         bool inZone = InBackpackZone(c);
         // A light pulse on entering the zone tells the player they're there before they grip. The
@@ -387,7 +387,7 @@ public class VRInput
         // The item is polled every 0.5 s at most. A null hand leaves the last known item in place.
         if (Time.unscaledTime < _nextHeldCheck) return;
         _nextHeldCheck = Time.unscaledTime + 0.5f;
-        try { var h = TheForest.Utils.LocalPlayer.Inventory?.RightHandItem; if (h != null) LastRightHandItem = h._itemID; }
+        try { var h = LocalPlayer.Inventory?.RightHandItem; if (h != null) LastRightHandItem = h._itemID; }
         catch { }
     }
 
@@ -397,7 +397,7 @@ public class VRInput
     {
         try
         {
-            var inv = TheForest.Utils.LocalPlayer.Inventory;
+            var inv = LocalPlayer.Inventory;
             if (inv == null) return "no inventory";
             var held = inv.RightHandItem;
             if (held != null)
@@ -425,24 +425,24 @@ public class VRInput
 
     // Where a hand is, projected onto the mat plane: vertical offset from the
     // plane drops out, so a drag never lifts or drops the item.
-    private UnityEngine.Vector3 HandMatPoint(VRSession.Controller c, bool right,
-                                             UnityEngine.Transform cursor, UnityEngine.Vector3 normal)
+    private Vector3 HandMatPoint(VRSession.Controller c, bool right,
+                                             Transform cursor, Vector3 normal)
     {
         if (!c.PoseValid) return cursor.position;
-        var h = _rig.TrackingToWorld(c.Position + c.Rotation * new UnityEngine.Vector3(0, 0, 0.05f));
+        var h = _rig.TrackingToWorld(c.Position + c.Rotation * new Vector3(0, 0, 0.05f));
         // The offset is height above the mat along its normal. From 0.35 m (times scale) up, the
         // right hand aims instead of touching.
-        float offset = UnityEngine.Vector3.Dot(h - cursor.position, normal);
+        float offset = Vector3.Dot(h - cursor.position, normal);
         // Right hand held high above the mat: cast a ray from the controller
         // along its pointing direction onto the plane instead.
         if (right && offset >= 0.35f * VRRig.Scale)
         {
             var head = _rig.TrackingToWorld(c.Position);
-            var dir = _rig.TrackingToWorld(c.Rotation * UnityEngine.Quaternion.Euler(0, 0, 0)) * UnityEngine.Vector3.forward;
-            var plane = new UnityEngine.Plane(normal, cursor.position);
+            var dir = _rig.TrackingToWorld(c.Rotation * Quaternion.Euler(0, 0, 0)) * Vector3.forward;
+            var plane = new Plane(normal, cursor.position);
             // A ray parallel to the mat or pointing away from it falls through to the plain
             // projection.
-            if (plane.Raycast(new UnityEngine.Ray(head, dir), out float rt)) return head + dir * rt;
+            if (plane.Raycast(new Ray(head, dir), out float rt)) return head + dir * rt;
         }
         return h - normal * offset;
     }
@@ -482,8 +482,8 @@ public class VRInput
         else if (cam != null && _r.PoseValid)
         {
             var head = _rig.TrackingToWorld(_r.Position);
-            var dir = _rig.TrackingToWorld(_r.Rotation * UnityEngine.Quaternion.Euler(0, 0, 0)) * UnityEngine.Vector3.forward;
-            UnityEngine.Vector3 laserEnd;
+            var dir = _rig.TrackingToWorld(_r.Rotation * Quaternion.Euler(0, 0, 0)) * Vector3.forward;
+            Vector3 laserEnd;
             if (InventoryCursor.MoveToLaser(head, dir, out laserEnd))
                 _invHitName = "laser:" + InventoryCursor.Hovered();
             else { laserEnd = head + dir * 3f; _invHitName = "(laser misses the mat)"; }
@@ -499,7 +499,7 @@ public class VRInput
         var t = InventoryCursor.Transform;
         if (t != null)
         {
-            var normal = t.parent != null ? t.parent.up : UnityEngine.Vector3.up;
+            var normal = t.parent != null ? t.parent.up : Vector3.up;
             // Drag runs before the click so that an item picked up this frame suppresses the
             // left-button press below.
             if (!rInBackpack) _drag.Update(_r, _rPrev, HandMatPoint(_r, true, t, normal), normal, ETrackedControllerRole.RightHand);
@@ -539,15 +539,15 @@ public class VRInput
                 _ui.SetLaser(true, origin, end);
                 // Panel UV maps straight to screen pixels: uv (0.5, 0.25) on 1920 x 1080 gives
                 // (960, 270).
-                var target = new UnityEngine.Vector2Int((int)(uv.x * UnityEngine.Screen.width),
-                                                        (int)(uv.y * UnityEngine.Screen.height));
+                var target = new Vector2Int((int)(uv.x * Screen.width),
+                                                        (int)(uv.y * Screen.height));
                 // Sensor noise moves the ray a pixel or two; don't spam the mouse.
                 // Hold off right after a keypress warp, or the stale laser pull
                 // fights the very button the player just pressed.
                 if ((Mathf.Abs(target.x - _lastCursor.x) + Mathf.Abs(target.y - _lastCursor.y) > 2) &&
                     Time.unscaledTime >= TestHarness.SuppressLaserCursorUntil)
                 {
-                    Win32Input.SetCursorInGame(target.x, target.y, UnityEngine.Screen.height);
+                    Win32Input.SetCursorInGame(target.x, target.y, Screen.height);
                     _lastCursor = target;
                 }
             }
