@@ -36,7 +36,7 @@ public class VRInput
     private bool _haveLast;
     private float _turnRemaining;
 
-    private int _debugLogs;
+    private int _buttonLogs;
     // Set once reading the inventory state has thrown.
     private bool _inventoryApiBroken;
     private bool _loggedInventory;
@@ -191,9 +191,9 @@ public class VRInput
         // Runs once per opening and only while the inventory camera is the game camera, so the mat
         // stays put while the player reaches over it.
         if (_matPlaced || cam == null || !cam.name.Contains("Inventory")) return;
-        var ic = InventoryCursor.Transform;
-        if (ic == null) return;
-        var normal = ic.parent != null ? ic.parent.up : Vector3.up;
+        var cursor = InventoryCursor.Transform;
+        if (cursor == null) return;
+        var normal = cursor.parent != null ? cursor.parent.up : Vector3.up;
         var toCam = Vector3.ProjectOnPlane(cam.transform.forward, normal);
         // The camera is looking along the mat normal, so there is no facing to build from. Bail
         // out and try again next frame.
@@ -211,7 +211,7 @@ public class VRInput
         foreach (var item in UnityEngine.Object.FindObjectsOfType<Sons.Inventory.InventoryLayoutItem>())
         {
             if (item == null || !item.gameObject.activeInHierarchy) continue;
-            var delta = item.transform.position - ic.position;
+            var delta = item.transform.position - cursor.position;
             rs.Add(Vector3.Dot(delta, right));
             us.Add(Vector3.Dot(delta, toCam));
         }
@@ -223,7 +223,7 @@ public class VRInput
         var craft = InventoryDrag.CraftingAreaCenter();
         if (craft.HasValue)
         {
-            var cd = craft.Value - ic.position;
+            var cd = craft.Value - cursor.position;
             float cr = Vector3.Dot(cd, right);
             float cu = Vector3.Dot(cd, toCam);
             // The crafting area gets 0.5 m of slack to each side and 0.25 m in depth, so it is
@@ -232,7 +232,7 @@ public class VRInput
             u0 = Mathf.Min(u0, cu - 0.25f); u1 = Mathf.Max(u1, cu + 0.25f);
         }
         float w = r1 - r0, d = u1 - u0;
-        var center = ic.position + right * ((r0 + r1) * 0.5f) + toCam * ((u0 + u1) * 0.5f);
+        var center = cursor.position + right * ((r0 + r1) * 0.5f) + toCam * ((u0 + u1) * 0.5f);
 
         // The scale is clamped, so a very large mat is shown at most at 1/8 size.
         float scale = Mathf.Clamp(Mathf.Max(w / 1.2f, d / 0.6f), 1f, 8f);
@@ -387,7 +387,7 @@ public class VRInput
         // The item is polled every 0.5 s at most. A null hand leaves the last known item in place.
         if (Time.unscaledTime < _nextHeldCheck) return;
         _nextHeldCheck = Time.unscaledTime + 0.5f;
-        try { var h = LocalPlayer.Inventory?.RightHandItem; if (h != null) LastRightHandItem = h._itemID; }
+        try { var held = LocalPlayer.Inventory?.RightHandItem; if (held != null) LastRightHandItem = held._itemID; }
         catch { }
     }
 
@@ -429,22 +429,22 @@ public class VRInput
                                              Transform cursor, Vector3 normal)
     {
         if (!c.PoseValid) return cursor.position;
-        var h = _rig.TrackingToWorld(c.Position + c.Rotation * new Vector3(0, 0, 0.05f));
+        var hand = _rig.TrackingToWorld(c.Position + c.Rotation * new Vector3(0, 0, 0.05f));
         // The offset is height above the mat along its normal. From 0.35 m (times scale) up, the
         // right hand aims instead of touching.
-        float offset = Vector3.Dot(h - cursor.position, normal);
+        float offset = Vector3.Dot(hand - cursor.position, normal);
         // Right hand held high above the mat: cast a ray from the controller
         // along its pointing direction onto the plane instead.
         if (right && offset >= 0.35f * VRRig.Scale)
         {
-            var head = _rig.TrackingToWorld(c.Position);
+            var origin = _rig.TrackingToWorld(c.Position);
             var dir = _rig.TrackingToWorld(c.Rotation * Quaternion.Euler(0, 0, 0)) * Vector3.forward;
             var plane = new Plane(normal, cursor.position);
             // A ray parallel to the mat or pointing away from it falls through to the plain
             // projection.
-            if (plane.Raycast(new Ray(head, dir), out float rt)) return head + dir * rt;
+            if (plane.Raycast(new Ray(origin, dir), out float dist)) return origin + dir * dist;
         }
-        return h - normal * offset;
+        return hand - normal * offset;
     }
 
     void InventoryControls()
@@ -481,13 +481,13 @@ public class VRInput
         }
         else if (cam != null && _r.PoseValid)
         {
-            var head = _rig.TrackingToWorld(_r.Position);
+            var origin = _rig.TrackingToWorld(_r.Position);
             var dir = _rig.TrackingToWorld(_r.Rotation * Quaternion.Euler(0, 0, 0)) * Vector3.forward;
             Vector3 laserEnd;
-            if (InventoryCursor.MoveToLaser(head, dir, out laserEnd))
+            if (InventoryCursor.MoveToLaser(origin, dir, out laserEnd))
                 _invHitName = "laser:" + InventoryCursor.Hovered();
-            else { laserEnd = head + dir * 3f; _invHitName = "(laser misses the mat)"; }
-            _ui?.SetLaser(true, head, laserEnd);
+            else { laserEnd = origin + dir * 3f; _invHitName = "(laser misses the mat)"; }
+            _ui?.SetLaser(true, origin, laserEnd);
             _ui?.SetHandMarker(true, laserEnd);
         }
         _lastTouchHand = touch;
@@ -779,10 +779,10 @@ public class VRInput
     private void LogButtonChanges()
     {
         // At most 60 button-change lines are logged per session.
-        if (_debugLogs >= 60) return;
+        if (_buttonLogs >= 60) return;
         if (_l.Buttons != _lPrev.Buttons || _r.Buttons != _rPrev.Buttons)
         {
-            _debugLogs++;
+            _buttonLogs++;
             VRLog.Msg($"Buttons L=0x{_l.Buttons:X} R=0x{_r.Buttons:X} (connected L={_l.Connected} R={_r.Connected})");
         }
     }
