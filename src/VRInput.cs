@@ -235,12 +235,12 @@ public class VRInput
         var center = cursor.position + right * ((r0 + r1) * 0.5f) + toCam * ((u0 + u1) * 0.5f);
 
         // The scale is clamped, so a very large mat is shown at most at 1/8 size.
-        float scale = Mathf.Clamp(Mathf.Max(w / 1.2f, d / 0.6f), 1f, 8f);
+        float scale = Mathf.Clamp(Mathf.Max(w / Settings.MatReachWidth, d / Settings.MatReachDepth), 1f, Settings.MatMaxScale);
         // The mat is fitted to a 1.2 m wide, 0.6 m deep reach. A 3.6 x 1.2 m span gives max(3, 2)
         // = 3, so it is shown at 1/3 size. Anything smaller stays at 1.
         VRRig.Scale = scale;
         // Position: stand at the near edge of the mat, looking across it.
-        var stand = center - matRot * (new Vector3(0, -0.5f, 0.38f) * scale);
+        var stand = center - matRot * (new Vector3(0, -Settings.MatBelowHead, Settings.MatForward) * scale);
         // The yaw-only rotation keeps "up" vertical, so the pose sits 0.5 m above and 0.38 m back
         // from the centre, times scale. At scale 3 that is 1.5 m above and 1.14 m back.
         _rig.SetFrozenPose(stand, matRot);
@@ -328,7 +328,7 @@ public class VRInput
         // Undoing the rig's centre yaw makes z the player's facing direction, so z < 0 means
         // behind the head. Lower than 35 cm below it doesn't count.
         var local = Quaternion.Euler(0, -_rig.CenterYaw, 0) * (c.Position - _vr.HeadPosition);
-        return local.z < 0 && local.y > -0.35f;
+        return local.z < Settings.BackpackBehind && local.y > Settings.BackpackBelow;
     }
     private bool BackpackHand(VRSession.Controller c, VRSession.Controller prev, ref bool wasIn, ETrackedControllerRole role)
     {
