@@ -69,22 +69,22 @@ internal static partial class ManualReload
         _rig = rig;
         try
         {
-            var h = new Harmony("sonsvr.reload");
+            var harmony = new Harmony("sonsvr.reload");
             // FireWeapon is the gate: a gun that isn't ready doesn't shoot.
 	        var fire = AccessTools.Method(typeof(RangedWeaponController), nameof(RangedWeaponController.FireWeapon));
             // Without FireWeapon found, nothing gates firing.
             if (fire != null)
-                h.Patch(fire, prefix: new HarmonyMethod(typeof(ManualReload), nameof(FirePrefix)));
+                harmony.Patch(fire, prefix: new HarmonyMethod(typeof(ManualReload), nameof(FirePrefix)));
 
             // The game's own reload is blocked for the kinds handled here.
             int n = 0;
             foreach (var name in new[] { nameof(RangedWeaponController.Reload),
                                          nameof(RangedWeaponController.OnReloadAction) })
             {
-                var m = AccessTools.Method(typeof(RangedWeaponController), name);
+                var method = AccessTools.Method(typeof(RangedWeaponController), name);
                 // A method that isn't found is skipped; n counts the hooks installed.
-                if (m == null) continue;
-                h.Patch(m, prefix: new HarmonyMethod(typeof(ManualReload), nameof(GameReloadPrefix)));
+                if (method == null) continue;
+                harmony.Patch(method, prefix: new HarmonyMethod(typeof(ManualReload), nameof(GameReloadPrefix)));
                 n++;
             }
             VRLog.Msg($"Manual reload hooks installed (fire={fire != null}, reload={n}).");
