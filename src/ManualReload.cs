@@ -235,7 +235,7 @@ internal static partial class ManualReload
         {
             // Rounds leave the backpack only in TakeRounds, so dropping a held item costs nothing.
             if (!lGrip) { DropHeld(); LastEvent = "dropped it"; }
-            else if (InsertPoint(kind, weapon, s) is { } at && Vector3.Distance(lp, at) < 0.10f)
+            else if (InsertPoint(kind, weapon, s) is { } at && Vector3.Distance(lp, at) < Settings.InsertReach)
                 Insert(kind, weapon, s, ammo);
         }
 
@@ -481,7 +481,7 @@ internal static partial class ManualReload
         var flat = new Vector3(d.x, 0f, d.z);
         // Example: a hand 0.6 m below the head and 0.2 m off to the side counts; 0.4 m below does
         // not.
-        return below > 0.45f && flat.magnitude < 0.35f;
+        return below > Settings.HipBelowHead && flat.magnitude < Settings.HipRadius;
     }
 
     private static void ShowMagazine(Transform gun, bool show)
