@@ -554,10 +554,10 @@ internal static partial class ManualReload
             return $"manual reload: no supported gun (enabled={Enabled})";
         var s = StateOf(weapon); var ammo = weapon.GetAmmo();
         var ip = InsertPoint(kind, weapon, s);
-        string fix = ip is { } q ? GunAim.Fmt(Quaternion.Inverse(_rig.BodyRotation) * (q - _rig.BodyPosition)) : "-";
-        string upd = ip is null ? "" : $" [update f{_dbgFrame}: left(body)={GunAim.Fmt(Quaternion.Inverse(_rig.BodyRotation) * (_dbgLeft - _rig.BodyPosition))} distToInsert={_dbgInsert:0.000}; now(f{Time.frameCount}) insert(body)={fix}]";
+        string insertBody = ip is { } q ? GunAim.Fmt(Quaternion.Inverse(_rig.BodyRotation) * (q - _rig.BodyPosition)) : "-";
+        string upd = ip is null ? "" : $" [update f{_dbgFrame}: left(body)={GunAim.Fmt(Quaternion.Inverse(_rig.BodyRotation) * (_dbgLeft - _rig.BodyPosition))} distToInsert={_dbgInsert:0.000}; now(f{Time.frameCount}) insert(body)={insertBody}]";
         string rest = $" manual reload: {kind} ammo={ammo?.GetRemainingAmmo()}/{ammo?.GetCapacity()} backpack={AmmoInBackpack(ammo)} magIn={s.MagIn} ";
-        return upd + rest + $"chambered={s.Chambered} open={s.Open} holding={_holding} working={_working} insertPoint(body)={fix} last='{LastEvent}'";
+        return upd + rest + $"chambered={s.Chambered} open={s.Open} holding={_holding} working={_working} insertPoint(body)={insertBody} last='{LastEvent}'";
     }
 
     // World position of a named part of the held gun, or null.
