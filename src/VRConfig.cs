@@ -512,9 +512,9 @@ namespace SonsVR
                 // becomes 15. Snap turn gives 75/20 = 3.75; 3.75/0.5 = 7.5 rounds to even 8, so
                 // the step is 4. Gun angle gives 80/20 = 4, so 4. World scale gives 0.7/20 =
                 // 0.035, so 0.05. Swing gives 4/20 = 0.2, so 0.2.
-                step = step >= 5f ? Mathf_Round(step, 5f)
-                     : step >= 0.5f ? Mathf_Round(step, 0.5f)
-                     : Mathf_Round(step, 0.05f);
+                step = step >= 5f ? RoundToUnit(step, 5f)
+                     : step >= 0.5f ? RoundToUnit(step, 0.5f)
+                     : RoundToUnit(step, 0.05f);
                 // Snaps the result to a multiple of step counted from zero, not from Min. Snap
                 // turn starts at 45 with a step of 4, so one step up gives 49 and then 48.
                 float v = (float)Math.Round((f.Value + dir * step) / step) * step;
@@ -522,7 +522,7 @@ namespace SonsVR
                 f.Value = Math.Clamp(v, Min, Max);
             }
 
-            private static float Mathf_Round(float v, float unit)
+            private static float RoundToUnit(float v, float unit)
             {
                 // The floor of one unit keeps a very narrow range from rounding its step to 0. A
                 // zero step would make the division in Step give NaN or infinity.
