@@ -65,17 +65,17 @@ internal static class Vignette
         var c = t.position + t.forward * 0.3f;
         float hw = 0.3f * sx * 1.6f, hh = 0.3f * sy * 1.6f;
         // Example: amount 0.5 leaves an aperture of 0.675 of the view.
-        float ap = Mathf.Lerp(1f, 0.35f, _amount);
-        float iw = 0.3f * sx * ap, ih = 0.3f * sy * ap;
+        float aperture = Mathf.Lerp(1f, 0.35f, _amount);
+        float iw = 0.3f * sx * aperture, ih = 0.3f * sy * aperture;
         var r = t.right;
         var u = t.up;
-        var px = UiPanel.Instance;
+        var panel = UiPanel.Instance;
         // Top/bottom bands span the full width (corners covered), side bands fill the gaps.
-        px.DrawRect(_black, c + u * ((ih + hh) * 0.5f), r * hw, u * ((hh - ih) * 0.5f));
-        px.DrawRect(_black, c - u * ((ih + hh) * 0.5f), r * hw, u * ((hh - ih) * 0.5f));
+        panel.DrawRect(_black, c + u * ((ih + hh) * 0.5f), r * hw, u * ((hh - ih) * 0.5f));
+        panel.DrawRect(_black, c - u * ((ih + hh) * 0.5f), r * hw, u * ((hh - ih) * 0.5f));
         // Side bands use half-height ih, so they meet the top and bottom bands without
         // overlapping.
-        px.DrawRect(_black, c + r * ((iw + hw) * 0.5f), r * ((hw - iw) * 0.5f), u * ih);
-        px.DrawRect(_black, c - r * ((iw + hw) * 0.5f), r * ((hw - iw) * 0.5f), u * ih);
+        panel.DrawRect(_black, c + r * ((iw + hw) * 0.5f), r * ((hw - iw) * 0.5f), u * ih);
+        panel.DrawRect(_black, c - r * ((iw + hw) * 0.5f), r * ((hw - iw) * 0.5f), u * ih);
     }
 }
