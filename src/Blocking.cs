@@ -77,10 +77,10 @@ internal static class Blocking
         var forward = headRot * Vector3.forward;
         // Forward is flattened so that looking up or down does not tilt the pose box.
         forward.y = 0; forward.Normalize();
-        var o = Quaternion.Inverse(Quaternion.LookRotation(forward, Vector3.up));
+        var toEyeFrame = Quaternion.Inverse(Quaternion.LookRotation(forward, Vector3.up));
         // Dividing by the world scale keeps the box limits below in tracking-space size at any
         // scale.
-        Vector3 local = o * (hand - eye) / VRRig.WorldScaleNow;
+        Vector3 local = toEyeFrame * (hand - eye) / VRRig.WorldScaleNow;
 
         // tilt < 0.45 keeps the handle within about 27° of horizontal. along < 0.5 keeps it at
         // least 60° away from the view direction.
