@@ -34,10 +34,10 @@ namespace SonsVR
                 // line.
                 MethodInfo shoot = AccessTools.Method(typeof(RangedWeapon), "ShootInternal");
                 if (shoot != null) harmony.Patch(shoot, new HarmonyMethod(typeof(GunAim), nameof(ShootInternalPrefix)));
-                MethodInfo dir = AccessTools.Method(typeof(RangedWeapon), "Shoot", new[] { typeof(Vector3), typeof(float), typeof(int) });
-                if (dir != null) harmony.Patch(dir, new HarmonyMethod(typeof(GunAim), nameof(ShootDirPrefix)));
-                MethodInfo thr = AccessTools.Method(typeof(RangedWeapon), "Throw");
-                if (thr != null) harmony.Patch(thr, new HarmonyMethod(typeof(GunAim), nameof(ThrowPrefix)));
+                MethodInfo shootDir = AccessTools.Method(typeof(RangedWeapon), "Shoot", new[] { typeof(Vector3), typeof(float), typeof(int) });
+                if (shootDir != null) harmony.Patch(shootDir, new HarmonyMethod(typeof(GunAim), nameof(ShootDirPrefix)));
+                MethodInfo throwMethod = AccessTools.Method(typeof(RangedWeapon), "Throw");
+                if (throwMethod != null) harmony.Patch(throwMethod, new HarmonyMethod(typeof(GunAim), nameof(ThrowPrefix)));
                 int constraints = 0;
                 // Both methods get the same prefix, so the constraint is skipped whichever of them
                 // exists.
@@ -48,7 +48,7 @@ namespace SonsVR
                     harmony.Patch(m, new HarmonyMethod(typeof(GunAim), nameof(ConstraintPrefix)));
                     constraints++;
                 }
-                VRLog.Msg($"Gun hooks installed (shoot={shoot != null}, dir={dir != null}, constraint={constraints}).");
+                VRLog.Msg($"Gun hooks installed (shoot={shoot != null}, dir={shootDir != null}, constraint={constraints}).");
             }
             catch (Exception ex) { VRLog.Error("Gun hooks failed: " + ex.Message); }
         }
@@ -147,8 +147,8 @@ namespace SonsVR
             Vector3 pos = rest - rot * _restLocalPos;
             // The weapon's own local pose is saved once, when it is first moved, so RestoreMoved
             // can return it; a different weapon moved before is restored first.
-            if (_movedW != _w) { RestoreMoved(); _movedW = _w; _wOrigLocalPos = _w.localPosition; _wOrigLocalRot = _w.localRotation; }
-            _w.SetPositionAndRotation(pos, rot);
+            if (_movedW != _weapon) { RestoreMoved(); _movedW = _weapon; _wOrigLocalPos = _weapon.localPosition; _wOrigLocalRot = _weapon.localRotation; }
+            _weapon.SetPositionAndRotation(pos, rot);
             BowRestPos = rest;
             BowAim = dir;
         }
@@ -163,8 +163,8 @@ namespace SonsVR
             Transform native = BarrelSource switch { 1 => w._aimTransform, 2 => w._projectileVisualTransform, _ => w._projectileTransform };
             if (native != null) return native;
             // Without one, a child named as a muzzle is searched once per weapon.
-            if (((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)w).Pointer == _muzzleOwner && _muzzle != null) return _muzzle;
-            _muzzleOwner = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)w).Pointer; _muzzle = null;
+            if (w.Pointer == _muzzleOwner && _muzzle != null) return _muzzle;
+            _muzzleOwner = w.Pointer; _muzzle = null;
             foreach (Transform t in w.transform.GetComponentsInChildren<Transform>(false))
                 if (t.name == "MuzzleTransform" || t.name == "ProjectileTransform") { _muzzle = t; break; }
             return _muzzle;
@@ -233,31 +233,31 @@ namespace SonsVR
             if (Time.frameCount == _capFrame) return;
             _capFrame = Time.frameCount;
             _hasHold = false;
-            RangedWeaponController hc = HandAim && SonsVRMod.VRActive ? Held : null;
-            RangedWeapon w = hc != null ? hc.GetRangedWeapon() : null;
+            RangedWeaponController controller = HandAim && SonsVRMod.VRActive ? Held : null;
+            RangedWeapon w = controller != null ? controller.GetRangedWeapon() : null;
             Transform b = Barrel(w);
             // Without a gun or hands, the moved weapon is returned and the hold flags are cleared.
-            if (b == null || rHand == null || lHand == null) { RestoreMoved(); bool f = false; NearForegrip = f; Supporting = f; return; }
+            if (b == null || rHand == null || lHand == null) { RestoreMoved(); NearForegrip = false; Supporting = false; return; }
             Transform weapon = w.transform;
             if (_movedW != null && _movedW != weapon) RestoreMoved();
             // Before measuring, a weapon moved last frame is put back at its own local pose, so
             // the relations come from the game's placement and not from this mod's override.
             if (_movedW == weapon) { weapon.localPosition = _wOrigLocalPos; weapon.localRotation = _wOrigLocalRot; }
-            _w = weapon;
+            _weapon = weapon;
             // How the gun is being carried: foregrip gripped (long gun) or single gun.
             _wUnderHand = weapon.IsChildOf(rHand);
             // Long when the gun needs two hands to fire or is not parented under the right hand.
-            _long = hc._requiresTwoHandsToFire || !_wUnderHand;
+            _long = controller._requiresTwoHandsToFire || !_wUnderHand;
             // Stored relative to the hand and to the weapon, so PlaceGun can rebuild the pose from
             // the tracked hands alone.
             _relWRot = Quaternion.Inverse(rHand.rotation) * weapon.rotation;
             _relWPos = Quaternion.Inverse(rHand.rotation) * (weapon.position - rHand.position);
-            Quaternion gr = Quaternion.Inverse(weapon.rotation);
-            _relLRot = gr * lHand.rotation;
-            _relLPos = gr * (lHand.position - weapon.position);
-            _barrelLocal = gr * b.forward;
-            _restLocalPos = gr * (b.position - weapon.position);
-            _restLocalRot = gr * b.rotation;
+            Quaternion toWeapon = Quaternion.Inverse(weapon.rotation);
+            _relLRot = toWeapon * lHand.rotation;
+            _relLPos = toWeapon * (lHand.position - weapon.position);
+            _barrelLocal = toWeapon * b.forward;
+            _restLocalPos = toWeapon * (b.position - weapon.position);
+            _restLocalRot = toWeapon * b.rotation;
             // The slingshot (459) follows SlingMode and the other bows follow BowMode.
             int itemId = 0;
             try { itemId = w._weaponItemId; } catch { }
@@ -282,12 +282,12 @@ namespace SonsVR
         /// its foregrip points at the left controller; then gives the left grip's pose.</summary>
         public static void PlaceGun(Transform hand, Quaternion fist, Vector3 leftCtrlPos, bool leftGrip)
         {
-            if (!_hasHold || hand == null || _w == null) return;
+            if (!_hasHold || hand == null || _weapon == null) return;
             if (_bow) { PlaceBow(hand.position, leftCtrlPos); return; }
             Quaternion wRot = hand.rotation * _relWRot;
-            Vector3 wRight = hand.position + hand.rotation * _relWPos;
+            Vector3 wPos = hand.position + hand.rotation * _relWPos;
             Vector3 rHand = hand.position;
-            Vector3 rGripPos = wRight + wRot * _relLPos;
+            Vector3 gripPos = wPos + wRot * _relLPos;
             // GunAngle pitches the aim, in degrees, about the fist's own x axis.
             Vector3 dir = fist * Quaternion.Euler(Settings.GunAngle, 0f, 0f) * Vector3.forward;
             if (_long)
@@ -304,9 +304,9 @@ namespace SonsVR
             Quaternion q = Quaternion.FromToRotation(wRot * _barrelLocal, dir);
             // Where the left grip would land after turning by q about the right hand, measured to
             // the left controller.
-            LastForeDist = Vector3.Distance(leftCtrlPos, rHand + q * (rGripPos - rHand));
+            LastForeDist = Vector3.Distance(leftCtrlPos, rHand + q * (gripPos - rHand));
             // The foregrip counts as near within 18 cm.
-            NearForegrip = _long && LastForeDist < 0.18f;
+            NearForegrip = _long && LastForeDist < Settings.ForegripReach;
             // A long gun is carried loosely and only becomes "supported" when the left grip is held and
             // the left controller comes near its foregrip. A single gun needs no foregrip.
             RightHandPos = rHand;
@@ -317,20 +317,20 @@ namespace SonsVR
             else if (!Supporting && NearForegrip) Supporting = true;
             // While supported, the hand-to-grip line is turned onto the left controller, unless it
             // is within 10 cm of the right hand.
-            Quaternion rotp = Supporting && (leftCtrlPos - rHand).sqrMagnitude > 0.01f
-                ? Quaternion.FromToRotation(rGripPos - rHand, leftCtrlPos - rHand) : q;
+            Quaternion turn = Supporting && (leftCtrlPos - rHand).sqrMagnitude > 0.01f
+                ? Quaternion.FromToRotation(gripPos - rHand, leftCtrlPos - rHand) : q;
             // Applied on the left, so the turn is in world space about the hand's position.
-            hand.rotation = rotp * hand.rotation;
+            hand.rotation = turn * hand.rotation;
             wRot = hand.rotation * _relWRot;
-            wRight = hand.position + hand.rotation * _relWPos;
+            wPos = hand.position + hand.rotation * _relWPos;
             // A weapon parented under the hand already followed the turn above.
             if (!_wUnderHand) // the weapon is not under the hand: pose it directly
             {
-                if (_movedW != _w) { _movedW = _w; _wOrigLocalPos = _w.localPosition; _wOrigLocalRot = _w.localRotation; }
-                _w.SetPositionAndRotation(wRight, wRot);
+                if (_movedW != _weapon) { _movedW = _weapon; _wOrigLocalPos = _weapon.localPosition; _wOrigLocalRot = _weapon.localRotation; }
+                _weapon.SetPositionAndRotation(wPos, wRot);
             }
             // The left grip keeps its captured place on the weapon after the turn.
-            LeftGripPos = wRight + wRot * _relLPos;
+            LeftGripPos = wPos + wRot * _relLPos;
             LeftGripRot = wRot * _relLRot;
         }
 
@@ -341,7 +341,7 @@ namespace SonsVR
         public static bool IsLongGun => _hasHold && _long;
         private static bool _long;
         private static bool _wUnderHand;
-        private static Transform _w, _movedW;
+        private static Transform _weapon, _movedW;
         private static Vector3 _wOrigLocalPos;
         private static Vector3 _relWPos, _relLPos, _barrelLocal;
         private static Quaternion _relWRot, _relLRot, _wOrigLocalRot;
