@@ -28,14 +28,14 @@ public class VRRig
 
     // Where the game thinks the player's body is and which way it faces —
     // refreshed every frame the rig is active.
-    public UnityEngine.Vector3 BodyPosition { get; private set; }
-    public UnityEngine.Quaternion BodyRotation { get; private set; } = Quaternion.identity;
+    public Vector3 BodyPosition { get; private set; }
+    public Quaternion BodyRotation { get; private set; } = Quaternion.identity;
     // The head's pose relative to the body pose.
-    public UnityEngine.Vector3 HeadLocalPosition { get; private set; }
-    public UnityEngine.Quaternion HeadLocalRotation { get; private set; } = Quaternion.identity;
+    public Vector3 HeadLocalPosition { get; private set; }
+    public Quaternion HeadLocalRotation { get; private set; } = Quaternion.identity;
 
     public bool HasFrame => _hasFrame;
-    public UnityEngine.Quaternion HeadWorldRotation => BodyRotation * HeadLocalRotation;
+    public Quaternion HeadWorldRotation => BodyRotation * HeadLocalRotation;
 
     public Camera GameCamera => _gameCam;
     public Vector3 CenterPosition => _centerPos;
@@ -111,7 +111,7 @@ public class VRRig
         // Head translation is capped at 0.35 tracking units before world scale, so leaning 0.5
         // forward moves the view only 0.35 and the eyes can't drift far from the body.
         Vector3 headDelta = Vector3.ClampMagnitude(
-            yawInv * (_vr.HeadPosition - _centerPos), 0.35f);
+            yawInv * (_vr.HeadPosition - _centerPos), Settings.MaxHeadOffset);
 
         Transform cam = _gameCam.transform;
         Vector3 bodyPos = cam.position;
@@ -220,35 +220,35 @@ public class VRRig
             hd.customRenderingSettings = true;
             // The mask and frame settings are modified as copies and only take effect when written
             // back at the end of the loop.
-            var om = hd.renderingPathCustomFrameSettingsOverrideMask;
-            var bits = om.mask;
+            var overrideMask = hd.renderingPathCustomFrameSettingsOverrideMask;
+            var bits = overrideMask.mask;
             var fs = hd.m_RenderingPathCustomFrameSettings;
-            var inv = System.Globalization.CultureInfo.InvariantCulture;
+            var invariant = System.Globalization.CultureInfo.InvariantCulture;
             if (name == "lodbias")
             {
                 fs.lodBiasMode = LODBiasMode.OverrideQualitySettings;
                 // Invariant culture makes "0.5" parse the same in every locale. Malformed text
                 // throws out of this method.
-                fs.lodBias = float.Parse(value, inv);
+                fs.lodBias = float.Parse(value, invariant);
                 bits[(uint)FrameSettingsField.LODBiasMode] = true;
                 bits[(uint)FrameSettingsField.LODBias] = true;
             }
             else if (name == "maxlod")
             {
                 fs.maximumLODLevelMode = MaximumLODLevelMode.OverrideQualitySettings;
-                fs.maximumLODLevel = int.Parse(value, inv);
+                fs.maximumLODLevel = int.Parse(value, invariant);
                 bits[(uint)FrameSettingsField.MaximumLODLevelMode] = true;
                 bits[(uint)FrameSettingsField.MaximumLODLevel] = true;
             }
-            else if (System.Enum.TryParse(name, true, out FrameSettingsField field))
+            else if (Enum.TryParse(name, true, out FrameSettingsField field))
             {
                 bits[(uint)field] = true;
                 // Any value other than "on" turns the feature off.
                 fs.SetEnabled(field, value == "on");
             }
             else return $"unknown frame setting {name}";
-            om.mask = bits;
-            hd.renderingPathCustomFrameSettingsOverrideMask = om;
+            overrideMask.mask = bits;
+            hd.renderingPathCustomFrameSettingsOverrideMask = overrideMask;
             hd.m_RenderingPathCustomFrameSettings = fs;
         }
         return $"eyes: {name} = {value}";
@@ -259,19 +259,19 @@ public class VRRig
         if (_left?.Camera == null) return "no eye camera";
         // Reads HDRP's resolved per-camera settings, which include the override mask applied
         // above.
-        var eyeHdrp = UnityEngine.Rendering.HighDefinition.HDCamera.GetOrCreate(_left.Camera);
+        var eyeHdrp = HDCamera.GetOrCreate(_left.Camera);
         var fs = eyeHdrp.frameSettings;
-        var enabled = new System.Collections.Generic.List<string>();
-        foreach (FrameSettingsField field in System.Enum.GetValues(typeof(FrameSettingsField)))
+        var enabled = new List<string>();
+        foreach (FrameSettingsField field in Enum.GetValues(typeof(FrameSettingsField)))
         {
             // Negative enum values are skipped, and a field that throws is left out instead of
             // ending the listing.
             try { if ((int)field >= 0 && fs.IsEnabled(field)) enabled.Add(field.ToString()); } catch { }
         }
-        var hd = _left.Camera.GetComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData>();
+        var hd = _left.Camera.GetComponent<HDAdditionalCameraData>();
         string hdInfo = hd == null ? "no data"
             : $"custom={hd.customRenderingSettings} mask[SSR]={hd.renderingPathCustomFrameSettingsOverrideMask.mask[(uint)FrameSettingsField.SSR]} value[SSR]={hd.m_RenderingPathCustomFrameSettings.IsEnabled(FrameSettingsField.SSR)} mask[Shadow]={hd.renderingPathCustomFrameSettingsOverrideMask.mask[(uint)FrameSettingsField.ShadowMaps]} value[Shadow]={hd.m_RenderingPathCustomFrameSettings.IsEnabled(FrameSettingsField.ShadowMaps)}";
-        return $"{hdInfo} | eye frame settings on ({enabled.Count}): {string.Join(" ", enabled)} | lodBias {fs.GetResolvedLODBias(UnityEngine.Rendering.HighDefinition.HDRenderPipeline.currentAsset):0.00} maxLod {fs.GetResolvedMaximumLODLevel(UnityEngine.Rendering.HighDefinition.HDRenderPipeline.currentAsset)} | quality lodBias {QualitySettings.lodBias:0.00} shadowDist {QualitySettings.shadowDistance:0} level {QualitySettings.GetQualityLevel()}";
+        return $"{hdInfo} | eye frame settings on ({enabled.Count}): {string.Join(" ", enabled)} | lodBias {fs.GetResolvedLODBias(HDRenderPipeline.currentAsset):0.00} maxLod {fs.GetResolvedMaximumLODLevel(HDRenderPipeline.currentAsset)} | quality lodBias {QualitySettings.lodBias:0.00} shadowDist {QualitySettings.shadowDistance:0} level {QualitySettings.GetQualityLevel()}";
     }
 
     /// <summary>Left eye RenderTexture.</summary>
@@ -295,7 +295,7 @@ public class VRRig
 
     /// <summary>`drawOnEye` is invoked once per eye with that eye's rig camera and its RenderTexture
     /// before both eyes are submitted.</summary>
-    public void SubmitFrame(System.Action<Camera, RenderTexture> drawOnEye = null)
+    public void SubmitFrame(Action<Camera, RenderTexture> drawOnEye = null)
     {
         if (!_hasFrame) return;
         if (drawOnEye != null)
@@ -439,7 +439,7 @@ public class VRRig
         /// full-screen for the whole camera and end up on the headset image, so
         /// they are switched off on the eye cameras; lower eye quality also drops
         /// heavier passes.</summary>
-        private static void DisableFlatScreenEffects(HDAdditionalCameraData d)
+        private static void DisableFlatScreenEffects(HDAdditionalCameraData hd)
         {
             try
             {
@@ -459,10 +459,10 @@ public class VRRig
                 // With nothing to disable, the copied settings are left exactly as the game camera
                 // has them.
                 if (eff.Length == 0) return;
-                d.customRenderingSettings = true;
-                var mask = d.renderingPathCustomFrameSettingsOverrideMask;
+                hd.customRenderingSettings = true;
+                var mask = hd.renderingPathCustomFrameSettingsOverrideMask;
                 var bits = mask.mask;
-                var fs = d.m_RenderingPathCustomFrameSettings;
+                var fs = hd.m_RenderingPathCustomFrameSettings;
                 int n = 0;
                 foreach (var name in eff)
                 {
@@ -474,8 +474,8 @@ public class VRRig
                     n++;
                 }
                 mask.mask = bits;
-                d.renderingPathCustomFrameSettingsOverrideMask = mask;
-                d.m_RenderingPathCustomFrameSettings = fs;
+                hd.renderingPathCustomFrameSettingsOverrideMask = mask;
+                hd.m_RenderingPathCustomFrameSettings = fs;
                 VRLog.Msg($"Eye cameras: {n} effects off ({string.Join(", ", eff)}), eye quality {Settings.EyeQuality}.");
             }
             catch (Exception e) { VRLog.Error($"Could not adjust eye effects: {e.Message}"); }
