@@ -49,7 +49,7 @@ public class PhysicalMelee
             // Counted once, because _watched is cleared below.
             TreeChunksRemoved++;
             VRLog.Msg("Tree damaged: bark chunk removed!");
-            _vr.Haptic(Valve.VR.ETrackedControllerRole.RightHand, 3999);
+            _vr.Haptic(ETrackedControllerRole.RightHand, 3999);
             _watched = null;
         }
         else if (Time.unscaledTime > _watchUntil) _watched = null;
@@ -142,10 +142,10 @@ public class PhysicalMelee
         {
             if (col == null) continue;
             int key = col.GetInstanceID();
-            var b = col.bounds;
-            var center = b.center;
+            var bounds = col.bounds;
+            var center = bounds.center;
             // OverlapBox for box colliders, a sphere for all others.
-            float r = Mathf.Clamp(Mathf.Min(b.extents.x, Mathf.Min(b.extents.y, b.extents.z)), 0.03f, 0.25f);
+            float r = Mathf.Clamp(Mathf.Min(bounds.extents.x, Mathf.Min(bounds.extents.y, bounds.extents.z)), 0.03f, 0.25f);
             // On a collider's first frame the capsule has equal ends, so it acts as a sphere.
             if (!_lastCenter.TryGetValue(key, out var prev)) prev = center;
             _lastCenter[key] = center;
@@ -226,7 +226,7 @@ public class PhysicalMelee
                 if (landed)
                 {
                     HitsLanded++;
-                    _vr.Haptic(Valve.VR.ETrackedControllerRole.RightHand, 3999);
+                    _vr.Haptic(ETrackedControllerRole.RightHand, 3999);
                 }
                 // Log lines are capped at 300, a cap shared with the swing start and end messages.
                 if (_logs++ < 300)
@@ -262,8 +262,8 @@ public class PhysicalMelee
         {
             var pose = _vr.GetController(ETrackedControllerRole.RightHand);
             // Searches 1.8 m around the controller in world space, ignoring triggers.
-            var col = Physics.OverlapSphere(_rig.TrackingToWorld(pose.Position), 1.8f, -1, QueryTriggerInteraction.Ignore);
-            foreach (var c in col)
+            var nearby = Physics.OverlapSphere(_rig.TrackingToWorld(pose.Position), 1.8f, -1, QueryTriggerInteraction.Ignore);
+            foreach (var c in nearby)
             {
                 if (c == null) continue;
                 if (FindCutManager(c) != null || c.GetComponentInParent<Sons.Gameplay.TreeCutting.TreeSwapper>() != null)
@@ -276,11 +276,11 @@ public class PhysicalMelee
 
     /// The cut manager above the collider, or, for roots whose name contains "Cut", the one
     /// below that root.
-    private static Sons.Gameplay.TreeCutting.TreeCutManager FindCutManager(Collider h)
+    private static Sons.Gameplay.TreeCutting.TreeCutManager FindCutManager(Collider collider)
     {
-        var mgr = h.GetComponentInParent<Sons.Gameplay.TreeCutting.TreeCutManager>();
+        var mgr = collider.GetComponentInParent<Sons.Gameplay.TreeCutting.TreeCutManager>();
         if (mgr != null) return mgr;
-        var root = h.transform.root;
+        var root = collider.transform.root;
         // The downward search is made only under roots whose name contains "Cut".
         if (!root.name.Contains("Cut")) return null;
         return root.GetComponentInChildren<Sons.Gameplay.TreeCutting.TreeCutManager>();
@@ -295,7 +295,7 @@ public class PhysicalMelee
             // The pose velocity is in tracking space. First the CenterYaw recentering is undone,
             // then the body rotation is applied; e.g. 4 m/s becomes 10 m/s below.
             var world = _rig.BodyRotation * (Quaternion.Euler(0f, -_rig.CenterYaw, 0f) * pose.Velocity);
-            _weapon._velocity = world * 2.5f;   // controller speed is a decent slam estimate
+            _weapon._velocity = world * Settings.WeaponHeadSpeedFactor;   // controller speed is a decent slam estimate
         }
         catch (System.Exception e)
         {
@@ -315,9 +315,9 @@ public class PhysicalMelee
             if (_playerAnim == null)
             {
                 // Looked up once, then cached.
-                var roots = Player.Root;
-                var pa = roots != null ? roots.transform.Find("PlayerAnimator") : null;
-                _playerAnim = pa != null ? pa.GetComponent<UnityEngine.Animator>() : null;
+                var root = Player.Root;
+                var animatorTransform = root != null ? root.transform.Find("PlayerAnimator") : null;
+                _playerAnim = animatorTransform != null ? animatorTransform.GetComponent<Animator>() : null;
             }
             if (_playerAnim != null)
             {
@@ -334,7 +334,7 @@ public class PhysicalMelee
     /// Releases LMB and restores the player animator's speed once their times are up.
     private float _lmbUpAt = -1f;
     private float _animRestoreAt = -1f;
-    private UnityEngine.Animator _playerAnim;
+    private Animator _playerAnim;
 
     private void TickAssisted()
     {
