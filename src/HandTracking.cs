@@ -93,11 +93,11 @@ namespace SonsVR
                     // Lines without exactly a tag and four numbers are skipped, and unknown tags
                     // are ignored. A number that fails to parse ends the loop in the catch,
                     // keeping the values already read.
-                    var p = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (p.Length != 5) continue;
-                    var q = new Quaternion(float.Parse(p[1], ci), float.Parse(p[2], ci),
-                        float.Parse(p[3], ci), float.Parse(p[4], ci));
-                    if (p[0] == "L") _calibL = q; else if (p[0] == "R") _calibR = q;
+                    var parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length != 5) continue;
+                    var q = new Quaternion(float.Parse(parts[1], ci), float.Parse(parts[2], ci),
+                        float.Parse(parts[3], ci), float.Parse(parts[4], ci));
+                    if (parts[0] == "L") _calibL = q; else if (parts[0] == "R") _calibR = q;
                 }
                 VRLog.Msg("Loaded hand calibration.");
             }
@@ -214,10 +214,10 @@ namespace SonsVR
             if (!c.PoseValid || weight <= 0f) return;
 
             // Save original transforms
-            var oUr = arm.Upper.rotation;
+            var animUpper = arm.Upper.rotation;
             // The animated rotations are kept so a partial weight can blend from them.
-            var oLr = arm.Lower.rotation;
-            var oHr = arm.Hand.rotation;
+            var animLower = arm.Lower.rotation;
+            var animHand = arm.Hand.rotation;
 
             var target = _rig.TrackingToWorld(c.Rotation) * calib * Quaternion.Euler(0f, 0f, 0f);
 
@@ -227,7 +227,7 @@ namespace SonsVR
             // the arm's bone-to-grip offset.
             var gripRot = Quaternion.LookRotation(target * Vector3.forward, target * Vector3.up) * arm.BoneToGrip;
             // The wrist is 8 cm back from the controller along its calibrated forward.
-            var wrist = wristW - target * new Vector3(0f, 0f, 0.08f);
+            var wrist = wristW - target * new Vector3(0f, 0f, Settings.WristBackOffset);
 
             // Pole (elbow hint): elbow rests below, a little out and behind the shoulder.
             var pole = arm.Upper.position + _rig.BodyRotation * new Vector3(side * 0.6f, -1f, -0.4f);
@@ -264,11 +264,11 @@ namespace SonsVR
             {
                 // Blends each bone from its saved animated rotation toward the solved one by
                 // weight.
-                var oLow = arm.Lower.rotation;
-                var oHd = arm.Hand.rotation;
-                arm.Upper.rotation = Quaternion.Slerp(oUr, arm.Upper.rotation, weight);
-                arm.Lower.rotation = Quaternion.Slerp(oLr, oLow, weight);
-                arm.Hand.rotation = Quaternion.Slerp(oHr, oHd, weight);
+                var solvedLower = arm.Lower.rotation;
+                var solvedHand = arm.Hand.rotation;
+                arm.Upper.rotation = Quaternion.Slerp(animUpper, arm.Upper.rotation, weight);
+                arm.Lower.rotation = Quaternion.Slerp(animLower, solvedLower, weight);
+                arm.Hand.rotation = Quaternion.Slerp(animHand, solvedHand, weight);
             }
             // Taken after any blending, so CheckLastFrame compares against the final placed
             // position.
@@ -404,8 +404,8 @@ namespace SonsVR
             if (t.name == name && t.gameObject.activeInHierarchy) return t;
             for (int i = 0; i < t.childCount; i++)
             {
-                var r = FindActive(t.GetChild(i), name);
-                if (r != null) return r;
+                var found = FindActive(t.GetChild(i), name);
+                if (found != null) return found;
             }
             return null;
         }
