@@ -49,12 +49,12 @@ public class UiPanel
     {
         _rig = rig;
         // Hidden/BlitCopy samples the texture and outputs it; "Unlit/Texture" and "UI/Default" are fallbacks
-        var sh = Shader.Find("Hidden/BlitCopy") ?? Shader.Find("Unlit/Texture") ?? Shader.Find("UI/Default");
+        var shader = Shader.Find("Hidden/BlitCopy") ?? Shader.Find("Unlit/Texture") ?? Shader.Find("UI/Default");
         // The constructor fails outright rather than building a panel that cannot draw.
-        if (sh == null) throw new System.Exception("no usable unlit shader found in the game build");
-        VRLog.Msg("Menu panel shader: " + sh.name);
+        if (shader == null) throw new System.Exception("no usable unlit shader found in the game build");
+        VRLog.Msg("Menu panel shader: " + shader.name);
 
-        _mat = new Material(sh) { name = "SonsVR_Panel" };
+        _mat = new Material(shader) { name = "SonsVR_Panel" };
         _mat.hideFlags = HideFlags.HideAndDontSave;
         _cursorTex = MakeSolidTexture(Color.white);
         _frameTex = MakeSolidTexture(new Color(0.02f, 0.02f, 0.02f, 1f));
@@ -100,21 +100,21 @@ public class UiPanel
             // Only head yaw is kept, so the panel stays upright whatever the head's pitch or roll
             // at spawn.
             _localYaw = _rig.HeadLocalRotation.eulerAngles.y;
-            var f = Quaternion.Euler(0f, _localYaw, 0f);
+            var yaw = Quaternion.Euler(0f, _localYaw, 0f);
             // The panel sits 0.15 below the head, UiDistanceMeters ahead along that yaw.
-            _localCenter = _rig.HeadLocalPosition + f * new Vector3(0f, -0.15f, Settings.UiDistanceMeters);
+            _localCenter = _rig.HeadLocalPosition + yaw * new Vector3(0f, -0.15f, Settings.UiDistanceMeters);
             _needsPlacement = false;
         }
 
         // Derive world pose each frame from the body pose, keeping local yaw
-        var f2 = _rig.BodyRotation * Quaternion.Euler(0f, _localYaw, 0f);
+        var panelRot = _rig.BodyRotation * Quaternion.Euler(0f, _localYaw, 0f);
         // Height over width, with 16:9 when the screen width is 0. Example: 1920x1080 at 1.0 m
         // width gives half-axes of 0.5 by 0.28125.
         float aspect = Screen.width > 0 ? (float)Screen.height / Screen.width : 0.5625f;
         // Being body-relative, the panel follows locomotion and body turns but not head motion.
         _center = _rig.BodyPosition + _rig.BodyRotation * _localCenter;
-        _right = f2 * Vector3.right * (Settings.UiWidthMeters * 0.5f);
-        _up = f2 * Vector3.up * (Settings.UiWidthMeters * 0.5f * aspect);
+        _right = panelRot * Vector3.right * (Settings.UiWidthMeters * 0.5f);
+        _up = panelRot * Vector3.up * (Settings.UiWidthMeters * 0.5f * aspect);
     }
 
     // Eye's render target + that eye's camera: draw the panel quad in stereo.
@@ -145,14 +145,14 @@ public class UiPanel
         else DrawLaser();
         if (_markerOn)
         {
-            var ecT = eyeCam.transform;
-            DrawDisc(_frameTex, _marker, 0.016f, ecT.right, ecT.up);
-            DrawDisc(_cursorTex, _marker - ecT.forward * 0.001f, 0.011f, ecT.right, ecT.up);
+            var eye = eyeCam.transform;
+            DrawDisc(_frameTex, _marker, 0.016f, eye.right, eye.up);
+            DrawDisc(_cursorTex, _marker - eye.forward * 0.001f, 0.011f, eye.right, eye.up);
         }
         // The gun ray and the extra overlays are drawn only while the panel is not.
         if (GunRayOn && !panel)
         {
-            var ecT = eyeCam.transform;
+            var eye = eyeCam.transform;
             _mat.mainTexture = _cursorTex;
             _mat.SetPass(0);
             GL.Begin(GL.LINES);
@@ -161,9 +161,9 @@ public class UiPanel
             GL.End();
             // Dot size grows with distance, 0.006 per unit, clamped to 0.005..0.3. Example: at 10
             // m it is 0.06.
-            float sz = Mathf.Clamp(Vector3.Distance(ecT.position, GunRayTo) * 0.006f, 0.005f, 0.3f);
+            float dotSize = Mathf.Clamp(Vector3.Distance(eye.position, GunRayTo) * 0.006f, 0.005f, 0.3f);
             // The dot is pulled 2 cm from the ray end toward the eye.
-            DrawDisc(_cursorTex, GunRayTo - (GunRayTo - ecT.position).normalized * 0.02f, sz, ecT.right, ecT.up);
+            DrawDisc(_cursorTex, GunRayTo - (GunRayTo - eye.position).normalized * 0.02f, dotSize, eye.right, eye.up);
         }
         if (ExtraDraw != null && !panel)
         {
