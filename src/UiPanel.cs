@@ -102,7 +102,7 @@ public class UiPanel
             _localYaw = _rig.HeadLocalRotation.eulerAngles.y;
             var yaw = Quaternion.Euler(0f, _localYaw, 0f);
             // The panel sits 0.15 below the head, UiDistanceMeters ahead along that yaw.
-            _localCenter = _rig.HeadLocalPosition + yaw * new Vector3(0f, -0.15f, Settings.UiDistanceMeters);
+            _localCenter = _rig.HeadLocalPosition + yaw * new Vector3(0f, Settings.UiHeightOffset, Settings.UiDistanceMeters);
             _needsPlacement = false;
         }
 
