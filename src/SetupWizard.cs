@@ -231,8 +231,7 @@ namespace SonsVR {
             // Sections with more than 7 entries use shorter rows: 8 rows of 64 end at y 677, while
             // 7 rows of 74 end at 683.
             float rowH = items.Count > 7 ? 64f : 74f;
-            foreach (var it in items) {
-                var item = it;
+            foreach (var item in items) {
                 bool picked = item.Id == _selected;
                 Place(Box(_panel, "Row_" + item.Id,
                     picked ? new Color(0.20f, 0.09f, 0.08f, 1f) : new Color(1, 1, 1, 0.04f)),
