@@ -38,8 +38,8 @@ internal class InventoryDrag
     {
         // A grab starts only on the frame the grip goes down, compared with the previous
         // controller state; holding the grip onto an item never picks it up.
-        bool now = c.Pressed(EVRButtonId.k_EButton_Grip);
-        bool pressed = now && !prev.Pressed(EVRButtonId.k_EButton_Grip);
+        bool gripHeld = c.Pressed(EVRButtonId.k_EButton_Grip);
+        bool pressed = gripHeld && !prev.Pressed(EVRButtonId.k_EButton_Grip);
 
         if (_heldT == null)
         {
@@ -51,7 +51,7 @@ internal class InventoryDrag
         // The other hand's update returns false and touches nothing, so only the hand that grabbed
         // can carry or drop.
         if (role != _heldBy) return false;                 // first grab hand keeps it
-        if (now)
+        if (gripHeld)
         {
             // Lifted off the panel along the hit normal; at Scale 1 that is 5 cm in front of the
             // plane.
@@ -106,21 +106,21 @@ internal class InventoryDrag
             if (_heldT != null) { _heldT.position = _homePos; _heldT.rotation = _homeRot; }   // restore; the game drives it from here on
 
             bool inArea = InCraftingArea(point, normal);
-            CraftingSystem c = CraftingSystem.Instance;
+            CraftingSystem crafting = CraftingSystem.Instance;
 
             // Moving an item within the same region does nothing but put it back.
-            if (inArea && !_heldFromCraftingArea && c != null)
+            if (inArea && !_heldFromCraftingArea && crafting != null)
             {
                 ItemInstance instance = ItemOf(_held);
                 if (instance != null)
                 {
                     // The count is read before and after, so a throwing add is still judged
                     // correctly.
-                    int before = c.GetIngredientCount(instance._itemID);
+                    int before = crafting.GetIngredientCount(instance._itemID);
                     // A game error mid-add can still have added it — so judge by the count, not the throw.
-                    try { c.AddIngredient(instance); } catch (Exception e)
+                    try { crafting.AddIngredient(instance); } catch (Exception e)
                     { VRLog.Error("Game error while adding " + name + " (checking whether it was added anyway): " + e.Message); }
-                    bool added = c.GetIngredientCount(instance._itemID) > before;
+                    bool added = crafting.GetIngredientCount(instance._itemID) > before;
                     if (added) { Added++; _vr.Haptic(_heldBy, 3500); }
                     Last = added ? "added " + name + " to the crafting area"
                                  : "the game didn't accept " + name + " as an ingredient";
@@ -130,13 +130,13 @@ internal class InventoryDrag
                     Last = "put " + name + " back";
                 }
             }
-            else if (!inArea && _heldFromCraftingArea && c != null)
+            else if (!inArea && _heldFromCraftingArea && crafting != null)
             {
                 // -1 means no id is known; an id of 0 is treated the same way.
                 int id = HeldItemId();
                 if (id > 0)
                 {
-                    c.RemoveIngredient(id, 1);
+                    crafting.RemoveIngredient(id, 1);
                     Removed++;
                     Last = "took " + name + " off the crafting area";
                     _vr.Haptic(_heldBy, 2500);
@@ -303,8 +303,7 @@ internal class InventoryDrag
             Camera cam = Camera.main;
             if (anchor == null || cam == null) return false;
             origin = anchor.position;
-            Vector3 v = Vector3.ProjectOnPlane(cam.transform.forward, normal);
-            fwd = v.normalized;
+            fwd = Vector3.ProjectOnPlane(cam.transform.forward, normal).normalized;
             right = Vector3.Cross(normal, fwd);
             // A camera looking straight along the normal projects to zero; normalized then returns
             // zero and this fails, while any usable direction has a squared length of 1.
