@@ -276,7 +276,7 @@ internal class InventoryDrag
         if (!AreaFrame(normal, out Vector3 origin, out Vector3 right, out Vector3 fwd)) return false;
         Vector3 d = point - origin;
         float along = Vector3.Dot(d, right), across = Vector3.Dot(d, fwd);
-        return Mathf.Abs(along) <= 0.5f && across >= 0.08f && across <= 0.58f;
+        return Mathf.Abs(along) <= Settings.CraftingAreaHalfWidth && across >= Settings.CraftingAreaNear && across <= Settings.CraftingAreaFar;
     }
 
     /// The crafting-area centre, from the same frame the containment test uses; null if unmeasurable.
