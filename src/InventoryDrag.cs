@@ -55,7 +55,7 @@ internal class InventoryDrag
         {
             // Lifted off the panel along the hit normal; at Scale 1 that is 5 cm in front of the
             // plane.
-            if (_heldT != null) _heldT.position = point + normal * 0.05f * VRRig.Scale;
+            if (_heldT != null) _heldT.position = point + normal * Settings.CarryHeight * VRRig.Scale;
             return true;
         }
         // Releasing the grip drops the item wherever the pointer is now.
@@ -70,7 +70,7 @@ internal class InventoryDrag
         RememberItemIds();                                // ingredient name -> item id (for taking it off the area)
         // Loose items win over ingredient models, and the ingredient radius is wider (0.09 against
         // 0.06, both scaled).
-        var item = NearestItem(point, normal, 0.06f * VRRig.Scale);   // loose inventory items
+        var item = NearestItem(point, normal, Settings.GrabRadius * VRRig.Scale);   // loose inventory items
         string ingName = null;
         var t = item != null ? item.transform : null;
 
