@@ -40,7 +40,7 @@ namespace SonsVR
         public static int Bites, Sips;
 
         private static PlayerConsumeItemAction _consume;
-        private static InteractableWaterNode[] _nodes = new InteractableWaterNode[0];
+        private static InteractableWaterNode[] _waterNodes = new InteractableWaterNode[0];
         private static float _nextWaterSearch;
 
         public static void Init(VRSession vr, VRRig rig) { _vr = vr; _rig = rig; }
@@ -48,11 +48,10 @@ namespace SonsVR
         /// <summary>A little below and in front of the eyes.</summary>
         private static Vector3 Mouth()
         {
-            Quaternion hw = _rig.HeadWorldRotation;
             // This is the head's world position, shifted 8 cm down and 6 cm forward along the
             // head's own axes.
             return _rig.BodyPosition + _rig.BodyRotation * _rig.HeadLocalPosition
-                 + hw * new Vector3(0f, -0.08f, 0.06f);
+                 + _rig.HeadWorldRotation * new Vector3(0f, -0.08f, 0.06f);
         }
 
         public static void Update()
@@ -66,15 +65,15 @@ namespace SonsVR
             // the mouth and it lets _leftMouth reset.
             Vector3 rHand = right.PoseValid ? _rig.TrackingToWorld(right.Position) : mouth + Vector3.down;
             Vector3 lHand = left.PoseValid ? _rig.TrackingToWorld(left.Position) : mouth + Vector3.down;
-            float rToM = Vector3.Distance(rHand, mouth);
-            float lToM = Vector3.Distance(lHand, mouth);
+            float rightToMouth = Vector3.Distance(rHand, mouth);
+            float leftToMouth = Vector3.Distance(lHand, mouth);
 
             // A hand dipped in the water and then brought to the mouth drinks.
             CheckWater(rHand, ETrackedControllerRole.RightHand);
             CheckWater(lHand, ETrackedControllerRole.LeftHand);
             // The drink happens when either hand reaches within 13 cm of the mouth while the
             // 4-second window from the last dip is open.
-            if (Time.unscaledTime < _cuppedUntil && Mathf.Min(rToM, lToM) < 0.13f)
+            if (Time.unscaledTime < _cuppedUntil && Mathf.Min(rightToMouth, leftToMouth) < 0.13f)
                 DrinkCupped();
 
             PlayerInventory inv;
@@ -83,18 +82,18 @@ namespace SonsVR
             if (inv == null) return;
             // The right hand at the mouth eats first; the left hand is tried only when
             // the right one holds nothing consumable there.
-            if (rToM < 0.13f
+            if (rightToMouth < 0.13f
                 && TryBite(inv.RightHandItem, ETrackedControllerRole.RightHand, mode))
             {
             }
-            else if (lToM < 0.13f)
+            else if (leftToMouth < 0.13f)
             {
                 TryBite(inv.LeftHandItem, ETrackedControllerRole.LeftHand, mode);
             }
 
             // _leftMouth resets only once both hands are beyond 25 cm. Between 13 and 25 cm
             // nothing changes, so a hand hovering at the edge cannot trigger repeated bites.
-            if (Mathf.Min(rToM, lToM) > 0.25f) _leftMouth = true;
+            if (Mathf.Min(rightToMouth, leftToMouth) > 0.25f) _leftMouth = true;
         }
 
         /// <summary>Whether an item actually does something when you consume it — so
@@ -107,8 +106,8 @@ namespace SonsVR
                 // missing item, missing data or an exception all count as not consumable.
                 Sons.Items.Core.ItemData data = item?.Data;
                 if (data == null) return false;
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Sons.Items.Core.StatEffect> fx = data.UsedStatEffect;
-                return fx != null && fx.Length > 0;
+                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Sons.Items.Core.StatEffect> effects = data.UsedStatEffect;
+                return effects != null && effects.Length > 0;
             }
             catch { return false; }
         }
@@ -168,13 +167,13 @@ namespace SonsVR
             {
                 // Water nodes are searched at most every 10 seconds.
                 _nextWaterSearch = Time.unscaledTime + 10f;
-                try { _nodes = UnityEngine.Object.FindObjectsOfType<InteractableWaterNode>(); }
-                catch { _nodes = new InteractableWaterNode[0]; }
+                try { _waterNodes = UnityEngine.Object.FindObjectsOfType<InteractableWaterNode>(); }
+                catch { _waterNodes = new InteractableWaterNode[0]; }
             }
-            foreach (InteractableWaterNode n in _nodes)
+            foreach (InteractableWaterNode node in _waterNodes)
             {
-                if (n == null || !n.isActiveAndEnabled) continue;
-                Vector3 p = n.transform.position;
+                if (node == null || !node.isActiveAndEnabled) continue;
+                Vector3 p = node.transform.position;
                 // The distance is horizontal only: the hand's height is replaced by the node's.
                 // The hand must be within 1.2 across and no more than 6 cm above the node.
                 float flat = Vector3.Distance(new Vector3(hand.x, p.y, hand.z), p);
@@ -186,7 +185,7 @@ namespace SonsVR
                     // Each frame in the water pushes the window 4 s forward and remembers this
                     // node.
                     _cuppedUntil = Time.unscaledTime + 4f;
-                    _cupNode = n;
+                    _cupNode = node;
                     break;
                 }
             }
@@ -197,8 +196,7 @@ namespace SonsVR
             // The window is closed before drinking, so one dip gives at most one sip, even if the
             // drink fails.
             _cuppedUntil = -1f;
-            UnityEngine.Object cupNode = _cupNode;
-            InteractableWaterNode node = cupNode != null ? cupNode.TryCast<InteractableWaterNode>() : null;
+            InteractableWaterNode node = _cupNode != null ? _cupNode.TryCast<InteractableWaterNode>() : null;
             if (node == null) return;
             try
             {
@@ -214,9 +212,9 @@ namespace SonsVR
             catch (Exception e) { LastEvent = "drinking failed: " + e.Message; }
         }
 
-        private static void Buzz(ETrackedControllerRole role, ushort us)
+        private static void Buzz(ETrackedControllerRole role, ushort microseconds)
         {
-            try { _vr.Haptic(role, us); }
+            try { _vr.Haptic(role, microseconds); }
             catch { }
         }
 
@@ -232,12 +230,12 @@ namespace SonsVR
             string item = "-";
             try
             {
-                Sons.Inventory.ItemInstance h = LocalPlayer.Inventory?.RightHandItem;
-                item = h != null ? h._itemID + " consumable=" + IsConsumable(h) : "-";
+                Sons.Inventory.ItemInstance held = LocalPlayer.Inventory?.RightHandItem;
+                item = held != null ? held._itemID + " consumable=" + IsConsumable(held) : "-";
             }
             catch { }
             return $"eat: bites={Bites} sips={Sips} rightHand={item}"
-                + $" rightToMouth={d:0.00} waterNodes={_nodes.Length}"
+                + $" rightToMouth={d:0.00} waterNodes={_waterNodes.Length}"
                 + $" cupped={Time.unscaledTime < _cuppedUntil} mode={Settings.EatMode} last='{LastEvent}'";
         }
     }
