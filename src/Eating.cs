@@ -73,7 +73,7 @@ namespace SonsVR
             CheckWater(lHand, ETrackedControllerRole.LeftHand);
             // The drink happens when either hand reaches within 13 cm of the mouth while the
             // 4-second window from the last dip is open.
-            if (Time.unscaledTime < _cuppedUntil && Mathf.Min(rightToMouth, leftToMouth) < 0.13f)
+            if (Time.unscaledTime < _cuppedUntil && Mathf.Min(rightToMouth, leftToMouth) < Settings.MouthReach)
                 DrinkCupped();
 
             PlayerInventory inv;
@@ -82,11 +82,11 @@ namespace SonsVR
             if (inv == null) return;
             // The right hand at the mouth eats first; the left hand is tried only when
             // the right one holds nothing consumable there.
-            if (rightToMouth < 0.13f
+            if (rightToMouth < Settings.MouthReach
                 && TryBite(inv.RightHandItem, ETrackedControllerRole.RightHand, mode))
             {
             }
-            else if (leftToMouth < 0.13f)
+            else if (leftToMouth < Settings.MouthReach)
             {
                 TryBite(inv.LeftHandItem, ETrackedControllerRole.LeftHand, mode);
             }
@@ -177,7 +177,7 @@ namespace SonsVR
                 // The distance is horizontal only: the hand's height is replaced by the node's.
                 // The hand must be within 1.2 across and no more than 6 cm above the node.
                 float flat = Vector3.Distance(new Vector3(hand.x, p.y, hand.z), p);
-                if (flat < 1.2f && hand.y < p.y + 0.06f)
+                if (flat < Settings.WaterReach && hand.y < p.y + 0.06f)
                 {
                     // The buzz happens only when the window had already closed, so one dip gives
                     // one buzz rather than one per frame.
