@@ -44,8 +44,8 @@ internal static class RealCrouch
 
         float drop = _standing - head;
         // Ducks past a 0.35 m drop and stands again below 0.21 m.
-        if (!_ducked && drop > 0.35f) _ducked = true;
-        else if (_ducked && drop < 0.35f * 0.6f) _ducked = false;
+        if (!_ducked && drop > Settings.DuckDepth) _ducked = true;
+        else if (_ducked && drop < Settings.DuckDepth * 0.6f) _ducked = false;
 
         bool crouching = IsCrouching();
         // Hold mode lasts for the session; no more taps are sent, and PressCrouch holds the key
