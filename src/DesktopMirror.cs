@@ -30,20 +30,20 @@ namespace SonsVR
             {
                 if (_image.texture != leftEye) _image.texture = leftEye;
                 // Crop to the window's aspect so the image is not stretched.
-                float srcAspect = (float)leftEye.width / leftEye.height;
+                float eyeAspect = (float)leftEye.width / leftEye.height;
                 // A zero window height would divide by zero, so 16:9 is assumed in that case.
-                float scrAspect = Screen.height > 0 ? (float)Screen.width / Screen.height : 16f / 9f;
-                if (scrAspect >= srcAspect)
+                float windowAspect = Screen.height > 0 ? (float)Screen.width / Screen.height : 16f / 9f;
+                if (windowAspect >= eyeAspect)
                 {
                     // The window is wider than the eye, so crop the eye's top and bottom.
-                    float keep = srcAspect / scrAspect;
+                    float keep = eyeAspect / windowAspect;
                     _image.uvRect = new Rect(0f, (1f - keep) / 2f, 1f, keep);
                 }
                 else
                 {
                     // The window is narrower than the eye, so the centre is kept and the left and
                     // right sides are cropped.
-                    float keep = scrAspect / srcAspect;
+                    float keep = windowAspect / eyeAspect;
                     _image.uvRect = new Rect((1f - keep) / 2f, 0f, keep, 1f);
                 }
             }
@@ -61,17 +61,17 @@ namespace SonsVR
             {
                 _go = new GameObject("SonsVR_DesktopMirror");
                 Object.DontDestroyOnLoad(_go);
-                Canvas c = _go.AddComponent<Canvas>();
-                c.renderMode = RenderMode.ScreenSpaceOverlay;
+                Canvas canvas = _go.AddComponent<Canvas>();
+                canvas.renderMode = RenderMode.ScreenSpaceOverlay;
                 // The very low sorting order draws the mirror beneath any other overlay canvas.
-                c.sortingOrder = -1000;
-                GameObject raw = new GameObject("Eye");
-                raw.transform.SetParent(_go.transform, false);
-                _image = raw.AddComponent<RawImage>();
+                canvas.sortingOrder = -1000;
+                GameObject eye = new GameObject("Eye");
+                eye.transform.SetParent(_go.transform, false);
+                _image = eye.AddComponent<RawImage>();
                 // The image must not catch UI raycasts, or it would block clicks on the menus
                 // drawn over it.
                 _image.raycastTarget = false;
-                RectTransform rt = raw.GetComponent<RectTransform>();
+                RectTransform rt = eye.GetComponent<RectTransform>();
                 // The anchors and offsets stretch the image over the whole window.
                 rt.anchorMin = Vector2.zero;
                 rt.anchorMax = Vector2.one;
