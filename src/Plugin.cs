@@ -80,8 +80,8 @@ internal static class ModPaths
 {
     public const string LoaderName = "BepInEx";   // for log/manifest lines
 
-    public static string DataDir => System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "SonsVR");
-    public static string LogFile => System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "LogOutput.log");
+    public static string DataDir => System.IO.Path.Combine(Paths.ConfigPath, "SonsVR");
+    public static string LogFile => System.IO.Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
     public static string TestDir => System.IO.Path.Combine(DataDir, "test");   // one-shot test flags
     /// <summary>
     /// Only the file's presence matters, not its contents.
