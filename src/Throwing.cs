@@ -71,7 +71,7 @@ internal static class Throwing
     /// </summary>
     private static int RightItem()
     {
-        try { var ri = TheForest.Utils.LocalPlayer.Inventory?.RightHandItem; return ri != null ? ri._itemID : 0; }
+        try { var ri = LocalPlayer.Inventory?.RightHandItem; return ri != null ? ri._itemID : 0; }
         catch { return 0; }
     }
 
@@ -208,7 +208,7 @@ internal static class Throwing
             {
                 // hand the swing velocity to WorldGrab, then throw the item from the hand
                 WorldGrab.ThrowNext(item, dir * vel.magnitude * 1.6f);
-                TheForest.Utils.LocalPlayer.Inventory.ThrowRightHandItem(item);
+                LocalPlayer.Inventory.ThrowRightHandItem(item);
                 LastEvent = $"threw item {item} at {vel.magnitude:0.0} m/s";
             }
             // The count and disarm happen only if the throw did not raise. After a failure the
