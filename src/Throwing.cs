@@ -116,8 +116,8 @@ internal static class Throwing
         // A controller without a valid pose reads as not gripping.
         bool rGrip = rc.PoseValid && rc.Pressed(EVRButtonId.k_EButton_Grip);
         bool lGrip = lc.PoseValid && lc.Pressed(EVRButtonId.k_EButton_Grip);
-        Vector3 rw = _rig.TrackingToWorld(rc.Position);
-        Vector3 lw = _rig.TrackingToWorld(lc.Position);
+        Vector3 rightHand = _rig.TrackingToWorld(rc.Position);
+        Vector3 leftHand = _rig.TrackingToWorld(lc.Position);
 
         // The grenade-ammo item needs arming just like the grenade.
         bool grenade = item is Grenade or GrenadeAmmo or Molotov;
@@ -125,7 +125,7 @@ internal static class Throwing
         // pulling the left hand away arms the grenade. Molotov: bringing the hands together lights it.
         if (grenade && _armedItem != item)
         {
-            float gap = Vector3.Distance(lw, rw);
+            float gap = Vector3.Distance(leftHand, rightHand);
             if (item == Molotov)
             {
                 // The molotov lights on hand proximity alone (under 0.12 world units), with no
@@ -137,11 +137,11 @@ internal static class Throwing
                 // Only a fresh left-grip press counts. A grip already held when the hands come
                 // together does not start a pin pull.
                 if (lGrip && !_lGripPrev && gap < 0.12f)
-                { _pinPulling = true; _pinGrab = lw; Buzz(ETrackedControllerRole.LeftHand, 800); }
+                { _pinPulling = true; _pinGrab = leftHand; Buzz(ETrackedControllerRole.LeftHand, 800); }
                 if (_pinPulling && !lGrip) _pinPulling = false; // let go: put it back
                 // Grabbing needs a gap under 0.12 and arming needs one over about 0.2. The band
                 // between keeps a single grab from arming on the spot.
-                if (_pinPulling && Vector3.Distance(lw, rw) > 0.19999999f)
+                if (_pinPulling && Vector3.Distance(leftHand, rightHand) > 0.19999999f)
                 { _pinPulling = false; Arm(item, "pin pulled"); }
             }
         }
