@@ -130,13 +130,13 @@ internal static class Throwing
             {
                 // The molotov lights on hand proximity alone (under 0.12 world units), with no
                 // grip needed.
-                if (gap < 0.12f) Arm(item, "molotov lit");
+                if (gap < Settings.ArmReach) Arm(item, "molotov lit");
             }
             else
             {
                 // Only a fresh left-grip press counts. A grip already held when the hands come
                 // together does not start a pin pull.
-                if (lGrip && !_lGripPrev && gap < 0.12f)
+                if (lGrip && !_lGripPrev && gap < Settings.ArmReach)
                 { _pinPulling = true; _pinGrab = leftHand; Buzz(ETrackedControllerRole.LeftHand, 800); }
                 if (_pinPulling && !lGrip) _pinPulling = false; // let go: put it back
                 // Grabbing needs a gap under 0.12 and arming needs one over about 0.2. The band
@@ -157,7 +157,7 @@ internal static class Throwing
             // threshold.
             Vector3 vel = _rig.TrackingToWorld(Quaternion.identity) * rc.Velocity * VRRig.WorldScaleNow;
             // A slower release is ignored, so letting go gently never throws.
-            if (vel.magnitude >= 2f)
+            if (vel.magnitude >= Settings.ThrowSpeed)
             {
                 // An unarmed grenade or molotov only gets a buzz and a message. The item stays in
                 // hand.
@@ -207,7 +207,7 @@ internal static class Throwing
             else
             {
                 // hand the swing velocity to WorldGrab, then throw the item from the hand
-                WorldGrab.ThrowNext(item, dir * vel.magnitude * 1.6f);
+                WorldGrab.ThrowNext(item, dir * vel.magnitude * Settings.ThrowBoost);
                 LocalPlayer.Inventory.ThrowRightHandItem(item);
                 LastEvent = $"threw item {item} at {vel.magnitude:0.0} m/s";
             }
