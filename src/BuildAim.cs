@@ -88,7 +88,7 @@ internal static class BuildAim
         if (!Settings.BuildHandAim || !SonsVRMod.VRActive || Time.frameCount - _handFrame > 3)
             return false;
         // Tilted 15 degrees about the fist's side axis.
-        var dir = _fist * Quaternion.Euler(15f, 0, 0) * Vector3.forward;
+        var dir = _fist * Quaternion.Euler(Settings.BuildAimPitch, 0, 0) * Vector3.forward;
         ray = new Ray(_handPos, dir);
         LastRay = ray;
         return true;
