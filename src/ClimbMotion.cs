@@ -110,30 +110,30 @@ namespace SonsVR
             VRSession.Controller l = _vr.GetController(ETrackedControllerRole.LeftHand);
             VRSession.Controller r = _vr.GetController(ETrackedControllerRole.RightHand);
             // A grip counts only while that controller's pose is valid.
-            bool lg = l.PoseValid && l.Pressed(EVRButtonId.k_EButton_Grip);
-            bool rg = r.PoseValid && r.Pressed(EVRButtonId.k_EButton_Grip);
+            bool lGrip = l.PoseValid && l.Pressed(EVRButtonId.k_EButton_Grip);
+            bool rGrip = r.PoseValid && r.Pressed(EVRButtonId.k_EButton_Grip);
             // True only on the frame the grip goes down, so one press tries to get on just once.
-            bool lGrip = lg && !_lGripPrev;
-            bool rGrip = rg && !_rGripPrev;
-            _lGripPrev = lg; _rGripPrev = rg;
+            bool lGripDown = lGrip && !_lGripPrev;
+            bool rGripDown = rGrip && !_rGripPrev;
+            _lGripPrev = lGrip; _rGripPrev = rGrip;
             // Velocities are turned into world axes and scaled by the world scale, so the 0.3 and
             // 0.9 thresholds are in world units per second.
-            Quaternion tw = _rig.TrackingToWorld(Quaternion.identity);
-            Vector3 lVel = tw * l.Velocity * VRRig.WorldScaleNow;
-            Vector3 rVel = tw * r.Velocity * VRRig.WorldScaleNow;
+            Quaternion toWorld = _rig.TrackingToWorld(Quaternion.identity);
+            Vector3 lVel = toWorld * l.Velocity * VRRig.WorldScaleNow;
+            Vector3 rVel = toWorld * r.Velocity * VRRig.WorldScaleNow;
 
             // Reaching for a rope or a ladder and grabbing it gets onto it.
-            if (climb != "Button" && (lGrip || rGrip))
-                TryGetOn(lGrip ? _rig.TrackingToWorld(l.Position) : _rig.TrackingToWorld(r.Position), state);
+            if (climb != "Button" && (lGripDown || rGripDown))
+                TryGetOn(lGripDown ? _rig.TrackingToWorld(l.Position) : _rig.TrackingToWorld(r.Position), state);
 
             if (climb == "Hand over hand" && (state == "rope" || state == "wall" || state == "cliff" || state == "ladder"))
             {
                 // A gripping hand pulled down brings you UP, pushed up lets you come DOWN.
-                float up = Mathf.Max(lg ? -lVel.y : 0f, rg ? -rVel.y : 0f);
+                float up = Mathf.Max(lGrip ? -lVel.y : 0f, rGrip ? -rVel.y : 0f);
                 // Only a gripping hand contributes; a free hand counts as 0. For example, a left
                 // grip moving down at 0.5 gives up = 0.5, which is over 0.3, so Up opens for 0.15
                 // s.
-                float down = Mathf.Max(lg ? lVel.y : 0f, rg ? rVel.y : 0f);
+                float down = Mathf.Max(lGrip ? lVel.y : 0f, rGrip ? rVel.y : 0f);
                 // Up is checked first, so Down is used only when no hand is pulling.
                 if (up > 0.3f) { _upUntil = Time.unscaledTime + 0.15f; Pulls++; }
                 else if (down > 0.3f)
