@@ -135,8 +135,8 @@ namespace SonsVR
                 // s.
                 float down = Mathf.Max(lGrip ? lVel.y : 0f, rGrip ? rVel.y : 0f);
                 // Up is checked first, so Down is used only when no hand is pulling.
-                if (up > 0.3f) { _upUntil = Time.unscaledTime + 0.15f; Pulls++; }
-                else if (down > 0.3f)
+                if (up > Settings.ClimbPullSpeed) { _upUntil = Time.unscaledTime + 0.15f; Pulls++; }
+                else if (down > Settings.ClimbPullSpeed)
                 {
                     _downUntil = Time.unscaledTime + 0.15f;
                 }
@@ -150,7 +150,7 @@ namespace SonsVR
                 // A hand moving backwards at 1.2 along that facing gives forward = 1.2, enough for
                 // a stroke. Slower sweeps under 0.9 are ignored.
                 float forward = Mathf.Max(-Vector3.Dot(lVel, fwd), -Vector3.Dot(rVel, fwd));
-                if (forward > 0.9f)
+                if (forward > Settings.SwimStrokeSpeed)
                 {
                     _swimUntil = Time.unscaledTime + 0.45f;
                     Strokes++;
@@ -183,7 +183,7 @@ namespace SonsVR
                 if (rope == null || !rope.isActiveAndEnabled) continue;
                 // Ropes are matched by their transform position within 0.35, and they are tried
                 // before ladders.
-                if (Vector3.Distance(rope.transform.position, hand) >= 0.35f) continue;
+                if (Vector3.Distance(rope.transform.position, hand) >= Settings.GrabOnReach) continue;
                 // WorldGrab presses interact for a moment, which starts the rope climb.
                 WorldGrab.InteractUntil = Time.unscaledTime + 0.15f;
                 Last = "grabbed a rope";
