@@ -35,13 +35,13 @@ namespace SonsVR
         {
             // A texture not rendered within the last 2 frames is stale and is not shown.
             if (!_mirrorOk || _canvasRect == null || Time.frameCount - _mirrorFrame > 2 || UiPanel.Instance == null) return;
-            Vector3 origin, right, up;
-            if (!ScreenMirror.Quad(_canvasRect, out origin, out right, out up)) return;
-            Vector3 n = Vector3.Cross(up, right).normalized;
-            if (Vector3.Dot(n, eye.transform.position - origin) < 0f) return; // back face: behind the screen
+            Vector3 center, right, up;
+            if (!ScreenMirror.Quad(_canvasRect, out center, out right, out up)) return;
+            Vector3 normal = Vector3.Cross(up, right).normalized;
+            if (Vector3.Dot(normal, eye.transform.position - center) < 0f) return; // back face: behind the screen
             if (FlipMirror) up = -up;
             // Lifted 2 mm along the normal so the copy sits just in front of the device's screen.
-            UiPanel.Instance.DrawRect(_mirror.Texture, origin + n * 0.002f, right, up);
+            UiPanel.Instance.DrawRect(_mirror.Texture, center + normal * 0.002f, right, up);
         }
 
         public static string MirrorInfo => $"mirror ok={_mirrorOk} {_mirror.Last}";
@@ -141,10 +141,10 @@ namespace SonsVR
             // Its screen, captured into the mirror texture that Draw shows.
             try
             {
-                Canvas rc = g._rootCanvas;
+                Canvas canvas = g._rootCanvas;
                 // Falls back to the first canvas among the children, including inactive ones.
-                if (rc == null) rc = g.GetComponentInChildren<Canvas>(true);
-                _canvasRect = rc != null ? rc.GetComponent<RectTransform>() : null;
+                if (canvas == null) canvas = g.GetComponentInChildren<Canvas>(true);
+                _canvasRect = canvas != null ? canvas.GetComponent<RectTransform>() : null;
                 if (_canvasRect == null) _mirror.Last = "no GPS canvas";
                 _mirrorOk = _canvasRect != null && _mirror.Render(_canvasRect, 512);
                 _mirrorFrame = Time.frameCount;
@@ -172,8 +172,8 @@ namespace SonsVR
                 // t 0.5 and step 2.
                 float t = Mathf.InverseLerp(0.5f, 0.2f, dist);
                 int step = Mathf.Clamp(Mathf.RoundToInt(t * (n - 1)), 0, n - 1);
-                bool fw = levels[n - 1] > levels[0];
-                int level = fw ? step : (n - 1) - step;
+                bool ascending = levels[n - 1] > levels[0];
+                int level = ascending ? step : (n - 1) - step;
                 // A step only lands once the hand has clearly left the middle ground, or it flickers on
                 // every movement.
                 if (_lastZoom >= 0 && level != _lastZoom)
@@ -182,7 +182,7 @@ namespace SonsVR
                     // with 5 levels the slice is 0.25, so t 0.6 (0.1 from step 2's centre of 0.5)
                     // keeps the old level.
                     float slice = 1f / (n - 1);
-                    float centre = (fw ? level : (n - 1) - level) * slice;
+                    float centre = (ascending ? level : (n - 1) - level) * slice;
                     if (Mathf.Abs(t - centre) > slice * 0.35f) return;
                 }
                 // The game is told only when the chosen level changes, so a zoom changed some
