@@ -101,7 +101,7 @@ internal static class BuildBook
     {
         try
         {
-            var inv = TheForest.Utils.LocalPlayer.Inventory;
+            var inv = LocalPlayer.Inventory;
             if (inv == null) return false;
             var l = inv.LeftHandItem;
             var r = inv.RightHandItem;
