@@ -81,7 +81,7 @@ internal static class BuildBook
         var tip = _rig.TrackingToWorld(c.Position + c.Rotation * new Vector3(0f, 0f, 0.05f)); // fingertips, not palm
         // A press needs the fingertip within 1.5 cm, and release needs it beyond 3.75 cm, both
         // scaled by world size. The gap stops repeated presses while hovering at an edge.
-        var part = Nearest(tip, 0.015f * VRRig.WorldScaleNow);
+        var part = Nearest(tip, Settings.BookTouchReach * VRRig.WorldScaleNow);
         if (part == null)
         {
             // Let go only once clear of the wider release distance.
