@@ -113,50 +113,50 @@ internal static class BuildBook
 
     private static void Collect()
     {
-        if (_book._tabs != null) foreach (var h in _book._tabs) AddPart(h);
-        if (_book._blueprintBookLayoutItems != null) foreach (var h in _book._blueprintBookLayoutItems) AddPart(h);
+        if (_book._tabs != null) foreach (var tab in _book._tabs) AddPart(tab);
+        if (_book._blueprintBookLayoutItems != null) foreach (var item in _book._blueprintBookLayoutItems) AddPart(item);
         AddPart(_book._nextPage);
         AddPart(_book._previousPage);
     }
-    internal static void AddPart(Sons.Crafting.HeldBookInteraction h) { if (h != null) _parts.Add(h); }
+    internal static void AddPart(Sons.Crafting.HeldBookInteraction part) { if (part != null) _parts.Add(part); }
 
     private static Sons.Crafting.HeldBookInteraction Nearest(Vector3 tip, float reach)
     {
         // The closest enabled part within reach; a tab wins over a non-tab part within 3 mm of it.
         Sons.Crafting.HeldBookInteraction best = null;
         float bestGap = reach;
-        foreach (var h in _parts)
+        foreach (var part in _parts)
         {
-            if (h == null || !h.isActiveAndEnabled) continue;
-            var col = h.GetComponent<Collider>();
+            if (part == null || !part.isActiveAndEnabled) continue;
+            var col = part.GetComponent<Collider>();
             if (col == null || !col.enabled) continue;
             float gap = Vector3.Distance(col.ClosestPoint(tip), tip);
             // A Tab_ part replaces a closer non-tab part if it is no more than 3 mm further, and a
             // non-tab part replaces a tab only if it is more than 3 mm closer. bestGap then takes
             // the winner's gap. For example, a page at 5 mm and a tab at 7 mm gives the tab.
-            if ((gap < bestGap && (best == null || h.name.StartsWith("Tab_") || !best.name.StartsWith("Tab_") || gap < bestGap - 0.003f))
+            if ((gap < bestGap && (best == null || part.name.StartsWith("Tab_") || !best.name.StartsWith("Tab_") || gap < bestGap - 0.003f))
                 || (gap <= bestGap + 0.003f && best != null
-                    && h.name.StartsWith("Tab_") && !best.name.StartsWith("Tab_")))
-            { best = h; bestGap = gap; }
+                    && part.name.StartsWith("Tab_") && !best.name.StartsWith("Tab_")))
+            { best = part; bestGap = gap; }
         }
         return best;
     }
 
     /// <summary>Presses a part through its own interaction delegate.</summary>
-    public static bool Press(Sons.Crafting.HeldBookInteraction p)
+    public static bool Press(Sons.Crafting.HeldBookInteraction part)
     {
         try
         {
             // The page is read before the press, so the log shows the page it was made on.
             int page = _book != null ? _book._currentPageIndex : -1;
-            p.OnInteract?.Invoke(p);
+            part.OnInteract?.Invoke(part);
             Presses++;
             // The cooldown starts only after the delegate returns; a thrown press leaves it
             // unchanged.
             _nextPress = Time.unscaledTime + 0.35f;
-            LastEvent = $"pressed {p.name} ({p.LayoutItemType}) on page {page}";
+            LastEvent = $"pressed {part.name} ({part.LayoutItemType}) on page {page}";
             // History is trimmed to its last 200 characters before each append.
-            History = (History.Length > 200 ? History.Substring(History.Length - 200) : History) + " " + p.name + "@" + page;
+            History = (History.Length > 200 ? History.Substring(History.Length - 200) : History) + " " + part.name + "@" + page;
             try { _vr.Haptic(Valve.VR.ETrackedControllerRole.RightHand, 900); } catch { }
             return true;
         }
@@ -169,23 +169,23 @@ internal static class BuildBook
 
     public static Sons.Crafting.HeldBookInteraction Part(string name)
     {
-        foreach (var h in _parts)
-            if (h != null && h.isActiveAndEnabled && h.name == name) return h;
+        foreach (var part in _parts)
+            if (part != null && part.isActiveAndEnabled && part.name == name) return part;
         return null;
     }
 
     public static string Describe()
     {
-        string online = "-";
+        string buildState = "-";
         try
         {
             var pa = PlaceAction;
-            online = $"placing={pa != null && pa.InPlacementMode} ";
+            buildState = $"placing={pa != null && pa.InPlacementMode} ";
             var cs = UnityEngine.Object.FindObjectOfType<Sons.Crafting.Structures.StructureCraftingSystem>();
-            if (cs != null) online += $"buildMode={cs.InBuildMode} active={(cs.ActiveStructureNode != null ? cs.ActiveStructureNode.gameObject.name : "-")}";
+            if (cs != null) buildState += $"buildMode={cs.InBuildMode} active={(cs.ActiveStructureNode != null ? cs.ActiveStructureNode.gameObject.name : "-")}";
         }
         catch { }
         return $"book: held={BookHeld()} active={Active} parts={_parts.Count} page={(_book != null ? _book._currentPageIndex : -1)} " +
-               $"touching={(_touching != null ? _touching.name : "-")} presses={Presses} {online} history:{History}";
+               $"touching={(_touching != null ? _touching.name : "-")} presses={Presses} {buildState} history:{History}";
     }
 }
