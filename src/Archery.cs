@@ -56,9 +56,9 @@ internal static class Archery
             return;
         }
 
-        int wid;
-        try { wid = ranged._weaponItemId; } catch { return; }
-        bool sling = IsSling(wid);
+        int weaponId;
+        try { weaponId = ranged._weaponItemId; } catch { return; }
+        bool sling = IsSling(weaponId);
         // The modes are compared as literal setting strings, so renaming a choice in Settings must
         // match here.
         bool nock = sling ? Settings.SlingMode == "Rocks from pouch" : Settings.BowMode == "Nock and draw";
@@ -67,10 +67,10 @@ internal static class Archery
 
         var c = _vr.GetController(Valve.VR.ETrackedControllerRole.RightHand);
         bool grip = c.PoseValid && c.Pressed(Valve.VR.EVRButtonId.k_EButton_Grip);
-        // gd and gu are true only on the frame the grip goes down or up. _rGripPrev is not updated
-        // while the early return below is taken, so a grip changed during that gap shows as an
-        // edge on the first frame back.
-        bool gd = grip && !_rGripPrev, gu = !grip && _rGripPrev;
+        // gripDown and gripUp are true only on the frame the grip goes down or up. _rGripPrev is not
+        // updated while the early return below is taken, so a grip changed during that gap shows as
+        // an edge on the first frame back.
+        bool gripDown = grip && !_rGripPrev, gripUp = !grip && _rGripPrev;
         _rGripPrev = grip;
         Vector3 hand = _rig.TrackingToWorld(c.Position);
         var ammo = ranged.GetAmmo();
@@ -81,7 +81,7 @@ internal static class Archery
 
         // Reach over the shoulder for an arrow (or to the hip for a rock), bring it to the bow and it
         // is loaded through ManualReload.LoadOne.
-        if (nock && !haveArrow && !_holdingAmmo && gd)
+        if (nock && !haveArrow && !_holdingAmmo && gripDown)
         {
             if (sling ? ManualReload.AtHipPublic(hand) : OverRightShoulder(c))
             {
@@ -96,15 +96,15 @@ internal static class Archery
             if (!grip) { _holdingAmmo = false; LastEvent = "dropped it"; }
             else if (restDist < 0.10f)
             {
-                int n = ManualReload.LoadOne(ranged);
+                int loaded = ManualReload.LoadOne(ranged);
                 _holdingAmmo = false;
                 Buzz(2500);
-                LastEvent = n > 0 ? sling ? "rock loaded" : "arrow nocked" : "couldn't load";
+                LastEvent = loaded > 0 ? sling ? "rock loaded" : "arrow nocked" : "couldn't load";
             }
             return;
         }
         // From the rest, grip to pull.
-        if (!Drawing && gd && restDist < 0.20f)
+        if (!Drawing && gripDown && restDist < 0.20f)
         {
             if (!haveArrow) { Buzz(400); LastEvent = sling ? "load a rock first" : "nock an arrow first"; }
             else
@@ -119,7 +119,7 @@ internal static class Archery
         if (Drawing)
         {
             DrawDistance = restDist;
-            if (gu)
+            if (gripUp)
             {
                 // A gentle let-go puts the string down without a shot.
                 if (DrawDistance < 0.12f) { StopDraw("let the string go gently"); return; }
@@ -157,8 +157,8 @@ internal static class Archery
     public static string Describe()
     {
         var held = GunAim.Held;
-        var r = held != null ? held.GetRangedWeapon() : null;
-        var ammo = r != null ? r.GetAmmo() : null;
+        var ranged = held != null ? held.GetRangedWeapon() : null;
+        var ammo = ranged != null ? ranged.GetAmmo() : null;
         return $"archery: bowOut={GunAim.BowOut} quiver={QuiverActive} holdingAmmo={_holdingAmmo} " +
                $"drawing={Drawing} draw={DrawDistance:0.00} " +
                $"ammo={ammo?.GetRemainingAmmo()}/{ammo?.GetCapacity()} " +
