@@ -104,7 +104,7 @@ internal static class Archery
             return;
         }
         // From the rest, grip to pull.
-        if (!Drawing && gripDown && restDist < 0.20f)
+        if (!Drawing && gripDown && restDist < Settings.DrawReach)
         {
             if (!haveArrow) { Buzz(400); LastEvent = sling ? "load a rock first" : "nock an arrow first"; }
             else
