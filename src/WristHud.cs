@@ -24,7 +24,7 @@ internal static class WristHud
     private static float _nextRead;
     private static string _low = "";
     private static Label _watch, _warning;
-    private static Vector3 _c, _r, _u;
+    private static Vector3 _center, _right, _up;
 
     public static string Last = "";
     public static bool WatchVisible { get; private set; }
@@ -44,7 +44,7 @@ internal static class WristHud
         Transform head = eye.transform;
         // Worked out once a frame, at the first eye, so both eyes see the same quad.
         if (_frame != Time.frameCount) { _frame = Time.frameCount; Refresh(head); }
-        if (WatchVisible && _watch.Ok) UiPanel.Instance.DrawRect(_watch.Texture, _c, _r, _u);
+        if (WatchVisible && _watch.Ok) UiPanel.Instance.DrawRect(_watch.Texture, _center, _right, _up);
         if (_warning.Ok && _low.Length > 0 && Settings.StatsDisplay == VRConfig.StatsWristWarn)
             UiPanel.Instance.DrawRect(_warning.Texture, head.position + head.rotation * new Vector3(0f, -0.28f, 0.8f),
                 head.right * 0.16f, head.up * 0.04f);
@@ -57,9 +57,9 @@ internal static class WristHud
         {
             // 20 cm left, 15 cm down and 45 cm ahead of the eye, facing it.
             WatchVisible = true;
-            _c = head.position + head.rotation * new Vector3(-0.2f, -0.15f, 0.45f);
-            _r = head.right * 0.08f;
-            _u = head.up * 0.032f;
+            _center = head.position + head.rotation * new Vector3(-0.2f, -0.15f, 0.45f);
+            _right = head.right * 0.08f;
+            _up = head.up * 0.032f;
         }
         else
         {
@@ -69,9 +69,9 @@ internal static class WristHud
             bool fresh = Time.frameCount - _wristFrame <= 2;
             WatchVisible = fresh && Vector3.Dot(face, (head.position - _wrist).normalized) > 0.6f;
             Vector3 along = _fist * Vector3.forward;
-            _c = _wrist + face * 0.03f;
-            _u = along * 0.02f;
-            _r = Vector3.Cross(face, along).normalized * 0.05f;
+            _center = _wrist + face * 0.03f;
+            _up = along * 0.02f;
+            _right = Vector3.Cross(face, along).normalized * 0.05f;
         }
         if (WatchVisible) _watch.Show(Last);
         if (_low.Length > 0 && Settings.StatsDisplay == VRConfig.StatsWristWarn) _warning.Show(_low);
@@ -116,13 +116,13 @@ internal static class WristHud
             _rect.sizeDelta = new Vector2(500, 200);
             go.transform.position = new Vector3(0f, y, 0f);
             go.transform.localScale = Vector3.one * 0.001f;
-            var t = new GameObject("Text");
-            t.transform.SetParent(go.transform, false);
-            var trt = t.AddComponent<RectTransform>();
-            trt.anchorMin = Vector2.zero;
-            trt.anchorMax = Vector2.one;
-            trt.offsetMin = trt.offsetMax = Vector2.zero;
-            _text = t.AddComponent<TextMeshProUGUI>();
+            var textGo = new GameObject("Text");
+            textGo.transform.SetParent(go.transform, false);
+            var textRect = textGo.AddComponent<RectTransform>();
+            textRect.anchorMin = Vector2.zero;
+            textRect.anchorMax = Vector2.one;
+            textRect.offsetMin = textRect.offsetMax = Vector2.zero;
+            _text = textGo.AddComponent<TextMeshProUGUI>();
             _text.fontSize = 40;
             _text.color = Color.white;
             _text.enableWordWrapping = true;
