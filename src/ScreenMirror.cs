@@ -20,10 +20,10 @@ namespace SonsVR
         public bool Render(RectTransform canvasRect, int width = 512)
         {
             if (canvasRect == null) return false;
-            var c = Corners(canvasRect);
+            var corners = Corners(canvasRect);
             // Corners come back as bottom-left, top-left, top-right, bottom-right in world space,
             // so right spans the width and up the height.
-            Vector3 right = c[3] - c[0], up = c[1] - c[0];
+            Vector3 right = corners[3] - corners[0], up = corners[1] - corners[0];
             float rw = right.magnitude, rh = up.magnitude;
             // A collapsed canvas would make the height and aspect below divide by zero.
             if (rw < 0.0001f || rh < 0.0001f) return false;
@@ -79,7 +79,7 @@ namespace SonsVR
             // The camera sits on the canvas's visible side and looks back along the normal, with
             // the canvas up as its up.
             var normal = Vector3.Cross(up, right).normalized;
-            var center = (c[0] + c[2]) * 0.5f;
+            var center = (corners[0] + corners[2]) * 0.5f;
             _cam.transform.SetPositionAndRotation(center + normal * 0.02f, Quaternion.LookRotation(-normal, up.normalized));
             // Orthographic size is half the view height, so the view matches the canvas height and
             // the aspect fits the width.
@@ -118,14 +118,14 @@ namespace SonsVR
         /// Gives the canvas centre and half-extent vectors along its width and height; all zero
         /// when the rect is null.
         /// </summary>
-        public static bool Quad(RectTransform canvasRect, out Vector3 c, out Vector3 r, out Vector3 u)
+        public static bool Quad(RectTransform canvasRect, out Vector3 center, out Vector3 right, out Vector3 up)
         {
-            c = r = u = Vector3.zero;
+            center = right = up = Vector3.zero;
             if (canvasRect == null) return false;
             var corners = Corners(canvasRect);
-            c = (corners[0] + corners[2]) * 0.5f;
-            r = (corners[3] - corners[0]) * 0.5f;
-            u = (corners[1] - corners[0]) * 0.5f;
+            center = (corners[0] + corners[2]) * 0.5f;
+            right = (corners[3] - corners[0]) * 0.5f;
+            up = (corners[1] - corners[0]) * 0.5f;
             return true;
         }
     }
