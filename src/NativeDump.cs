@@ -24,11 +24,11 @@ internal static class NativeDump
             // dumped.
             foreach (var f in t.GetFields(Static).Where(f => f.Name.StartsWith("NativeMethodInfoPtr_" + methodSubstring)))
             {
-                var ptrField = (IntPtr)f.GetValue(null);
-                if (ptrField == IntPtr.Zero) continue;
+                var info = (IntPtr)f.GetValue(null);
+                if (info == IntPtr.Zero) continue;
                 // The field holds the address of the method info; the pointer stored there is
                 // taken as the code address.
-                var func = Marshal.ReadIntPtr(ptrField);
+                var func = Marshal.ReadIntPtr(info);
                 var code = new byte[bytes];
                 Marshal.Copy(func, code, 0, bytes);
                 var name = "fn_" + typeName + "_" + f.Name.Substring("NativeMethodInfoPtr_".Length);
@@ -59,7 +59,7 @@ internal static class NativeDump
     /// Writes a symbol index for the whole game (methods + fields) so RVAs can be mapped to names.
     public static string DumpSymbols(string dir)
     {
-        int m = 0, fieldCount = 0;
+        int methodCount = 0, fieldCount = 0;
         using var w = new StreamWriter(Path.Combine(dir, "symbols.txt"));
         foreach (var t in AllTypes())
         {
@@ -79,7 +79,7 @@ internal static class NativeDump
                         var fn = Marshal.ReadIntPtr(p);
                         if (fn == IntPtr.Zero) continue;
                         w.WriteLine($"M {fn.ToInt64():X} {t.FullName}::{f.Name.Substring("NativeMethodInfoPtr_".Length)}");
-                        m++;
+                        methodCount++;
                     }
                     else if (f.Name.StartsWith("NativeFieldInfoPtr_"))
                     {
@@ -94,17 +94,17 @@ internal static class NativeDump
                 catch { }
             }
         }
-        return $"symbols: {m} methods, {fieldCount} fields -> {Path.Combine(dir, "symbols.txt")}";
+        return $"symbols: {methodCount} methods, {fieldCount} fields -> {Path.Combine(dir, "symbols.txt")}";
     }
 
     private static System.Collections.Generic.IEnumerable<Type> AllTypes()
     {
         foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
         {
-            var n = asm.GetName().Name ?? "";
+            var name = asm.GetName().Name ?? "";
             // Only assemblies with these names are scanned.
-            if (!(n.StartsWith("Sons") || n.StartsWith("UnityEngine") || n.StartsWith("Unity.")
-                  || n == "RootMotion" || n == "Endnight" || n == "Il2Cppmscorlib" || n.StartsWith("bolt")))
+            if (!(name.StartsWith("Sons") || name.StartsWith("UnityEngine") || name.StartsWith("Unity.")
+                  || name == "RootMotion" || name == "Endnight" || name == "Il2Cppmscorlib" || name.StartsWith("bolt")))
                 continue;
             Type[] types;
             try { types = asm.GetTypes(); }
