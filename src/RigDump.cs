@@ -94,9 +94,9 @@ namespace SonsVR
                 {
                     var c = comps[i];
                     if (c == null) continue;
-                    string ct = c.GetIl2CppType().Name;
-                    if (ct == "Transform") continue;
-                    sb.Append(ct).Append(' ');
+                    string typeName = c.GetIl2CppType().Name;
+                    if (typeName == "Transform") continue;
+                    sb.Append(typeName).Append(' ');
                 }
                 sb.Append('}');
             }
