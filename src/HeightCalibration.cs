@@ -23,10 +23,10 @@ namespace SonsVR
         /// <summary>Runs a calibration when the config toggle is set, then clears it.</summary>
         public static void Update()
         {
-            var e = VRConfig.CalibrateHeight;
-            if (e == null || !e.Value) return;
+            var toggle = VRConfig.CalibrateHeight;
+            if (toggle == null || !toggle.Value) return;
             // Cleared before running, so one toggle gives exactly one calibration.
-            e.Value = false;
+            toggle.Value = false;
             Calibrate();
         }
 
