@@ -52,11 +52,11 @@ namespace SonsVR
             var en = all.GetEnumerator();
             while (en.MoveNext())
             {
-                Structures.StructureCraftingNode n = en.Current;
-                if (n == null || !n.isActiveAndEnabled) continue;
+                Structures.StructureCraftingNode ghost = en.Current;
+                if (ghost == null || !ghost.isActiveAndEnabled) continue;
                 // 225 is 15 squared, so only ghosts within 15 m of the player root are kept.
-                if ((n.transform.position - p).sqrMagnitude > 225f) continue;
-                _near.Add(n);
+                if ((ghost.transform.position - p).sqrMagnitude > 225f) continue;
+                _near.Add(ghost);
             }
             return _near;
         }
@@ -68,11 +68,11 @@ namespace SonsVR
             Structures.StructureCraftingNode best = null;
             // Reach grows with the world scale: 0.25 at scale 1 and 0.5 at scale 2.
             float bestDist = Reach * VRRig.WorldScaleNow;
-            foreach (Structures.StructureCraftingNode n in Near())
+            foreach (Structures.StructureCraftingNode ghost in Near())
             {
-                if (n == null) continue;
+                if (ghost == null) continue;
                 Il2CppSystem.Collections.Generic.List<BoxCollider> cols = null;
-                try { cols = n.GetColliders(); } catch { }
+                try { cols = ghost.GetColliders(); } catch { }
                 if (cols == null) continue;
                 var en2 = cols.GetEnumerator();
                 while (en2.MoveNext())
@@ -82,7 +82,7 @@ namespace SonsVR
                     float d = BoxDistance(c, hand);
                     // The nearest box over all ghosts wins. A strictly smaller distance is
                     // required, so on a tie the first one found stays.
-                    if (d < bestDist) { bestDist = d; best = n; }
+                    if (d < bestDist) { bestDist = d; best = ghost; }
                 }
             }
             return best;
@@ -112,10 +112,10 @@ namespace SonsVR
         public static bool TryFill(Vector3 hand, ETrackedControllerRole role)
         {
             if (!On) return false;
-            Structures.StructureCraftingNode n = GhostAt(hand);
-            if (n == null) return false;
+            Structures.StructureCraftingNode ghost = GhostAt(hand);
+            if (ghost == null) return false;
             int next = 0;
-            try { next = n.GetNextRequiredIngredientId(); } catch { }
+            try { next = ghost.GetNextRequiredIngredientId(); } catch { }
             // 0 or less means the ghost needs nothing more, or the lookup threw.
             if (next <= 0) return false;
             PlayerInventory inv = LocalPlayer.Inventory;
@@ -126,7 +126,7 @@ namespace SonsVR
                 Buzz(role, 300);
                 return true;   // still needed — a failed attempt, not a miss
             }
-            return AddOne(n, role, next);
+            return AddOne(ghost, role, next);
         }
 
         /// <summary>
@@ -136,13 +136,13 @@ namespace SonsVR
         public static bool TryFillCarried(Vector3 between, int itemId)
         {
             if (!On) return false;
-            Structures.StructureCraftingNode n = GhostAt(between);
-            if (n == null) return false;
+            Structures.StructureCraftingNode ghost = GhostAt(between);
+            if (ghost == null) return false;
             int next = 0;
-            try { next = n.GetNextRequiredIngredientId(); } catch { }
+            try { next = ghost.GetNextRequiredIngredientId(); } catch { }
             // Either the ids match exactly, or both are logs.
             if (next != itemId && !(IsLog(next) && IsLog(itemId))) return false;
-            return AddOne(n, ETrackedControllerRole.RightHand, itemId);
+            return AddOne(ghost, ETrackedControllerRole.RightHand, itemId);
         }
 
         private static bool IsLog(int id)
@@ -151,7 +151,7 @@ namespace SonsVR
             catch { return false; }
         }
 
-        private static bool AddOne(Structures.StructureCraftingNode n, ETrackedControllerRole role, int itemId)
+        private static bool AddOne(Structures.StructureCraftingNode ghost, ETrackedControllerRole role, int itemId)
         {
             try
             {
@@ -160,16 +160,16 @@ namespace SonsVR
                 if (_action == null) { LastEvent = "no crafting action"; return false; }
                 // The count is taken before adding, so the result can be judged by whether it
                 // grew; the name too, as a completed ghost may be gone afterwards.
-                int count = n.CountAddedIngredients();
-                string name = n.gameObject.name;
-                n.GrabEnter();
-                n.StructureCraftingSystem.SetActiveStructureNode(n);
+                int count = ghost.CountAddedIngredients();
+                string name = ghost.gameObject.name;
+                ghost.GrabEnter();
+                ghost.StructureCraftingSystem.SetActiveStructureNode(ghost);
                 // A default CallbackContext stands in for the empty input context the
                 // add-ingredient callback receives.
                 _action.OnAddIngredientToStructureAction(new UnityEngine.InputSystem.InputAction.CallbackContext());
                 // Judged by the structure: another ingredient put in, or the structure
                 // complete (or gone).
-                bool ok = n == null || n.CountAddedIngredients() > count || n.IsStructureComplete();
+                bool ok = ghost == null || ghost.CountAddedIngredients() > count || ghost.IsStructureComplete();
                 if (ok)
                 {
                     Filled++;
