@@ -1,5 +1,0 @@
-namespace SonsVR;
-
-internal static partial class TestHarness
-{
-}
