@@ -19,8 +19,8 @@ namespace SonsVR
 
             // wasPressedThisFrame fires once per press. The hand tracker may not exist yet, and
             // then F4 and F5 do nothing.
-            if (kb.f4Key.wasPressedThisFrame) SonsVRMod._hands?.Calibrate();
-            if (kb.f5Key.wasPressedThisFrame) SonsVRMod._hands?.Toggle();
+            if (kb.f4Key.wasPressedThisFrame) SonsVRMod.Hands?.Calibrate();
+            if (kb.f5Key.wasPressedThisFrame) SonsVRMod.Hands?.Toggle();
             if (kb.f6Key.wasPressedThisFrame)
             {
                 Settings.UiFlip = !Settings.UiFlip;

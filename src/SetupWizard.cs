@@ -78,7 +78,7 @@ namespace SonsVR {
                         // Cleared before calibrating so a throwing Calibrate is not retried every
                         // frame.
                         _handsAt = -1f;
-                        SonsVRMod._hands?.Calibrate();
+                        SonsVRMod.Hands?.Calibrate();
                         SetStatus("Hands calibrated. If they still look wrong, try again or press F4 later.");
                     }
                 }

@@ -14,7 +14,7 @@ namespace SonsVR {
         private UiPanel _ui;
         private Action<Camera, RenderTexture> _drawUi;
         private VRInput _input;
-        internal static HandTracking _hands;
+        internal static HandTracking Hands;
         private static VRRig _staticRig;
         private PhysicalMelee _melee;
 
@@ -46,7 +46,7 @@ namespace SonsVR {
             try { _ui = new UiPanel(_rig); _drawUi = _ui.DrawInto; }
             catch (Exception e) { VRLog.Error("Menu panel failed to start: " + e); _ui = null; }
             _input = new VRInput(_session, _rig, _ui);
-            _hands = new HandTracking(_session, _rig);
+            Hands = new HandTracking(_session, _rig);
             TestHarness.Init(_session, _rig);
 
             if (ModPaths.TestFlag("background")) {
@@ -93,7 +93,7 @@ namespace SonsVR {
             try { TestHarness.Update(); } catch (Exception e) { VRLog.Error("Test harness: " + e.Message); }
             Hotkeys.Poll(_rig, _ui);
             try { SetupWizard.Update(); } catch (Exception e) { VRLog.Error("Setup: " + e.Message); }
-            try { _hands?.CheckLastFrame(); } catch { }
+            try { Hands?.CheckLastFrame(); } catch { }
             try {
                 // If drawing the menu into the frame fails, the panel is dropped for the session
                 // and the frame is resubmitted without it. A failure in that retry propagates.
@@ -152,10 +152,10 @@ namespace SonsVR {
         private static void AfterGameBodyLateUpdate() {
             // Runs only when BeforeRenderInner has already run with the same frame number and hand
             // tracking is still alive. A hands failure there therefore also turns this off.
-            if (Time.frameCount != _lastBeforeRenderFrame || _hands == null) return; // only the in-game body
+            if (Time.frameCount != _lastBeforeRenderFrame || Hands == null) return; // only the in-game body
             _sw.Restart();
             try {
-                _hands.Update();
+                Hands.Update();
                 GunAim.Update();
                 GpsVR.Update(_staticRig);
                 LateBodyReapplies++;
@@ -211,10 +211,10 @@ namespace SonsVR {
                 VRLog.Error("SonsVR frame error: " + e);
             }
 
-            if (_hands != null) {
+            if (Hands != null) {
                 // A failing system here is dropped for the rest of the session. The systems below
                 // only log and run again next frame.
-                try { _hands.Update(); } catch (Exception e) { VRLog.Error("Hand tracking failed, disabled: " + e); _hands = null; }
+                try { Hands.Update(); } catch (Exception e) { VRLog.Error("Hand tracking failed, disabled: " + e); Hands = null; }
             }
             Lap("hands");
             if (_melee != null) {

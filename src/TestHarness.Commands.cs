@@ -1095,13 +1095,13 @@ namespace SonsVR
                     return "hud: " + WristHud.Last + " visible=" + WristHud.WatchVisible;
 
                 case "fistl":
-                    Quaternion calibration = SonsVRMod._hands != null ? SonsVRMod._hands.CalibrationRight : Quaternion.identity;
+                    Quaternion calibration = SonsVRMod.Hands != null ? SonsVRMod.Hands.CalibrationRight : Quaternion.identity;
                     _left.Rot = Quaternion.Euler(NumArg(1), NumArg(2), NumArg(3)) * Quaternion.Inverse(calibration);
                     return "ok";
 
                 case "fist":
                 {
-                    Quaternion cal = SonsVRMod._hands != null ? SonsVRMod._hands.CalibrationRight : Quaternion.identity;
+                    Quaternion cal = SonsVRMod.Hands != null ? SonsVRMod.Hands.CalibrationRight : Quaternion.identity;
                     FakeHand fist = HandArg(1);
                     // Roll is optional and defaults to 0. Rot times the calibration gives back the
                     // entered Euler rotation.
