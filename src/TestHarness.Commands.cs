@@ -513,20 +513,20 @@ namespace SonsVR
                     for (int i = 0; i < layout.childCount && i < 30; i++)
                     {
                         var tr = layout.GetChild(i);
-                        sb.Append($" {tr.name}@{_U(tr.position)}");
+                        sb.Append($" {tr.name}@{RelativeToUi(tr.position)}");
                     }
                     // Candidate objects in the crafting area, by likely names.
                     foreach (var candidate in new[] { "CraftingMat", "Crafting", "Cog", "Gear", "Mat" })
                     {
                         var go = GameObject.Find(candidate);
-                        if (go != null) sb.Append($"\n   object '{candidate}' @ {_U(go.transform.position)}");
+                        if (go != null) sb.Append($"\n   object '{candidate}' @ {RelativeToUi(go.transform.position)}");
                     }
                     sb.Append("\n   items:");
                     var items = UnityEngine.Object.FindObjectsOfType<Sons.Inventory.InventoryLayoutItem>()
                         .Where(i => i && i.name.Contains("Blueprint")).Take(40);
                     foreach (var it in items)
-                        sb.Append($" {it.name.Replace("LayoutItem", "")}@{_U(it.transform.position)}");
-                    sb.Append($"\n   cursor@{_U(cursor.position)}");
+                        sb.Append($" {it.name.Replace("LayoutItem", "")}@{RelativeToUi(it.transform.position)}");
+                    sb.Append($"\n   cursor@{RelativeToUi(cursor.position)}");
                     return sb.ToString();
                 }
 

@@ -108,7 +108,7 @@ internal static partial class TestHarness
 
     // The basis `craftinfo` measures against: origin, forward and right on the inventory plane.
     private static (Vector3 origin, Vector3 fwd, Vector3 right) UiBasis;
-    private static string _U(Vector3 p)
+    private static string RelativeToUi(Vector3 p)
     {
         var frame = new PlayerFrame { origin = UiBasis.origin, right = UiBasis.right, fwd = UiBasis.fwd };
         return Relative(p, ref frame);
