@@ -145,7 +145,7 @@ internal static class Archery
         // This is the head-relative offset with the rig's yaw removed, so z < 0 means behind the
         // head. y > -0.35 rejects hands low at the back.
         Vector3 local = Quaternion.Euler(0f, -_rig.CenterYaw, 0f) * (c.Position - _vr.HeadPosition);
-        return local.z < 0 && local.y > -0.35f;
+        return local.z < Settings.BackpackBehind && local.y > Settings.BackpackBelow;
     }
 
     private static void Buzz(ushort us)
