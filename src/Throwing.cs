@@ -197,7 +197,6 @@ internal static class Throwing
                 // Speed divided by 5, clamped to 0.5..1.6. Example: 5 gives 1.0, 2 gives 0.4
                 // (clamped to 0.5), and 10 gives 2 (clamped to 1.6).
                 _pendingStrength = Mathf.Clamp(vel.magnitude / 5f, 0.5f, 1.6f);
-                _pendingUntil = Time.unscaledTime + 2f; // raise + draw before firing
                 // The aim stays available for 3 s for the fire path to take.
                 _pendingUntil = Time.unscaledTime + 3f; // consumed on fire
                 // An attack tap through VRInput, the same path the mouse takes.
