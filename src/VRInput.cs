@@ -438,7 +438,7 @@ public class VRInput
         if (right && offset >= 0.35f * VRRig.Scale)
         {
             var origin = _rig.TrackingToWorld(c.Position);
-            var dir = _rig.TrackingToWorld(c.Rotation * Quaternion.Euler(0, 0, 0)) * Vector3.forward;
+            var dir = _rig.TrackingToWorld(c.Rotation * Quaternion.Euler(Settings.LaserPitch, 0, 0)) * Vector3.forward;
             var plane = new Plane(normal, cursor.position);
             // A ray parallel to the mat or pointing away from it falls through to the plain
             // projection.
@@ -482,7 +482,7 @@ public class VRInput
         else if (cam != null && _r.PoseValid)
         {
             var origin = _rig.TrackingToWorld(_r.Position);
-            var dir = _rig.TrackingToWorld(_r.Rotation * Quaternion.Euler(0, 0, 0)) * Vector3.forward;
+            var dir = _rig.TrackingToWorld(_r.Rotation * Quaternion.Euler(Settings.LaserPitch, 0, 0)) * Vector3.forward;
             Vector3 laserEnd;
             if (InventoryCursor.MoveToLaser(origin, dir, out laserEnd))
                 _invHitName = "laser:" + InventoryCursor.Hovered();
@@ -533,7 +533,7 @@ public class VRInput
         if (_ui != null && _ui.Visible && _r.PoseValid)
         {
             var origin = _rig.TrackingToWorld(_r.Position);
-            var dir = _rig.TrackingToWorld(_r.Rotation * Quaternion.Euler(0, 0, 0)) * Vector3.forward;
+            var dir = _rig.TrackingToWorld(_r.Rotation * Quaternion.Euler(Settings.LaserPitch, 0, 0)) * Vector3.forward;
             if (_ui.Raycast(origin, dir, out var uv, out var end))
             {
                 _ui.SetLaser(true, origin, end);
