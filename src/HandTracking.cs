@@ -219,7 +219,7 @@ namespace SonsVR
             var animLower = arm.Lower.rotation;
             var animHand = arm.Hand.rotation;
 
-            var target = _rig.TrackingToWorld(c.Rotation) * calib * Quaternion.Euler(0f, 0f, 0f);
+            var target = _rig.TrackingToWorld(c.Rotation) * calib * Quaternion.Euler(Settings.HandPitchOffset, 0f, 0f);
 
             // Wrist target in world space.
             var wristW = _rig.TrackingToWorld(c.Position);
