@@ -1460,7 +1460,7 @@ namespace SonsVR
                     var sb = new System.Text.StringBuilder();
                     foreach (var (a, d) in found)
                     {
-                        sb.Append($"\n   [{_actors.Count}] {Try(() => a.name)} ({Try(() => a.ActorName)}) dist={d:0.0} dead={Try(() => a.IsDead)} health={Health(a)}");
+                        sb.Append($"\n   [{_actors.Count}] {Safe(() => a.name)} ({Safe(() => a.ActorName)}) dist={d:0.0} dead={Safe(() => a.IsDead)} health={Health(a)}");
                         _actors.Add(a);
                     }
                     return $"{_actors.Count} creatures within {radius}m" + sb;
@@ -1487,14 +1487,14 @@ namespace SonsVR
                     // does not carry the player off the new spot.
                     if (rb != null) { rb.velocity = Vector3.zero; rb.position = spot; }
                     player.transform.position = spot;
-                    return $"moved next to {Try(() => _actors[i].name)} at {target}";
+                    return $"moved next to {Safe(() => _actors[i].name)} at {target}";
                 }
 
                 case "health":
                 {
                     int i = (int)NumArg(1, 0f);
                     if (i < 0 || i >= _actors.Count || _actors[i] == null) return "ERROR run actors first";
-                    return $"{Try(() => _actors[i].name)} health={Health(_actors[i])} dead={Try(() => _actors[i].IsDead)}";
+                    return $"{Safe(() => _actors[i].name)} health={Health(_actors[i])} dead={Safe(() => _actors[i].IsDead)}";
                 }
 
                 case "findtrees":

@@ -134,12 +134,6 @@ internal static partial class TestHarness
         return $"{cols.Length} colliders" + sb;
     }
 
-    private static string Try(Func<object> f)
-    {
-        try { return f.Invoke()?.ToString() ?? "null"; }
-        catch (Exception e) { return "?" + e.GetType().Name; }
-    }
-
     /// <summary>
     /// The stat's value member isn't uniformly named, so walk the common shapes rather than
     /// hard-coding one.
